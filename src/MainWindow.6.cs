@@ -260,7 +260,7 @@ public partial class MainWindow
         Put(grid, 5, on);
         if (!libNarrow) Put(grid, 6, this.Cell(f.SourceText.Length > 0 ? f.SourceText : "—", Muted, 13.5));
         // DateTime.MinValue means the upload time is unknown and is shown as a dash.
-        var added = this.Cell(f.Created == DateTime.MinValue ? "—" : Chat.Ago(f.Created), Muted, 13.5);
+        var added = this.Cell(f.Created == DateTime.MinValue ? "—" : TaskAgo(f.Created), Muted, 13.5);
         added.ToolTip = f.Created == DateTime.MinValue ? null : f.Created.ToString("f");
         Put(grid, 7, added);
         if (live)

@@ -1,5 +1,6 @@
 namespace Ixvanor.Tests;
 
+[Collection("paths")]
 public class CoreTests
 {
     [Fact]
