@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using Ixvanor.Controls;
 
 namespace Ixvanor;
 

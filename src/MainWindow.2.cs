@@ -296,16 +296,6 @@ public partial class MainWindow
 
     // Actions run together: one rail mark per group; the chevron collapses the group, and the closed
     // header lists its first three actions while the step rows hide.
-    sealed class StepGroup
-    {
-        public List<Msg> Items = new();
-        public StackPanel Steps;
-        public TextBlock Head;
-        public UIElement Chev;
-        public Grid TL;
-        public bool Open = true;
-    }
-
     StepGroup NewGroup()
     {
         var g = new StepGroup { Steps = new StackPanel { Margin = new Thickness(0, 2, 0, 2) } };

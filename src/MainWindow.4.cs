@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using Ixvanor.Pages;
 
 namespace Ixvanor;
 

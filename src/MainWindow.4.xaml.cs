@@ -6,8 +6,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using Ixvanor.Models;
-using Ixvanor.Controls;
 using System.Windows.Shapes;
 
 namespace Ixvanor;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Automation;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Ixvanor.Core;
 
 namespace Ixvanor;
 

@@ -27,10 +27,8 @@ using StackPanel = System.Windows.Controls.StackPanel;
 using RadioButton = System.Windows.Controls.RadioButton;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using VerticalAlignment = System.Windows.VerticalAlignment;
-using Wpf.Ui;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
-using Wpf.Ui.Input;
 using Microsoft.Web.WebView2.Core;
 using Frame = System.Windows.Controls.Frame;
 
