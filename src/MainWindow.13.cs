@@ -255,7 +255,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         }
         // Devices must be loaded before the right panel opens, since it only opens when at least
         // one device exists.
-        await RefreshDevices(first: true);
+        await RefreshDevices(quiet: true);
         if (Api.Devices.Count > 0 && S.RightOpen && view == "chat" && RightPanel.Visibility != Visibility.Visible)
             OpenRight();
         SegUpdate();

@@ -183,7 +183,7 @@ namespace Ixvanor
         /// Ask the server whether there is something newer. Never throws -
         /// being unable to look is not worth anyone's startup.
         /// </summary>
-        public static async Task<Info?> Check(CancellationToken ct)
+        public static async Task<Info?> Check(CancellationToken ct = default)
         {
             try
             {
