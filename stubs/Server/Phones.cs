@@ -189,7 +189,7 @@ public static partial class Phones
     {
         if (s.Proxies.Find(x => x.Id == p.ProxyId) is not { } px) return Err(409, "No exit on this phone - bind one on the Network page");
         if (px.Source == "own" && px.RotateUrl.Length == 0) return Err(409, "This proxy has no rotation link");
-        var job = new Job { Id = s.NextId("j"), Kind = "new_ip", Device = p.Name };
+        var job = new Job { Id = s.NextId("j"), Kind = "new_ip" };
         s.Jobs[job.Id] = job;
         Later(s, s.StepMs * 2, () =>
         {

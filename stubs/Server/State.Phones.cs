@@ -35,7 +35,7 @@ public sealed partial class State
 
 public sealed class Job
 {
-    public string Id = "", Kind = "", Device = "", State = "running", Error = "";
+    public string Id = "", Kind = "", State = "running", Error = "";
 }
 
 public sealed partial class Proxy

@@ -94,7 +94,7 @@ public class PhoneTests
     }
 
     [Fact]
-    public async Task Refusals_an_unknown_key_an_unknown_run_and_an_overlong_task()
+    public async Task Refusals_a_revoked_key_an_unknown_run_and_an_overlong_task()
     {
         var a = await Phone("Pixel 7");
         // An unknown run will never appear: the stream ends at once with nothing.
@@ -106,7 +106,7 @@ public class PhoneTests
         var told = false;
         Action revoked = () => told = true;
         Api.Unauthorized += revoked;
-        Secrets.Set("api-key", "revoked-key");
+        lock (Stub.State.Sync) Stub.State.ApiKeys.Remove("phones-test-key");   // revoked
         try
         {
             await Assert.ThrowsAnyAsync<Exception>(Api.LoadDevices);
