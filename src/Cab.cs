@@ -38,7 +38,7 @@ public static class Cab
     /// Non-string items are kept as their raw JSON text. Empty strings, including JSON null read as
     /// "", are dropped.
     /// </summary>
-    static List<string> Strs(JsonElement e, string n)
+    internal static List<string> Strs(JsonElement e, string n)
         => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Array
            ? v.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : x.ToString()).Where(x => x.Length > 0).ToList()
            : new List<string>();
@@ -47,7 +47,7 @@ public static class Cab
     /// Non-number items are skipped. GetInt32 throws on a number outside the Int32 range or with a
     /// fraction.
     /// </summary>
-    static List<int> Ints(JsonElement e, string n)
+    internal static List<int> Ints(JsonElement e, string n)
         => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Array
            ? v.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Number).Select(x => x.GetInt32()).ToList()
            : new List<int>();

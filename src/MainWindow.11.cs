@@ -210,6 +210,16 @@ public partial class MainWindow
 	/// </summary>
 	private static string SchedGlyph(string k) => SchedIcons.FirstOrDefault(x => x.Item1 == k).Item2 ?? "\uE823";
 
+	// The icons a schedule can wear: its name, as the site stores it, and its glyph.
+	static readonly (string, string)[] SchedIcons =
+	{
+		("clock", "\uE823"), ("calendar", "\uE787"), ("sync", "\uE895"), ("play", "\uE768"), ("mail", "\uE715"),
+		("people", "\uE716"), ("shop", "\uE719"), ("camera", "\uE722"), ("heart", "\uEB51"), ("star", "\uE734"),
+	};
+
+	List<SchedCard>? scheds;  // the account's schedules as last loaded; null until the first answer
+	bool schedCanEdit;        // the site lets this session add and change schedules
+
 	private static string ViewerTz()
 	{
 		try

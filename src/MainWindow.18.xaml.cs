@@ -14,7 +14,7 @@ namespace Ixvanor
     public partial class MainWindow : FluentWindow
     {
         // Fills the schedule tab from the account site.
-        private async Task LoadSchedules()
+        private async Task RenderSchedules()
         {
             // Keep the cards already on screen during a refresh, so the list only empties on the
             // first load or when signed out.

@@ -77,6 +77,12 @@ public partial class MainWindow
         RenderTaskTable();
     }
     StackPanel taskTable;
+    List<TaskRow>? taskRows;  // the page as last loaded; null until the first answer
+    int taskTotal;            // tasks the filters match, over all pages
+    int taskAll;              // tasks in the account, whatever the filters
+
+    // A filter option's count; an option the site did not count reads 0.
+    static int CountOf(Dictionary<string, int> counts, string key) => counts.TryGetValue(key, out var n) ? n : 0;
 
     /// <summary>
     /// Any filter change returns to page 1, since the old page may not exist under the new filter.
@@ -109,4 +115,12 @@ public partial class MainWindow
 
     // 350 ms: one keystroke is not a reason to requery and repaint the list.
     private void TaskQTick(object sender, EventArgs e) { taskQTimer?.Stop(); TaskReload(); }
+
+    // The fields of the site's pages (tasks, schedules) and of the wall player's messages.
+    static string JText(JsonElement e, string n) => Str(e, n);
+    static int JInt(JsonElement e, string n) => Api.JInt(e, n);
+    static List<string> JStrs(JsonElement e, string n) => Cab.Strs(e, n);
+    static List<int> JInts(JsonElement e, string n) => Cab.Ints(e, n);
+    static double JNum(JsonElement e, string n) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
 }

@@ -28,6 +28,12 @@ namespace Ixvanor;
 
 public partial class MainWindow
 {
+    // The dashboard's own colours: card lines and faces, and a ring's filled part over its track.
+    static readonly NBrush DashBorder = Brushes2.Make(0x2A, 0x2A, 0x36);
+    static readonly NBrush DashSurface = Brushes2.Make(0x1B, 0x1B, 0x24);
+    static readonly NBrush RingOn = Brushes2.Make(0x4A, 0xDE, 0x80);
+    static readonly NBrush RingTrack = Brushes2.Make(0x2C, 0x2C, 0x38);
+
     System.Windows.Controls.Grid Ring(long left, long total, string txt, string label, double fs)
     {
         // Without a positive total the ring shows as empty rather than dividing by zero. Overshoot
@@ -431,6 +437,11 @@ public partial class MainWindow
             vb.Child = cv;
             return vb;
         }
+        // A wordmark or a letter, set in its own weight and centred on the chip.
+        FrameworkElement Img(string text, double size, System.Windows.Media.Brush fill, FontWeight weight, bool italic)
+            => new System.Windows.Controls.TextBlock { Text = text, FontSize = size, Foreground = fill, FontWeight = weight,
+                FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         var chip = new System.Windows.Controls.Border
         {
             Width = 36,

@@ -38,11 +38,11 @@ public partial class MainWindow
     }
 
     // The schedule card: what should happen (name, task), when and on which days, optional minute lists.
-    private async Task EditSchedule(SchedCard ed, (string Key, string Icon, string Name, string Hint, string At, string Task)? tpl)
+    private async Task EditSchedule(SchedCard ed, (string Key, string Icon, string Name, string Hint, string At, string Task)? tpl = null)
     {
         // Signing in and having at least one phone are checked before any UI is built; without
         // phones the card would have nothing to target.
-        if (!Account.SignedIn) { ShowLogin(); return; }
+        if (!Account.SignedIn) { ShowLogin(null); return; }
         if (schedPhones.Count == 0) { Toast(L.T("No phones yet - create one at ixvanor.com"), error: false); return; }
         var panel = new StackPanel { Width = 520 };
         // The edited card's icon wins when it is not empty, then the template's, then "clock".
@@ -153,11 +153,9 @@ public partial class MainWindow
                 });
             var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
                                            Margin = new Thickness(0, 14, 0, 0) };
-            actions.Children.Add(Outline(L.T("Run now"), async () => { await SchedAct("run", ed, L.T("Started"), L.T("Could not run it")); }));
-            actions.Children.Add(Outline(ed.Enabled ? L.T("Pause") : L.T("Turn on"),
-                async () => { await SchedAct(ed.Enabled ? "pause" : "resume", ed,
-                              ed.Enabled ? L.T("Paused") : L.T("Running again"), L.T("Could not save")); }));
-            actions.Children.Add(Outline(L.T("Delete"), async () => { await SchedDelete(ed); }, danger: true));
+            actions.Children.Add(SchedButton(L.T("Run now"), () => SchedRun(ed)));
+            actions.Children.Add(SchedButton(ed.Enabled ? L.T("Pause") : L.T("Turn on"), () => SchedToggle(ed)));
+            actions.Children.Add(SchedButton(L.T("Delete"), async () => { await SchedDelete(ed); }, danger: true));
             panel.Children.Add(actions);
         }
 

@@ -36,6 +36,13 @@ namespace Ixvanor;
 
 public partial class MainWindow : FluentWindow
 {
+    // Column sizes of the task table: status dot | name · device | status | type | time | duration | actions
+    static readonly GridLength[] TaskCols =
+    {
+        new(22), new(2.6, GridUnitType.Star), new(1, GridUnitType.Star), new(0.9, GridUnitType.Star),
+        new(1, GridUnitType.Star), new(0.8, GridUnitType.Star), new(48),
+    };
+
     void RenderTaskTable()
     {
         // Nothing is drawn until both the table panel and the row data exist.
@@ -200,7 +207,7 @@ public partial class MainWindow : FluentWindow
         {
             // A null run means the id is not known to this app. It is reported as a toast, not as
             // an error.
-            RunInfo? info = (await Runs.Get(r.Id)).Item1;
+            RunInfo? info = (await Runs.Get(r.Id, default)).Item1;
             if (info is null) { Toast(L.T("This task is not available from this app"), true); return; }
             await OpenRun(info);
         }

@@ -25,5 +25,5 @@ public sealed class SchedCard
     /// Each extra entry carries its own label, time and day list alongside the main At and Days.
     /// </summary>
     public List<(string Label, string At, List<int> Days)> More = new();
-    public List<(string Code, string Task, string Time, string Label)> LastRuns = new();
+    public List<(string Code, string Task, string How, string When)> LastRuns = new();
 }
