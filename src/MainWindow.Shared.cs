@@ -159,6 +159,13 @@ public partial class MainWindow
         HorizontalAlignment = last ? HorizontalAlignment.Right : HorizontalAlignment.Left,
     };
 
+    // A table cell's text, cut with an ellipsis where the column ends.
+    TextBlock Cell(string text, Brush fg, double size) => new()
+    {
+        Text = text, Foreground = fg, FontSize = size, VerticalAlignment = VerticalAlignment.Center,
+        TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 0, 12, 0),
+    };
+
     // The header row of a table, over a hairline.
     Border TableHead(Grid head) => new()
     {
