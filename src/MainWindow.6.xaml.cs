@@ -62,10 +62,10 @@ public partial class MainWindow
             // icon.
             string pick = iname;
             var mi = new MenuItem { Header = iname, Icon = G(glyph, 13, TextBrush) };
-            mi.Click += (_, _) => { ico = pick; icBtn.Content = G(SchedGlyph(pick), 15, TextBrush); };
+            mi.Click += (_, _) => { ico = pick; SchedIconShow(icBtn, pick); };
             icMenu.Items.Add(mi);
         }
-        icBtn.Click += (_, _) => { icMenu.PlacementTarget = icBtn; icMenu.IsOpen = true; };
+        icBtn.Click += (_, _) => SchedIconMenu(icBtn, icMenu);
         DockPanel.SetDock(icBtn, Dock.Left);
         head.Children.Add(icBtn);
         var name = new TextBox { Style = (Style)FindResource("Field"), Text = ed?.Name ?? tpl?.Name ?? "", VerticalContentAlignment = VerticalAlignment.Center,
