@@ -13,6 +13,11 @@ namespace Ixvanor;
 // same screen the agent sees - what you do and what it does show up together.
 public partial class MainWindow
 {
+	DispatcherTimer? phoneTimer;  // the tab's auto refresh, made in PhoneInit
+	bool rightWide;               // the tab fills the window instead of its column
+	bool shotBusy;                // a screenshot of the picked phone is on its way
+	Point? pressAt;               // where a press on the picture began
+
 	private void PhoneHeader()
 	{
 		var d = CurDevice();
@@ -346,6 +351,9 @@ public partial class MainWindow
 	// ---- Devices tab
 
 	private void RenderWall() => RenderDevices();
+
+	// The phones the tab shows: all of the account's, in the list's order.
+	private List<Device> DevicesShown() => Api.Devices.ToList();
 
 	private void RenderDevices()
 	{

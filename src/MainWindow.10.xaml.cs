@@ -81,7 +81,7 @@ public partial class MainWindow : FluentWindow
                 cur.Device = (string)mi.Tag;
                 if (cur.Messages.Count > 0) Store.SaveChat(cur);
                 UpdateHeader();
-                PhoneSelect((string)mi.Tag, noScreen: true);     // preview the pick, without starting the stream
+                PhoneSelect((string)mi.Tag, shot: false);       // preview the pick, without starting the stream
                 if (RightPanel.Visibility != Visibility.Visible) OpenRight();
             };
             menu.Items.Add(mi);
@@ -291,7 +291,7 @@ public partial class MainWindow : FluentWindow
         UpdateHero();
         UpdateHeader();
         // Switch to the phone the chat was using.
-        if (c.Device != null && c.Device != phoneSel && Api.Devices.Any(d => d.Name == c.Device)) PhoneSelect(c.Device, noScreen: true);
+        if (c.Device != null && c.Device != phoneSel && Api.Devices.Any(d => d.Name == c.Device)) PhoneSelect(c.Device, shot: false);
         ScrollEnd();
     }
 

@@ -151,6 +151,9 @@ public partial class MainWindow
 		await RefreshDevices(true);
 	}
 
+	// With several phones, the one an error came from goes before it.
+	private static string IpPrefix(IList<Device> devs, int i) => devs.Count > 1 ? devs[i].Title + ": " : "";
+
 	private async Task WallShot(string name)
 	{
 		// A wall shot that fails is dropped without a message, so one dead phone cannot break the

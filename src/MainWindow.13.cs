@@ -96,7 +96,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     string updNote = "";
     readonly HashSet<string> wallSel = new();
     readonly Dictionary<string, System.Windows.Controls.Border> wallBusy = new();
-    readonly Dictionary<int, (bool, int, int, int, string)> appInst = new();
+    readonly Dictionary<int, (bool ins, int n, int done, int bad, string info)> appInst = new();
     readonly List<WallPlayer> wallPlayers = new();
     readonly Dictionary<string, FrameworkElement> wallScreens = new();
     readonly Dictionary<string, System.Windows.Controls.Border> wallCards = new();

@@ -17,7 +17,7 @@ public partial class MainWindow
 {
 	sealed partial class ks
 	{
-		async Task GoUploads(IEnumerable<string> files)
+		internal async Task GoUploads(IEnumerable<string> files)
 		{
 			if (v == null || !v.CanUpload) return;
 			foreach (var f in files)

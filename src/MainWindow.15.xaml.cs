@@ -137,7 +137,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             // Requests run one after another so the numbering follows the selection order; a
             // failed call is only counted, not retried.
             if ((await Api.Request("POST", $"/devices/{Uri.EscapeDataString(d.Name)}/label",
-                JsonSerializer.Serialize(new { label = val }))).Ok) okN++;
+                JsonSerializer.Serialize(new { label = val }), default, 60)).Ok) okN++;
         }
         // The toast is flagged as an error whenever any rename failed.
         Toast(okN == sel.Count ? L.T("Renamed") : L.T("Renamed {0} of {1}", okN, sel.Count), okN != sel.Count);
@@ -164,7 +164,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         await RefreshDevices(true);
     }
 
-    async Task PowerSelected(List<Device> sel, string op, string busy)
+    async Task WallRun(List<Device> sel, string op, string busy)
     {
         Toast(busy, false);
         var rs = await Task.WhenAll(sel.Select(d => Api.Power(d.Name, op)));
@@ -191,7 +191,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 Content = G("\uE711", 10),
                 ToolTip = L.T("Back"),
             };
-            back.Click += (_, _) => close();
+            back.Click += new kt { close = close }.OnClick;
             DockPanel.SetDock(back, Dock.Right);
             head.Children.Add(back);
         }

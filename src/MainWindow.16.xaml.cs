@@ -32,17 +32,19 @@ public partial class MainWindow : FluentWindow
     {
         if (v == null) return;
         var s = q.Text.Trim().ToLowerInvariant();
+        var f = new kv { s = s, page = wallApps! };
         // The search box only appears once uploaded and library apps together number more than 8,
         // e.g. 5 + 4 = 9 shows it and 4 + 4 = 8 hides it.
         qBox.Visibility = v.Mine.Count + v.Apps.Count > 8 ? Visibility.Visible : Visibility.Collapsed;
         mine.Children.Clear();
-        if (v.Mine.Count == 0) mine.Children.Add(Note(L.T("Apps you upload show up here.")));
+        if (v.Mine.Count == 0) mine.Children.Add(Loading(L.T("Apps you upload show up here.")));
         else
         {
-            var shown = v.Mine.Where(a => s.Length == 0 || a.name.Contains(s, StringComparison.OrdinalIgnoreCase)).ToList();
-            if (shown.Count == 0) mine.Children.Add(Note(L.T("Nothing matches")));
+            var shown = v.Mine.Where(f.MatchesApp).ToList();
+            if (shown.Count == 0) mine.Children.Add(Loading(L.T("Nothing matches")));
             foreach (var app in shown)
             {
+                var lr = new kw { filter = f };
                 // A missing entry leaves ins at its default, so every read of ins below is guarded
                 // by instOn.
                 appInst.TryGetValue(app.id, out var ins);
@@ -102,7 +104,7 @@ public partial class MainWindow : FluentWindow
                     {
                         var inst = Mib(L.T("Install"), true);
                         AutomationProperties.SetAutomationId(inst, "AppInstall_" + app.id);
-                        inst.Click += (_, _) => MakePick([app.id], status);
+                        inst.Click += new kx { app = app, row = lr }.Install;
                         acts.Children.Add(inst);
                     }
                 }
@@ -118,18 +120,19 @@ public partial class MainWindow : FluentWindow
                     }
                 });
                 var line = new Border { CornerRadius = new CornerRadius(10), Padding = new Thickness(6, 7, 6, 7), Background = Brushes.Transparent, Child = row };
+                lr.line = line;
                 // Rows with a running install get no hover highlight; the state is read again at
                 // hover time because it changes after the row is built.
-                line.MouseEnter += (_, _) => { if (!(appInst.TryGetValue(app.id, out var i) && i.ins)) line.Background = Wash(0.06); };
-                line.MouseLeave += (_, _) => line.Background = Brushes.Transparent;
+                line.MouseEnter += (_, _) => { if (!(appInst.TryGetValue(app.id, out var i) && i.ins)) line.Background = AppHover; };
+                line.MouseLeave += lr.OnLeave;
                 mine.Children.Add(line);
             }
         }
 
         also.Children.Clear();
-        // The library grid uses the same case-insensitive filter as the uploaded list, and its
-        // header and scroller hide when nothing matches.
-        var library = v.Apps.Where(a => s.Length == 0 || a.name.Contains(s, StringComparison.OrdinalIgnoreCase)).ToList();
+        // The library grid uses the same filter as the uploaded list (the name or the package),
+        // and its header and scroller hide when nothing matches.
+        var library = v.Apps.Where(f.MatchesRunning).ToList();
         alsoH.Visibility = alsoSv.Visibility = library.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         foreach (var app in library)
         {
@@ -139,7 +142,7 @@ public partial class MainWindow : FluentWindow
             {
                 CornerRadius = new CornerRadius(10), Padding = new Thickness(2, 8, 2, 6), Margin = new Thickness(3), Background = Brushes.Transparent, Cursor = Cursors.Hand,
                 ToolTip = app.name,
-                Child = new StackPanel { Children = { AppIcon(app.icon, app.name), name } }
+                Child = new StackPanel { Children = { AppIcon(v, app.icon, app.name), name } }
             };
             var x = new Button { Style = (Style)FindResource("Outline"), Width = 20, Height = 20, MinWidth = 0, Padding = new Thickness(0),
                 Content = G("\uE711", 7), ToolTip = L.T("Close {0}", app.name),
@@ -152,15 +155,16 @@ public partial class MainWindow : FluentWindow
                 LibHolders.TryRemove(app.id, out _);
                 // The view is replaced with a copy that omits the removed app, because its lists
                 // are not changed in place.
-                if (v != null) v = new WallAppsView(v.Wall, new(v.Apps.Where(a => a.id != app.id)), v.Mine, v.CanUpload, v.Ext, v.Stock);
+                if (v != null) v = new WallAppsView { Phones = v.Phones, CanUpload = v.CanUpload, Site = v.Site, Apps = new(v.Apps.Where(a => a.id != app.id)), Mine = v.Mine, Ext = v.Ext };
                 EmptyInstall();
             };
             var dock = new Grid();
             dock.Children.Add(cell);
             dock.Children.Add(x);
-            dock.MouseEnter += (_, _) => x.Visibility = Visibility.Visible;
-            dock.MouseLeave += (_, _) => x.Visibility = Visibility.Hidden;
-            cell.MouseLeftButtonUp += (_, _) => OpenWallApp(app.id);
+            var k = new ky { app = app, cell = cell, name = name, x = x, filter = f };
+            dock.MouseEnter += k.OnEnter;
+            dock.MouseLeave += k.OnLeave;
+            cell.MouseLeftButtonUp += k.Open;
             also.Children.Add(dock);
         }
     }
@@ -174,7 +178,7 @@ public partial class MainWindow : FluentWindow
         try { r = await Cab.WallApps([.. to.Count > 0 ? to : ["-"]], fresh); } catch { }
         // A failed refresh keeps the last good view. The error note appears only when nothing has
         // loaded yet.
-        if (r == null) { if (v == null) { mine.Children.Clear(); mine.Children.Add(Note(L.T("No answer from the server"))); } return; }
+        if (r == null) { if (v == null) { mine.Children.Clear(); mine.Children.Add(Loading(L.T("No answer from the server"))); } return; }
         v = r;
         drop.Visibility = v.CanUpload ? Visibility.Visible : Visibility.Collapsed;
         EmptyInstall();
@@ -220,16 +224,17 @@ public partial class MainWindow : FluentWindow
     }
 
     /// <summary>
-    /// Replaces the main panel with a device picker for the given app ids. The title is the
-    /// caller's status text.
+    /// Replaces the main panel with a device picker for the given app ids, under the caller's
+    /// title («Install …»).
     /// </summary>
     void MakePick(List<int> ids, string title)
     {
         // The running devices are copied once, so the picker works on a fixed list while it is
         // open.
         var pool = running.ToList();
+        var pk = new la { pool = pool, page = wallApps!, ids = ids };
         pick.Children.Clear();
-        var head = Header(title, "", ClosePick);
+        var head = AppsHeader(title, "", ClosePick);
         head.Margin = new Thickness(0, -2, 0, 12);
         pick.Children.Add(head);
         pick.Children.Add(new Border { Height = 1, Background = (Brush)FindResource("Hair"), Margin = new Thickness(-14, 0, -14, 12) });
@@ -238,12 +243,13 @@ public partial class MainWindow : FluentWindow
             Text = pool.Count > 0 ? L.T("Choose the devices to install it on") : L.T("Start a device to install the app. The file stays in your Library."),
             FontSize = 12.5, Foreground = Faint, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10)
         });
-        // With exactly one running device it starts selected; otherwise nothing starts selected.
-        var on = new HashSet<string>(pool.Where(d => pool.Count == 1).Select(d => d.Name));
+        // The devices ticked on the wall start selected, and so does a lone running device.
+        var on = new HashSet<string>(pool.Where(pk.Preselected).Select(d => d.Name));
         var go = new Button { Style = (Style)FindResource("Solid"), Height = 32, Padding = new Thickness(14, 0, 14, 0), FontSize = 12.5, Margin = new Thickness(8, 0, 0, 0) };
         AutomationProperties.SetAutomationId(go, "AppsPickGo");
         var count = new TextBlock { FontSize = 12.5, Foreground = Faint, VerticalAlignment = VerticalAlignment.Center };
         var rows = new List<(Border row, string name)>();
+        pk.on = on; pk.go = go; pk.count = count; pk.rows = rows;
         Border? allRow = null;
 
         void Sync()
@@ -261,7 +267,7 @@ public partial class MainWindow : FluentWindow
             {
                 // Select all appears only for two or more devices. It clears when everything is
                 // already chosen and selects all otherwise.
-                allRow = PickRow(L.T("Select all"), true, () => on.Count == pool.Count, () =>
+                allRow = PickRow(L.T("Select all"), true, pk.AllOn, () =>
                 {
                     if (on.Count == pool.Count) on.Clear();
                     else on.UnionWith(pool.Select(d => d.Name));
@@ -277,7 +283,7 @@ public partial class MainWindow : FluentWindow
             foreach (var d in pool)
             {
                 var n = d.Name;
-                var row = PickRow(d.Title, false, () => on.Contains(n), () =>
+                var row = PickRow(d.Title, false, new lb { n = n, picker = pk }.IsOn, () =>
                 {
                     if (!on.Remove(n)) on.Add(n);
                     Sync();
@@ -303,14 +309,9 @@ public partial class MainWindow : FluentWindow
 
         var cancel = new Button { Style = (Style)FindResource("Outline"), Content = L.T("Cancel"), Height = 32, Padding = new Thickness(14, 0, 14, 0), FontSize = 12.5 };
         cancel.Click += (_, _) => ClosePick();
-        go.Click += (_, _) =>
-        {
-            // The selection is copied before the picker closes, and each app id starts its own
-            // install without being awaited.
-            var chosen = on.ToList();
-            ClosePick();
-            foreach (var id in ids) _ = InstallApp(id, chosen);
-        };
+        // The selection is copied before the picker closes, and each app id starts its own
+        // install without being awaited.
+        go.Click += pk.Go;
         pick.Children.Add(new Border { Height = 1, Background = (Brush)FindResource("Hair"), Margin = new Thickness(-14, 14, -14, 12) });
         var foot = new DockPanel { LastChildFill = true, Margin = new Thickness(0, 0, 0, -2) };
         var btns = new StackPanel { Orientation = Orientation.Horizontal };
@@ -348,9 +349,9 @@ public partial class MainWindow : FluentWindow
     /// Copy is allowed only for file drops when the view permits uploads; the drop highlight is
     /// shown either way.
     /// </summary>
-    void LibDrag(object a, DragEventArgs e) { e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) && (v?.CanUpload ?? false) ? DragDropEffects.Copy : DragDropEffects.None; Drop(true); e.Handled = true; }
-    void LibLeave(object a, DragEventArgs e) => Drop(false);
-    void LibDrop(object a, DragEventArgs e) { Drop(false); if (e.Data.GetData(DataFormats.FileDrop) is string[] fs) _ = Upload(fs); }
+    void LibDrag(object a, DragEventArgs e) { e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) && (v?.CanUpload ?? false) ? DragDropEffects.Copy : DragDropEffects.None; DropHighlight(dash, drop, true); e.Handled = true; }
+    void LibLeave(object a, DragEventArgs e) => DropHighlight(dash, drop, false);
+    void LibDrop(object a, DragEventArgs e) { DropHighlight(dash, drop, false); if (e.Data.GetData(DataFormats.FileDrop) is string[] fs) _ = Upload(fs); }
 
     void PopShade_Up(object a, MouseButtonEventArgs e) => p0.IsOpen = false;
 

@@ -125,7 +125,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         System.Windows.Automation.AutomationProperties.SetAutomationId(go, "NdGo");
         // The same button opens the funds page while a funds link is pending; otherwise it creates
         // the device. The returned task is not awaited.
-        go.Click += (_, _) => { if (ndErrUrl.Length > 0) NdOpenSite(ndErrUrl); else NdCreate(); };
+        go.Click += (_, _) => { if (ndErrUrl.Length > 0) OpenSite(ndErrUrl); else NdCreate(); };
         footer.Children.Add(go);
         DockPanel.SetDock(footer, Dock.Bottom);
         right.Children.Add(footer);
@@ -308,7 +308,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             ndErrUrl = Api.J(r.Value, "funds_url");
             // The funds page opens by itself only when the total marks this as a pay flow.
             // Otherwise the button becomes "Add funds" and opens the page on click.
-            if (ndErrUrl.Length > 0) { if (tot?.Pay ?? false) NdOpenSite(ndErrUrl); }
+            if (ndErrUrl.Length > 0) { if (tot?.Pay ?? false) OpenSite(ndErrUrl); }
             NdRender(); return;
         }
         string label = "", ext = "";

@@ -230,8 +230,8 @@ public partial class MainWindow
         {
             // Every plan card gets an equal star column, so the cards share the width evenly
             // however many there are.
-            var grid = NdCols(v.PlanOptions.Select(_ => new GridLength(1, GridUnitType.Star)).ToArray());
-            for (var i = 0; i < v.PlanOptions.Count; i++) NdPut(grid, i, NdPlanCard(v.PlanOptions[i]));
+            var grid = RowGrid(v.PlanOptions.Select(_ => new GridLength(1, GridUnitType.Star)).ToArray());
+            for (var i = 0; i < v.PlanOptions.Count; i++) Put(grid, i, NdPlanCard(v.PlanOptions[i]));
             panel.Children.Add(grid);
         }
         // Action link below the plan, unless an error link or a payment is pending.
@@ -245,7 +245,7 @@ public partial class MainWindow
             // The URL is copied into a local so the handler opens the link that was current when
             // the button was built.
             var url = v.ActionUrl;
-            a.Click += (_, _) => NdOpenSite(url);
+            a.Click += (_, _) => OpenSite(url);
             AutomationProperties.SetAutomationId(a, "NdPlanAction");
             panel.Children.Add(a);
         }

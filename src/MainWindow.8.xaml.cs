@@ -372,18 +372,18 @@ public partial class MainWindow : FluentWindow
             // selected at that moment.
             var only = sel[0].Name;
             // one selected: it can be opened from here too
-            m.Items.Add(IconItem("\uE8A7", L.T("Open"), () => WallOpen(only)));
+            m.Items.Add(IconItem("\uE8A7", L.T("Open"), () => OpenDevice(only)));
             m.Items.Add(new Separator());
         }
-        m.Items.Add(IconItem("\uE768", L.T("Start"), () => _ = DevRun("start", sel)));
-        m.Items.Add(IconItem("\uE71A", L.T("Stop"), () => _ = DevRun("stop", sel)));
-        m.Items.Add(IconItem("\uE72C", L.T("Restart"), () => _ = DevRun("restart", sel)));
+        m.Items.Add(IconItem("\uE768", L.T("Start"), () => WallStart(sel)));
+        m.Items.Add(IconItem("\uE71A", L.T("Stop"), () => WallStop(sel)));
+        m.Items.Add(IconItem("\uE72C", L.T("Restart"), () => WallRestart(sel)));
         m.Items.Add(new Separator());
-        m.Items.Add(IconItem("\uE70F", L.T("Name"), () => _ = DevRenameMany(sel)));
+        m.Items.Add(IconItem("\uE70F", L.T("Name"), () => _ = NameSelected(sel, (one, n) => WallPlural(sel, one, n))));
         m.Items.Add(IconItem("\uE774", L.T("Change exit"), () => _ = DevRegion(sel)));
-        m.Items.Add(IconItem("\uE945", L.T("Give a task"), () => DevTask(sel)));
+        m.Items.Add(IconItem("\uE945", L.T("Give a task"), () => WallTask(sel)));
         m.Items.Add(new Separator());
-        m.Items.Add(IconItem("\uE74D", L.T("Delete"), () => _ = DevRemove(sel), true));
+        m.Items.Add(IconItem("\uE74D", L.T("Delete"), () => _ = DeleteSelected(sel, (one, n) => WallPlural(sel, one, n)), true));
         m.IsOpen = true;
     }
 

@@ -282,6 +282,16 @@ public partial class MainWindow
         finally { System.Globalization.CultureInfo.CurrentUICulture = was; }
     }
 
+    /// <summary>A value in the code font, such as an IP address.</summary>
+    private TextBlock Mono(string text, Brush fg) => new()
+    {
+        Text = text, FontFamily = (FontFamily)FindResource("Mono"), FontSize = 13, Foreground = fg,
+        VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis,
+    };
+
+    /// <summary>A phone's name as the account shows it; the name itself for a phone not in the list.</summary>
+    private static string DeviceTitle(string name) => Api.Devices.FirstOrDefault(d => d.Name == name)?.Title ?? name;
+
     private static string UptimeText(int secs)
     {
         // Under an hour shows minutes with at least 1, so 30 seconds reads as 1 min; 5400 seconds
@@ -310,8 +320,8 @@ public partial class MainWindow
         if (v.Mine.Count == 0) { Toast(L.T("No apps yet - upload an APK in Apps"), false); ShowView("apps"); return; }
         // A phone with no target entry gives a default tuple with a null token, which is treated
         // the same as a phone that is not running.
-        var t = v.Targets.FirstOrDefault(x => x.box == d.Name);
-        if (t.token == null) { Toast(L.T("Start the phone first - apps install on running phones"), true); return; }
+        var t = v.Targets.FirstOrDefault(x => x.variant == d.Name);
+        if (t.manifest == null) { Toast(L.T("Start the phone first - apps install on running phones"), true); return; }
 
         var panel = new StackPanel { Width = 420 };
         var radios = new List<(RadioButton b, int id, string name)>();
@@ -331,7 +341,33 @@ public partial class MainWindow
         if (pick.b == null || pick.id <= 0) return;
         Toast(L.T("Installing…"), false);
         // The push uses the phone's own target token, not any account credential held here.
-        var r = await Cab.LibPush(pick.id, t.token);
+        var r = await Cab.LibPush(pick.id, t.manifest);
         Toast(r.Ok ? L.T("{0} is installed on {1}", pick.name, d.Title) : L.T("Could not install: {0}", r.Err), !r.Ok);
+    }
+
+    /// <summary>The Actions menu's "Change exit": one of the account's exits, bound to every selected phone.</summary>
+    private async System.Threading.Tasks.Task DevRegion(List<Device> sel)
+    {
+        NetView? net;
+        try { net = await Cab.Network(); }
+        catch (Exception e) { Toast(L.T("Network: {0}", e.Message), true); return; }
+        var exits = net?.Rows.Where(r => r.Can("use")).ToList() ?? new();
+        if (exits.Count == 0) { Toast(L.T("No exits yet - add one on the Network page"), false); ShowView("network"); return; }
+        var panel = new StackPanel { Width = 420 };
+        var radios = new List<(RadioButton b, NetRow r)>();
+        foreach (var r in exits)
+        {
+            var b = new RadioButton { GroupName = "exit", Margin = new Thickness(0, 4, 0, 4), Foreground = TextBrush, IsChecked = radios.Count == 0,
+                Content = new TextBlock { Text = r.Name + (r.CountryName.Length > 0 ? "  ·  " + r.CountryName : ""), TextTrimming = TextTrimming.CharacterEllipsis } };
+            radios.Add((b, r));
+            panel.Children.Add(b);
+        }
+        var scroll = new ScrollViewer { Content = panel, MaxHeight = 360, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        if (!await Dialog(WallPlural(sel, L.T("Change the phone's exit"), L.T("Change the exit of {n} phones")), scroll, L.T("Apply"), "Cancel")) return;
+        var pick = radios.FirstOrDefault(x => x.b.IsChecked == true);
+        if (pick.b == null) return;
+        var rs = await Cab.ProxyBind(pick.r.Id, sel.Select(d => d.Name));
+        Toast(rs.Ok ? L.T("Switching - time zone, locale and SIM follow the exit; a minute or two") : L.T("Could not apply: {0}", rs.Err), !rs.Ok);
+        await RefreshDevices(true);
     }
 }

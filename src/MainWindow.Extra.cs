@@ -63,7 +63,19 @@ public partial class MainWindow
         // Another device may have been selected while the player started; this open is then
         // dropped.
         if (liveDev != dev) return;
-        // Fresh TURN credentials for this device, straight from the gateway.
+        var ice = await LiveIce(dev);
+        // The ICE request can take up to 15 s, so the device is checked again before posting.
+        if (liveDev != dev) return;
+        liveLock = AgentBusyOn(dev);
+        // Example message: {"t":"open","ice":null,"jb":120,"lock":false} for a physical phone with
+        // no servers returned.
+        LivePost("{\"t\":\"open\",\"ice\":" + ice + ",\"jb\":" + LiveJitter(dev).ToString()
+                 + ",\"lock\":" + (liveLock ? "true" : "false") + "}");
+    }
+
+    /// <summary>Fresh TURN credentials for this device, straight from the gateway, as JSON.</summary>
+    static async Task<string> LiveIce(string dev)
+    {
         var ice = "null";
         try
         {
@@ -74,13 +86,7 @@ public partial class MainWindow
                 && s.ValueKind == JsonValueKind.Array && s.GetArrayLength() > 0) ice = s.GetRawText();
         }
         catch { }
-        // The ICE request can take up to 15 s, so the device is checked again before posting.
-        if (liveDev != dev) return;
-        liveLock = AgentBusyOn(dev);
-        // Example message: {"t":"open","ice":null,"jb":120,"lock":false} for a physical phone with
-        // no servers returned.
-        LivePost("{\"t\":\"open\",\"ice\":" + ice + ",\"jb\":" + LiveJitter(dev).ToString()
-                 + ",\"lock\":" + (liveLock ? "true" : "false") + "}");
+        return ice;
     }
 
     /// <summary>Jitter buffer for the player, in ms: physical phones get one, cloud devices none.</summary>
@@ -147,6 +153,40 @@ public partial class MainWindow
         CoreWebView2Environment.CreateAsync(null, Path.Combine(Paths.Root, "webview"),
             new CoreWebView2EnvironmentOptions(
                 "--autoplay-policy=no-user-gesture-required --disable-features=msSmartScreenProtection"));
+
+    Microsoft.Web.WebView2.Wpf.WebView2? liveView; // the player over the phone's screen, once started
+    Task? liveInit;                                 // its start, shared by every open
+    bool liveLock;                                  // the agent holds the phone, so the player takes no input
+
+    /// <summary>The player page: it plays a phone's stream and talks to the app by web messages.</summary>
+    static string LivePage => Api.Base + "/player";
+
+    /// <summary>A player laid over host, hidden until it plays.</summary>
+    async Task<Microsoft.Web.WebView2.Wpf.WebView2> LivePlayer(Panel host)
+    {
+        var v = new Microsoft.Web.WebView2.Wpf.WebView2 { Visibility = Visibility.Hidden, DefaultBackgroundColor = System.Drawing.Color.Black };
+        host.Children.Add(v);
+        await v.EnsureCoreWebView2Async(await LiveEnv());
+        return v;
+    }
+
+    /// <summary>Loads the player page; throws when it does not load, so the screen stays on screenshots.</summary>
+    static async Task LiveLoad(Microsoft.Web.WebView2.Wpf.WebView2 v, TaskCompletionSource<bool> loaded)
+    {
+        v.CoreWebView2.Navigate(LivePage);
+        if (!await loaded.Task) throw new InvalidOperationException("the player page did not load");
+    }
+
+    /// <summary>Starts the phone tab's player over the screenshot.</summary>
+    async Task LiveInit()
+    {
+        var v = liveView = await LivePlayer(PhoneScreen);
+        v.CoreWebView2.WebMessageReceived += LiveMessage;
+        v.SizeChanged += (_, _) => LiveRound();
+        var loaded = new TaskCompletionSource<bool>();
+        v.NavigationCompleted += (_, a) => loaded.TrySetResult(a.IsSuccess);
+        await LiveLoad(v, loaded);
+    }
 
     async void LiveMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
@@ -240,4 +280,10 @@ public partial class MainWindow
         var rgn = CreateRoundRectRgn(0, 0, w + 1, h + 1, r, r);
         SetWindowRgn(liveView.Handle, rgn, true);
     }
+
+    [DllImport("gdi32.dll")]
+    static extern IntPtr CreateRoundRectRgn(int left, int top, int right, int bottom, int width, int height);
+
+    [DllImport("user32.dll")]
+    static extern int SetWindowRgn(IntPtr hWnd, IntPtr hRgn, bool redraw);
 }

@@ -85,8 +85,8 @@ public sealed class WallAppsView
     public int Phones;
     public bool CanUpload;
     public string Site = "";
-    public List<(string id, string title, string kind, int accounts)> Apps = new();
-    public List<(int id, string title, string kind, int accounts, string bytes)> Mine = new();
+    public List<(string id, string name, string icon, int n)> Apps = new();
+    public List<(int id, string name, string file, int n, string info)> Mine = new();
     public Dictionary<string, string> Ext = new();
 }
 
