@@ -17,7 +17,7 @@ namespace Ixvanor
         public int Amount = 10;
         public string BalanceText = "";
         public List<int> Presets = new();
-        public List<(string, string, string)> Methods = new();
+        public List<(string Code, string Title, string Sub)> Methods = new();
         public List<(string, string, string, double, int)> Coins = new();
         public Dictionary<string, string> T = new();
     }

@@ -361,7 +361,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     static string Money(int cents) => (cents < 0 ? "-" : "") + "$" + (Math.Abs(cents) / 100.0).ToString("0.00", CultureInfo.InvariantCulture);
 
     // ── account top-up
-    void OpenFunds_Click(object sender, RoutedEventArgs e) => FundsOpen("client_account", 0);
+    void OpenFunds_Click(object sender, RoutedEventArgs e) => OpenFunds("client_account", 0);
 
     // ── window + sidebar chrome ───────────────────────────────────
     void RestoreWindow()

@@ -13,6 +13,14 @@ namespace Ixvanor;
 
 public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 {
+    // The panel's frame while it loads.
+    void FnLoading(string title)
+    {
+        var loading = new Grid { Height = 380 };
+        loading.Children.Add(new TextBlock { Text = L.T("Loading…"), Foreground = Faint, FontSize = 13.5, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
+        FnFrame(loading, title, 620, null, null);
+    }
+
     async Task OpenFunds(string from, int amount)
     {
         // Reopening while the panel is already up is ignored, so a load that is still running is
@@ -49,9 +57,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         fnErr = "";
         fnPosting = false;
         fnFrom = from;
-        var loading = new Grid { Height = 380 };
-        loading.Children.Add(new TextBlock { Text = L.T("Loading…"), Foreground = Faint, FontSize = 13.5, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
-        FnFrame(loading, L.T("Add funds"), 620, null, null);
+        FnLoading(L.T("Add funds"));
         FundsOverlay.Visibility = Visibility.Visible;
 
         FnView? v = null;

@@ -136,6 +136,8 @@ namespace Ixvanor
             PaintSchedules();
         }
 
+        JsonElement? usageLast; // the usage as last answered
+
         // Fills the usage tab of the settings overlay.
         private async Task LoadUsage()
         {

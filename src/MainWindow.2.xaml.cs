@@ -118,9 +118,16 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         int.TryParse(q["amount"], out int amt);
         string? from = q["from"];
         // A missing or empty "from" falls back to "client_funds".
-        FundsOpen(from is { Length: > 0 } ? from : "client_funds", amt);
+        OpenFunds(from is { Length: > 0 } ? from : "client_funds", amt);
         return true;
     }
+
+    // The languages' names in English, shown under their own names (English itself needs none).
+    static readonly Dictionary<string, string> LangEn = new()
+    {
+        ["es"] = "Spanish", ["id"] = "Indonesian", ["pt"] = "Portuguese", ["ru"] = "Russian",
+        ["vi"] = "Vietnamese", ["zh"] = "Chinese (Simplified)", ["zh-tw"] = "Chinese (Traditional)",
+    };
 
     void FillLang()
     {
@@ -177,6 +184,10 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             Toast(L.T("Close the app and open it again"), true);
         }
     }
+
+    // A search box's outline, and its outline while it has the keyboard.
+    static readonly System.Windows.Media.Brush SearchStroke = Brushes2.Make(0x2A, 0x2A, 0x36);
+    static readonly System.Windows.Media.Brush SearchStrokeOn = Brushes2.Make(0x4A, 0x4A, 0x5A);
 
     Border SearchField(string hint, string text, Action<string> changed, double width = 300)
     {
@@ -250,6 +261,10 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         b.Click += click;
         return b;
     }
+
+    // Flag pictures by lowercase country code, round and rectangular; null where the app has none.
+    static readonly Dictionary<string, System.Windows.Media.ImageSource?> FlagCache = new();
+    static readonly Dictionary<string, System.Windows.Media.ImageSource?> FlagRectCache = new();
 
     FrameworkElement Flag(string cc, double size)
     {
@@ -350,6 +365,13 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         // The hint is realigned with the text on every resize.
         tb.SizeChanged += (_, _) => TextOffset(h, tb);
         return g;
+    }
+
+    // Puts a hint where its box's text starts: the text area's place in the box, and the text's own two-pixel inset.
+    static void TextOffset(TextBlock hint, TextBox tb)
+    {
+        if (tb.Template?.FindName("PART_ContentHost", tb) is FrameworkElement host && host.IsVisible)
+            hint.Margin = new Thickness(host.TranslatePoint(new Point(0, 0), tb).X + 2, 0, hint.Margin.Right, 0);
     }
 
     TextBlock G(string glyph, double size = 13, System.Windows.Media.Brush? fg = null) => new()

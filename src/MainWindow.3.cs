@@ -250,12 +250,12 @@ public partial class MainWindow
             // kinds fall through to the plain card view below.
             if (p.Kind == "web" && fnWebOk)
             {
-                try { await FnShowWeb(p.Url); }
+                try { await FnCheckout(p.Url, p.Kind); }
                 catch (Exception we) { Paths.Log("funds web: " + we.Message); FnFrame(FnNote(FnT("fnNoWindow", "This sign-in uses a built-in browser window, which did not load.")), L.T("Add funds"), 460); }
             }
             else if (p.Kind == "stripe" && fnWebOk)
             {
-                try { await FnShowCard(new CardClientSecret(p.PayId, p.ClientSecret, p.Pk)); }
+                try { await FnCheckout(p.Url, p.Kind); }
                 catch (Exception se) { Paths.Log("funds card: " + se.Message); FnFrame(FnNote(FnT("fnNoWindow", "Payment needs a browser window, which did not load.")), L.T("Add funds"), 460); }
             }
             else FnFrame(FnCard(p), L.T("Add funds"), 460);
@@ -315,7 +315,7 @@ public partial class MainWindow
         return S.BalanceCents;
     }
 
-    void FnFrame(System.Windows.UIElement body, string title, double width, System.Windows.UIElement left = null, System.Windows.UIElement right = null)
+    void FnFrame(System.Windows.UIElement body, string title, double? width = null, System.Windows.UIElement left = null, System.Windows.UIElement right = null)
     {
         var head = new System.Windows.Controls.DockPanel
         {
@@ -411,6 +411,17 @@ public partial class MainWindow
         return c;
     }
 
+    // A checkout the panel can't show inside: its page opens in the browser, and the panel waits for the payment.
+    System.Windows.UIElement FnCard(CabFunds p)
+    {
+        var c = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(24, 22, 24, 22) };
+        c.Children.Add(new System.Windows.Controls.TextBlock { Text = L.T("The payment page opens in your browser."), Foreground = Muted, FontSize = 14, TextWrapping = TextWrapping.Wrap, LineHeight = 21 });
+        var open = new System.Windows.Controls.Button { Style = (Style)FindResource("Solid"), Content = L.T("Open the payment page"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new System.Windows.Thickness(0, 20, 0, 0) };
+        open.Click += (_, _) => { OpenUrl(p.Url); FnWaiting(p.Url); };
+        c.Children.Add(open);
+        return c;
+    }
+
     System.Windows.Controls.TextBlock FnCap(string text, double top) => new System.Windows.Controls.TextBlock
         { Text = text, FontSize = 13, FontWeight = FontWeights.Medium, Foreground = Muted, Margin = new System.Windows.Thickness(0, top, 0, 9) };
 
@@ -420,6 +431,12 @@ public partial class MainWindow
     /// </summary>
     static SolidColorBrush FnRgb(uint c)
         => new SolidColorBrush(Color.FromRgb((byte)(c >> 16), (byte)(c >> 8), (byte)c));
+
+    // The payment methods' marks, as path data: Cash App's dollar and WeChat's bubbles on a 24 box, Pix's diamond on a 16 box.
+    const string FnPathCash = "M7,5 H17 V8 H10 V10.5 H17 V19 H7 V16 H14 V13.5 H7 Z M11,2 H13 V5 H11 Z M11,19 H13 V22 H11 Z";
+    const string FnPathPix = "M8,1 L15,8 L8,15 L1,8 Z M8,4.5 L4.5,8 L8,11.5 L11.5,8 Z";
+    const string FnPathWeChat = "M1,10 A8,6.5 0 1 1 17,10 A8,6.5 0 1 1 1,10 Z M10,15.5 A6.5,5.3 0 1 1 23,15.5 A6.5,5.3 0 1 1 10,15.5 Z"
+        + " M5,8.5 A1,1 0 1 1 7,8.5 A1,1 0 1 1 5,8.5 Z M11,8.5 A1,1 0 1 1 13,8.5 A1,1 0 1 1 11,8.5 Z";
 
     FrameworkElement FnIcon(string code, string title)
     {

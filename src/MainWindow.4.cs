@@ -16,6 +16,29 @@ namespace Ixvanor;
 
 public partial class MainWindow
 {
+    // ── the add-funds panel
+    FnView? fnV;                     // the panel as the site last described it
+    int fnAmount;                    // the amount in dollars, picked or typed
+    int fnStartBalance;              // the balance when the panel opened; a payment shows as a rise above it
+    TextBox? fnAmountBox;            // the amount field, kept across renders
+    bool fnPosting;                  // a payment is being started
+    bool fnKeys;                     // the panel's window handlers are attached
+    Border? fnFrame;                 // the panel's frame in FundsOverlay
+    WebView2? fnWeb;                 // the checkout page while it shows
+    TextBlock? fnHost;               // the checkout page's host, above it
+    DispatcherTimer? fnPoll;         // the balance poll while a payment is open
+    CancellationTokenSource? fnCts;  // the panel's requests
+    readonly System.Collections.Generic.Dictionary<string, System.Windows.Media.Imaging.BitmapImage?> fnCoinPng = new(); // coin pictures by code; null where none loads
+
+    // The embedded browser (the WebView2 runtime) is on this PC, so a checkout can show inside the panel.
+    static bool fnWebOk
+    {
+        get { try { return CoreWebView2Environment.GetAvailableBrowserVersionString() != null; } catch { return false; } }
+    }
+
+    // Takes an element out of the panel that holds it, so it can join a new tree.
+    static void Detach(FrameworkElement e) { if (e.Parent is Panel p) p.Children.Remove(e); }
+
     Button FnTile(string id, string code, string title, string sub, string right, bool on, System.Action click)
     {
         DockPanel row = new() { LastChildFill = true };

@@ -42,7 +42,7 @@ public partial class MainWindow
     {
         // Signing in and having at least one phone are checked before any UI is built; without
         // phones the card would have nothing to target.
-        if (!Account.SignedIn) { ShowLogin(); return; }
+        if (!Account.SignedIn) { ShowLogin(null); return; }
         if (schedPhones.Count == 0) { Toast(L.T("No phones yet - create one at ixvanor.com"), error: false); return; }
         var panel = new StackPanel { Width = 520 };
         // The edited card's icon wins when it is not empty, then the template's, then "clock".
@@ -205,6 +205,11 @@ public partial class MainWindow
 
     // ----- Settings -------------------------------------------------
 
+    bool setWired;                           // the overlay's own handlers are attached
+    // The settings demo is never shown: the panes show the account as the site reports it.
+    static bool setDemo => false;
+    static bool setDemoUi => false;
+
     private void FillSettings()
     {
         SettingsAccount();
@@ -259,13 +264,13 @@ public partial class MainWindow
         foreach (var b in new[] { SetNavaccount, SetNavusage, SetNavsecurity, SetNavbehavior, SetNavlanguage, SetNavabout })
             b.Background = (string)b.Tag == t ? sel : Brushes.Transparent;
         SetScroll.ScrollToTop();
-        if (t == "usage") RenderUsage();
+        if (t == "usage") LoadUsage();
         if (t == "security") RenderInstalls();              // opens on what is installed
     }
 
     private void SetTab_Click(object sender, RoutedEventArgs e) => SetTab((string)((FrameworkElement)sender).Tag);
 
-    private void SetFunds_Click(object sender, RoutedEventArgs e) => FundsOpen("client_settings", 0);
+    private void SetFunds_Click(object sender, RoutedEventArgs e) => OpenFunds("client_settings", 0);
 
     // ----- account ---------------------------------------------------------
 

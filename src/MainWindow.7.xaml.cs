@@ -58,6 +58,14 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
         () => OpenSite_Click(this, new())));
   }
 
+  // The site's pages these rows and buttons open in the browser.
+  private void OpenBilling_Click(object sender, RoutedEventArgs e) => OpenUrl(SiteApp + "devices.php#settings/billing");
+  private void OpenTeam_Click(object sender, RoutedEventArgs e) => OpenUrl(SiteApp + "devices.php#settings/team");
+  private void OpenConnections_Click(object sender, RoutedEventArgs e) => OpenUrl(SiteApp + "devices.php#settings/connections");
+  private void OpenAdb_Click(object sender, RoutedEventArgs e) => OpenUrl(SiteApp + "devices.php#settings/connections/access");
+  private void OpenUsage_Click(object sender, RoutedEventArgs e) => OpenUrl(SiteApp + "usage.php");
+  private void OpenSupport_Click(object sender, RoutedEventArgs e) => OpenUrl(SiteApp + "support.php");
+
   private void AddLinks(Panel box, params (string id, string glyph, string title, string hint, Action go)[] rows)
   {
     for (int i = 0; i < rows.Length; i++)
@@ -113,6 +121,15 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
     AutomationProperties.SetAutomationId(b, id);
     AutomationProperties.SetName(b, title);
     b.Click += (_, _) => go();
+    return b;
+  }
+
+  // an outlined button that runs act; a dangerous one reads in red
+  private Button Outline(string text, Action act, bool danger = false)
+  {
+    var b = new Button { Style = (Style)FindResource("Outline"), Content = text, Margin = new Thickness(0, 0, 8, 0) };
+    if (danger) b.Foreground = Brushes2.Red;
+    b.Click += (_, _) => act();
     return b;
   }
 
@@ -276,6 +293,9 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
       UsageMessage(L.T("Could not reach your account."), true);
     }
   }
+
+  // a client that carries the site session, as Account's requests do
+  private static HttpClient AccountHttp() => new() { DefaultRequestHeaders = { Authorization = new("Bearer", Secrets.Get("site-token")) } };
 
   // a short line filling the card, with the full page one click away
   private void UsageMessage(string text, bool link)
@@ -530,7 +550,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
     });
     stack.Children.Add(head);
 
-    bool hasPct = Flag(r, "pct");
+    bool hasPct = B(r, "pct") == true;
     if (hasPct)
     {
       // Any non-empty warning text turns the bar red as well as adding the red line below.

@@ -275,6 +275,8 @@ public partial class MainWindow : FluentWindow
         };
     }
 
+    bool updBusy; // an update is being downloaded and checked
+
     /// <summary>
     /// Puts the found-version message wherever it is needed: behind the
     /// sign-in view, in the top bar and in settings, where the update has an

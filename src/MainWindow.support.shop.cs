@@ -15,6 +15,43 @@ namespace Ixvanor;
 
 public partial class MainWindow
 {
+    // ── support
+    int supSel;                       // the open conversation's id, 0 while the new-message form shows
+    int supLastId;                    // the newest message of it on screen
+    JsonElement? supData;             // the conversation list as last fetched
+    bool supClosedTab;                // the list shows the closed conversations
+    bool supTopicsFromSite;           // the topic box holds the site's topics
+    System.Windows.Threading.DispatcherTimer? supTimer; // the 10 s poll
+    bool supTabBusy;                  // the tabs are being set by code
+    bool supBusy;                     // a list fetch is on its way
+    bool supReady;                    // a list has been fetched
+    bool supTabsReady;                // the tabs' sliding marker is in place
+
+    // The four kinds of message: each one's colour, and its icon as stroked path data on a 24 box.
+    static readonly Dictionary<string, Brush> SupKindColor = new()
+    {
+        ["bug"] = Brushes2.Red, ["help"] = Brushes2.Muted, ["idea"] = Brushes2.Amber, ["praise"] = Brushes2.Green,
+    };
+    static readonly Dictionary<string, string> SupKindArt = new()
+    {
+        ["bug"] = "M8,9 A4,4 0 0 1 16,9 V14 A4,4 0 0 1 8,14 Z M12,9 V18 M4,12 H8 M16,12 H20 M5,7 L8,9 M19,7 L16,9 M5,18 L8,16 M19,18 L16,16",
+        ["help"] = "M12,3 A9,9 0 1 1 12,21 A9,9 0 1 1 12,3 Z M9.5,9.5 A2.5,2.5 0 1 1 13,11.8 C12.3,12.1 12,12.7 12,13.5 V14 M12,17 V17.01",
+        ["idea"] = "M9,18 H15 M10,21 H14 M12,3 A6,6 0 0 0 8.5,13.9 C9,14.3 9,14.9 9,15.5 V16 H15 V15.5 C15,14.9 15,14.3 15.5,13.9 A6,6 0 0 0 12,3 Z",
+        ["praise"] = "M12,20 C12,20 5,15.6 5,10 A4,4 0 0 1 12,7.4 A4,4 0 0 1 19,10 C19,15.6 12,20 12,20 Z",
+    };
+
+    // ── shop
+    static readonly Dictionary<string, BitmapImage> shopArt = new(); // the tier pictures that loaded
+    // The pictures are drawn at this share of their size (206 × 170); dimmed cards take it as their opacity.
+    const double ShopArtScale = 0.85;
+    // The buy buttons of the best packs: teal for data, gold for minutes, each with its ink.
+    static readonly Brush ShopTeal = Brushes2.Make(0x3C, 0xC8, 0xB4);
+    static readonly Brush ShopTealInk = Brushes2.Make(0x0B, 0x2A, 0x26);
+    static readonly Brush ShopGold = Brushes2.Amber;
+    static readonly Brush ShopGoldInk = Brushes2.Make(0x2A, 0x1F, 0x05);
+    // The sliding marker behind the checked tab.
+    static readonly Brush SlideBg = Brushes2.Make(0x2E, 0x2E, 0x3A);
+
     // One picture per tier: signal-1..6 and coins-1..6. No picture for other codes or a missing file.
     static BitmapImage? ShopArt(string code, int lv)
     {

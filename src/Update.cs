@@ -264,7 +264,7 @@ namespace Ixvanor
         /// Download, prove, and (unless dry) run. Reports the download as
         /// 0..1; verification is quick and has no progress.
         /// </summary>
-        public static async Task<Result> Install(Info u, IProgress<double> progress, CancellationToken ct)
+        public static async Task<Result> Install(Info u, IProgress<double> progress, CancellationToken ct = default)
         {
             // Cancellation by the caller is not a failure, so it propagates instead of becoming
             // DownloadFailed.
