@@ -464,6 +464,39 @@ public static class Cab
         return (B(root, "ok") ?? false, H(root, "error"), I(root, "done"), I(root, "total"));
     }
 
+    /// <summary>Takes an app off the wall's phones (act "remove").</summary>
+    public static async Task<(bool ok, string message)> WallApp(string app, string act, CancellationToken ct = default)
+    {
+        var j = await Account.PostJson("/api/app/wall.php", new Dictionary<string, object?> { ["app"] = app, ["act"] = act }, ct);
+        if (j is not { ValueKind: JsonValueKind.Object } root)
+            return (false, Ixvanor.L.T("The site did not answer - try again in a moment."));
+        return (B(root, "ok") ?? false, H(root, "error"));
+    }
+
+    /// <summary>Installs an app of the library on a running phone, the phone named by its ext.</summary>
+    public static Task<Act> ApkAppAsync(string ext, int id) => LibPush(id, ext);
+
+    /// <summary>
+    /// Saves an app file of the site (a site path) to path; throws when it can't be had or, with a
+    /// size given, is not that size.
+    /// </summary>
+    public static async Task GetAppFile(string file, string path, long size, CancellationToken ct)
+    {
+        var bytes = await Account.GetBytes(file);
+        if (bytes.Length == 0 || size > 0 && bytes.Length != size) throw new Exception(Ixvanor.L.T("That app file is no longer on the server"));
+        await System.IO.File.WriteAllBytesAsync(path, bytes, ct);
+    }
+
+    /// <summary>Starts a checkout of amount dollars by the method (FundsSite.Pay); Ok is false
+    /// when the site refused it or did not answer.</summary>
+    public static async Task<CabFunds> Funds(string method, int amount, CancellationToken ct = default)
+    {
+        var j = await FundsSite.Pay(amount, method, "", ct);
+        if (j is not { ValueKind: JsonValueKind.Object } o) return new CabFunds();
+        return new CabFunds { Ok = B(o, "ok") ?? false, Kind = S(o, "kind"), Url = S(o, "url"), PayId = S(o, "id"),
+                              ClientSecret = S(o, "client_secret"), Pk = S(o, "pk") };
+    }
+
     public static async Task<WallAppsView?> WallApps(IEnumerable<string> phones, bool fresh, CancellationToken ct = default)
     {
         // Phone names are joined with commas before escaping, so a name containing a comma would
@@ -548,3 +581,14 @@ public static class Cab
     public static Task<Api.Resp> ScheduleDelete(string id, CancellationToken ct = default)
         => Api.Request("POST", "/schedules/" + Uri.EscapeDataString(id) + "/delete", "{}", ct, 60);
 }
+
+/// <summary>A checkout the site started: Kind "web" (a page to show), "stripe" (a card form with
+/// its client secret and publishable key) or another kind of payment page.</summary>
+public sealed class CabFunds
+{
+    public bool Ok;
+    public string Kind = "", Url = "", PayId = "", ClientSecret = "", Pk = "";
+}
+
+/// <summary>What the card form needs to take a card payment.</summary>
+public sealed record CardClientSecret(string PayId, string ClientSecret, string Pk);

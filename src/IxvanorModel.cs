@@ -13,7 +13,9 @@ namespace Ixvanor;
 /// </summary>
 public static class IxvanorModel
 {
-    public const string Base = "https://agent.ixvanor.example/v1";
+    /// <summary>The model's address. IXVANOR_SERVER, when set, points it at that server.</summary>
+    public static readonly string Base = Environment.GetEnvironmentVariable("IXVANOR_SERVER") is { Length: > 0 } s
+        ? s.TrimEnd('/') + "/v1" : "https://agent.ixvanor.example/v1";
 
     /// <summary>
     /// One client is shared by every question, so its handler settings and User-Agent apply to all

@@ -111,7 +111,9 @@ namespace Ixvanor
         public static bool Dry => false;
         public static bool Now => false;
 
+        // IXVANOR_SERVER, when set, points the check at that server.
         private static string Endpoint =>
+            Environment.GetEnvironmentVariable("IXVANOR_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') + "/api/app/update.php?" :
             "https://updates.example/api/app/update.php?";
 
         // A bare dotted version, 1-4 parts of digits.
