@@ -17,7 +17,7 @@ public sealed partial class State
     public const long GbBytes = 1L << 30;
     public long TrafficUsed;
     public int ExtraGb;
-    public int Cap => Trial ? 2 : 10;
+    public int Cap => Trial ? 5 : 10;
 
     public readonly List<Install> Installs = new();
     public readonly List<Session> Sessions = new();
