@@ -8,7 +8,7 @@ namespace Ixvanor.Stub;
 public static partial class Phones
 {
     /// <summary>A phone goes out through this proxy: its address, network type and country follow it.</summary>
-    static void Bind(Proxy x, Phone p)
+    internal static void Bind(Proxy x, Phone p)
     {
         if (!x.Devices.Contains(p.Name)) x.Devices.Add(p.Name);
         p.ProxyId = x.Id;
@@ -45,7 +45,7 @@ public static partial class Phones
         catch (Exception) { return (false, ""); }
     }
 
-    static async Task<object> Checked(State s, Proxy x)
+    internal static async Task<object> Checked(State s, Proxy x)
     {
         var (ok, ip) = await Check(x);
         lock (s.Sync)

@@ -9,7 +9,7 @@ namespace Ixvanor.Stub;
 
 public static partial class Phones
 {
-    static bool IsLive(Run r) => r.Status is "queued" or "running" or "paused" or "cancelling";
+    internal static bool IsLive(Run r) => r.Status is "queued" or "running" or "paused" or "cancelling";
 
     static readonly Dictionary<string, string> Apps = new()
     {
@@ -68,7 +68,7 @@ public static partial class Phones
         if (s.Runs.Find(x => x.Id == r.Parent) is { } parent) Follow(s, parent);
     }
 
-    static void End(State s, Run r, string status, string answer, string error)
+    internal static void End(State s, Run r, string status, string answer, string error)
     {
         (r.Answer, r.Error, r.Succeeded, r.Ended, r.Card) = (answer, error, status == "completed", DateTime.UtcNow, null);
         SetStatus(s, r, status);

@@ -77,7 +77,7 @@ public static partial class Phones
         _ = Task.Delay(ms).ContinueWith(_ => { lock (s.Sync) act(); });
 
     /// <summary>A phone boots: starting now, running a few steps later (unless stopped meanwhile).</summary>
-    static void Boot(State s, Phone p)
+    internal static void Boot(State s, Phone p)
     {
         p.State = "starting"; p.Stored = false; p.Started = DateTime.UtcNow;
         Later(s, s.StepMs * 3, () => { if (p.State == "starting") { p.State = "running"; p.Started = DateTime.UtcNow; } });

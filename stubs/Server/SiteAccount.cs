@@ -110,7 +110,7 @@ public static partial class Site
 
         app.MapPost("/api/app/logout.php", (HttpContext c) =>
         {
-            lock (st.Sync) Me(c).Ended = true;
+            lock (st.Sync) End(st, Me(c));
             return J(new { ok = true });
         });
 
@@ -126,7 +126,7 @@ public static partial class Site
                     if (inst == null) return J(new { ok = false, message = "That computer is not signed in." });
                     // Its sessions end: their site token and API key get 401 from now on.
                     st.Installs.Remove(inst);
-                    foreach (var s in st.Sessions.Where(s => s.Install == inst)) s.Ended = true;
+                    foreach (var s in st.Sessions.Where(s => s.Install == inst)) End(st, s);
                     return J(new { ok = true, message = $"Ixvanor on {inst.Machine} was signed out." });
                 }
                 var live = st.Installs.Where(x => st.Sessions.Any(s => s.Install == x && !s.Ended)).ToList();
@@ -164,7 +164,15 @@ public static partial class Site
     {
         var s = new Session { Token = State.Token(), ApiKey = "ixk_" + State.Token(), Install = inst };
         st.Sessions.Add(s);
+        st.ApiKeys.Add(s.ApiKey);
         return new { token = s.Token, api_key = s.ApiKey, email = st.Email, bound = inst.Key.Length > 0 };
+    }
+
+    /// <summary>The session ends: its site token and its API key are refused from now on.</summary>
+    static void End(State st, Session s)
+    {
+        s.Ended = true;
+        st.ApiKeys.Remove(s.ApiKey);
     }
 
     static IResult Page(Approval a, string error) => Results.Content($"""

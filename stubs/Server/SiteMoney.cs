@@ -150,8 +150,8 @@ public static partial class Site
                 cards = new[] { new { code = "ixvanor", title = "Ixvanor Network", sub = "An exit in the country you pick" },
                                 new { code = "custom", title = "Your proxy", sub = "host:port:user:password" },
                                 new { code = "off", title = "No proxy", sub = "The data center's own address" } },
-                types = new { label = "Type", value = "residential", options = new[] { "residential", "mobile", "datacenter" }.Select(t => new { value = t, label = t, list = "all" }) },
-                countries = new { label = "Country", value = "US", lists = new { all = Countries.Select(c => new { value = c.Key, label = c.Value, off = false, tz = "UTC" }) } },
+                types = new { label = "Type", value = "residential", options = State.ExitTypes.Select(t => new { value = t, label = t, list = "all" }) },
+                countries = new { label = "Country", value = "US", lists = new { all = State.ExitCountries.Select(c => new { value = c.Key, label = c.Value, off = false, tz = "UTC" }) } },
                 proxy = new { protocol_label = "Protocol", label = "Proxy", placeholder = "host:port:user:password", formats = "host:port or host:port:user:password",
                               protocols = new[] { new { value = "socks5", label = "SOCKS5" }, new { value = "http", label = "HTTP" } } },
             },
@@ -196,33 +196,33 @@ public static partial class Site
         var net = i["net"];
         var proxy = i["proxy"].Trim();
         if (net == "custom" && proxy.Split(':').Length is not (2 or 4)) return new { ok = false, message = "Write the proxy as host:port or host:port:user:password." };
-        if (net == "ixvanor" && !Countries.ContainsKey(i["ncountry"])) return new { ok = false, message = "Pick a country." };
+        if (net == "ixvanor" && !State.ExitCountries.ContainsKey(i["ncountry"])) return new { ok = false, message = "Pick a country." };
         var p = new Phone
         {
-            Name = "ph-" + st.Next(), Label = i["label"].Trim(), Model = model.Name, Android = i["android"], State = "starting",
-            Started = DateTime.UtcNow, Kind = phys ? "physical" : "cloud", Country = net == "ixvanor" ? i["ncountry"] : "",
-            NetType = net == "ixvanor" ? i["ntype"] : net, Ip = "203.0.113." + Random.Shared.Next(1, 255),
+            Name = "ph-" + st.NextId(), Label = i["label"].Trim(), Model = model.Name, Android = i["android"],
+            Kind = phys ? "physical" : "cloud", Country = net == "ixvanor" ? i["ncountry"] : "",
+            NetType = net == "ixvanor" ? i["ntype"] : net, Ip = net == "off" ? "" : State.NewAddress(),
         };
         st.Phones.Add(p);
         if (net == "custom")
         {
-            var x = new Proxy { Id = st.Next(), Source = "own", Address = string.Join(":", proxy.Split(':').Take(2)), Proto = i["proto"], Type = "own" };
-            x.Devices.Add(p.Name);
+            var host = proxy.Split(':')[0];
+            var x = new Proxy { Id = int.Parse(st.NextId()), Source = "own", Type = "static", Name = host, Address = host + ":" + proxy.Split(':')[1],
+                                Proto = i["proto"], Ip = host };
             st.Proxies.Add(x);
-            p.ProxyId = x.Id;
+            Phones.Bind(x, p);
         }
+        Phones.Boot(st, p);
         st.Rids[i["rid"]] = p.Name;
         return new { ok = true, devices = new[] { new { name = Title(p), ext = p.Ext } }, notice = "", warn = Array.Empty<string>() };
     }
 
-    /// <summary>A new phone's boot: create, boot, check, then ready and running after three steps.</summary>
+    /// <summary>A new phone's boot (Phones.Boot: running three steps after it starts): boot, check, ready.</summary>
     static object Boot(State st, string ext)
     {
         var p = st.PhoneByExt(ext);
         if (p == null) return new { ok = false, error = "No such phone." };
-        var took = (DateTime.UtcNow - p.Started).TotalMilliseconds / st.StepMs;
-        if (p.State == "starting" && took >= 3) { p.State = "running"; p.Started = DateTime.UtcNow; }
-        var stage = p.State == "running" ? "ready" : took < 2 ? "boot" : "check";
+        var stage = p.State == "running" ? "ready" : (DateTime.UtcNow - p.Started).TotalMilliseconds < 2 * st.StepMs ? "boot" : "check";
         return new { ok = true, name = Title(p), ext, state = p.State, stage, done = p.State == "running" };
     }
 }

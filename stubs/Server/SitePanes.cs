@@ -14,7 +14,16 @@ public static partial class Site
         app.MapPost("/api/app/network.php", async (HttpContext c) =>
         {
             var i = await In.Read(c);
-            lock (st.Sync) return J(NetBulk(st, i));
+            List<Proxy> check;
+            lock (st.Sync)
+            {
+                if (i["a"] != "check") return J(NetBulk(st, i));
+                check = Picked(st, i);
+            }
+            if (check.Count == 0) return J(new { ok = false, message = "None of those proxies is in the account." });
+            foreach (var x in check) await Phones.Checked(st, x);
+            lock (st.Sync)
+                return J(new { ok = check.All(x => x.Status == "ok"), message = $"{check.Count(x => x.Status == "ok")} of {check.Count} up" });
         });
         app.MapGet("/api/app/tasks.php", (HttpContext c) => { lock (st.Sync) return J(Tasks(st, c.Request.Query)); });
         app.MapPost("/api/app/tasks.php", async (HttpContext c) =>
@@ -95,8 +104,12 @@ public static partial class Site
                 rotate_hint = p.RotateUrl.Length > 0 || p.Source != "own" ? "" : "Add a rotation link to change its IP",
                 added = Iso(p.Added),
                 actions = new[] { "use", "check", "edit", "delete" }.Concat(p.RotateUrl.Length > 0 || p.Source != "own" ? ["rotate"] : Array.Empty<string>()),
-                status = p.Devices.Count > 0 ? new { code = "in_use", word = "In use", tip = string.Join(", ", p.Devices), rank = 0 }
-                                             : new { code = "idle", word = "Idle", tip = "No device uses it", rank = 1 },
+                status = p.Status switch
+                {
+                    "down" => new { code = "down", word = "Down", tip = "The last check could not reach it", rank = 0 },
+                    "ok" => new { code = "ok", word = p.Devices.Count > 0 ? "In use" : "Up", tip = p.Ip, rank = 2 },
+                    _ => new { code = "unchecked", word = "Not checked", tip = "Check it to see if it is up", rank = 1 },
+                },
                 devices = p.Devices.Select(n => new { name = n, label = st.Phones.FirstOrDefault(x => x.Name == n) is { } ph ? Title(ph) : n }),
             }),
             summary = new
@@ -107,16 +120,21 @@ public static partial class Site
             },
             add = new
             {
-                types = new[] { "residential", "mobile", "datacenter" }.Select(t => new { code = t, label = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(t) }),
-                countries = Countries.Select(c => new { code = c.Key, name = c.Value }),
+                types = State.ExitTypes.Select(t => new { code = t, label = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(t) }),
+                countries = State.ExitCountries.Select(c => new { code = c.Key, name = c.Value }),
             },
         };
     }
 
-    static object NetBulk(State st, In i)
+    static List<Proxy> Picked(State st, In i)
     {
         var ids = i.Strs("pids").Select(s => int.TryParse(s, out var n) ? n : 0).ToHashSet();
-        var sel = st.Proxies.Where(p => ids.Contains(p.Id)).ToList();
+        return st.Proxies.Where(p => ids.Contains(p.Id)).ToList();
+    }
+
+    static object NetBulk(State st, In i)
+    {
+        var sel = Picked(st, i);
         if (sel.Count == 0) return new { ok = false, message = "None of those proxies is in the account." };
         switch (i["a"])
         {
@@ -127,19 +145,15 @@ public static partial class Site
                 var gone = sel.Where(p => p.Devices.Count == 0).ToList();
                 st.Proxies.RemoveAll(gone.Contains);
                 return new { ok = gone.Count > 0, message = $"{gone.Count} deleted" + (gone.Count < sel.Count ? $", {sel.Count - gone.Count} still in use" : "") };
-            case "check":
-                return new { ok = true, message = $"{sel.Count} checked" };
             case "spread":
                 // Phones without a proxy get one each, in phone order.
                 var free = st.Phones.Where(ph => !st.Proxies.Any(p => p.Devices.Contains(ph.Name))).ToList();
                 var n = Math.Min(free.Count, sel.Count);
-                for (var k = 0; k < n; k++) { sel[k].Devices.Add(free[k].Name); free[k].ProxyId = sel[k].Id; }
+                for (var k = 0; k < n; k++) Phones.Bind(sel[k], free[k]);
                 return new { ok = n > 0, message = n > 0 ? $"{n} phones got a proxy" : "Every phone has a proxy already." };
         }
         return new { ok = false, message = "Unknown action." };
     }
-
-    static bool Live(Run r) => r.Status is "queued" or "running" or "paused" or "cancelling";
 
     /// <summary>The tasks page's status group: done, failed, stopped, or "" while it runs.</summary>
     static string StatusOf(Run r) => r.Status switch
@@ -172,7 +186,7 @@ public static partial class Site
                 id = r.Id, name = r.Title.Length > 0 ? r.Title : r.Task, dev = string.Join(", ", r.Devices.Select(d => st.Phones.FirstOrDefault(p => p.Name == d) is { } ph ? Title(ph) : d)),
                 task = r.Task, status = StatusOf(r), status_label = StatusOf(r) switch { "done" => "Done", "failed" => "Failed", "stopped" => "Stopped", _ => "Running" },
                 type = TypeOf(r), type_label = TypeOf(r) switch { "chat" => "Chat", "schedule" => "Schedule", _ => "Task" },
-                dur_text = Live(r) ? Num((DateTime.UtcNow - r.Created).TotalMinutes) + " min" : "", live = Live(r), at = Iso(r.Created),
+                dur_text = Num(((r.Ended ?? DateTime.UtcNow) - r.Created).TotalMinutes) + " min", live = Phones.IsLive(r), at = Iso(r.Created),
             }),
         };
     }
@@ -181,16 +195,19 @@ public static partial class Site
     {
         var r = st.Runs.FirstOrDefault(x => x.Id == id && x.Parent.Length == 0);
         if (r == null) return new { ok = false, error = "That task is not in the account." };
+        // Cancelling ends each phone's run; a run on several phones ends with its last child.
         var family = st.Runs.Where(x => x == r || x.Parent == r.Id).ToList();
+        void Stop() => family.Where(x => Phones.IsLive(x) && (x != r || r.Children.Count == 0)).ToList()
+            .ForEach(x => Phones.End(st, x, "cancelled", "", ""));
         if (a == "cancel")
         {
-            if (!Live(r)) return new { ok = false, error = "The task has ended already." };
-            family.Where(Live).ToList().ForEach(x => x.Status = "cancelled");
+            if (!Phones.IsLive(r)) return new { ok = false, error = "The task has ended already." };
+            Stop();
             return new { ok = true };
         }
         if (a == "delete")
         {
-            family.Where(Live).ToList().ForEach(x => x.Status = "cancelled");
+            Stop();
             st.Runs.RemoveAll(family.Contains);
             return new { ok = true };
         }
@@ -241,10 +258,8 @@ public static partial class Site
             case "resume": s.Enabled = true; break;
             case "delete": st.Schedules.Remove(s); break;
             case "run":
-                if (!st.Phones.Any(p => s.Phones.Contains(p.Name) && p.State == "running"))
-                    return new { ok = false, error = "None of its phones is running." };
-                st.Runs.Add(new Run { Id = "r" + st.Next(), Task = s.Task, Title = s.Name, Source = "schedule", Devices = s.Phones.ToList(),
-                                      Device = s.Phones.Count == 1 ? s.Phones[0] : "" });
+                var (status, body) = Phones.Start(st, s.Task, s.Phones, "schedule", "");
+                if (status != 200) return new { ok = false, error = JsonSerializer.SerializeToElement(body).GetProperty("error").GetString() };
                 s.LastRun = Iso(DateTime.UtcNow);
                 break;
             default: return new { ok = false, error = "Unknown action." };
@@ -254,7 +269,7 @@ public static partial class Site
 
     static object SchedSave(State st, In i)
     {
-        var s = i["op"] == "edit" ? st.Schedules.FirstOrDefault(x => x.Id == i["id"]) : new Schedule { Id = "s" + st.Next() };
+        var s = i["op"] == "edit" ? st.Schedules.FirstOrDefault(x => x.Id == i["id"]) : new Schedule { Id = st.NextId("s") };
         if (s == null) return new { ok = false, error = "That schedule is not in the account." };
         if (i["task"].Trim().Length == 0) return new { ok = false, error = "Write what the phone should do." };
         var phones = i.Strs("phones").Where(n => st.Phones.Any(p => p.Name == n)).ToList();

@@ -13,7 +13,9 @@ public sealed partial class State
     public int BalanceCents;
     public bool Trial = true;
     public string PlanName = "Trial";
-    public const int TrialMinutes = 60;
+    public const int TrialMinutes = 120;
+    /// <summary>When the account opened (the stand-in started): its trial counts from then.</summary>
+    public readonly DateTime Opened = DateTime.UtcNow;
     public const long GbBytes = 1L << 30;
     public long TrafficUsed;
     public int ExtraGb;
@@ -43,17 +45,10 @@ public sealed partial class State
         lock (Sync) return token.Length == 0 ? null : Sessions.FirstOrDefault(s => s.Token == token && !s.Ended);
     }
 
-    /// <summary>Whether the phone API may serve this API key: it was handed out by a sign-in that
-    /// has not ended (signed out, or its install revoked).</summary>
-    public bool ApiKeyValid(string key)
-    {
-        lock (Sync) return key.Length > 0 && Sessions.Any(s => s.ApiKey == key && !s.Ended);
-    }
-
-    /// <summary>Phone minutes used: the time the phones have been running.</summary>
+    /// <summary>Phone minutes used since the account opened: the time the phones have been running.</summary>
     public int MinutesUsed()
     {
-        lock (Sync) return (int)Phones.Where(p => p.State == "running").Sum(p => (DateTime.UtcNow - p.Started).TotalMinutes);
+        lock (Sync) return (int)Phones.Where(p => p.State == "running").Sum(p => (DateTime.UtcNow - (p.Started > Opened ? p.Started : Opened)).TotalMinutes);
     }
 
     public int MinutesLeft => Trial ? Math.Max(0, TrialMinutes - MinutesUsed()) : 0;
@@ -102,7 +97,6 @@ public sealed class Approval
 {
     public string Ticket = "", Key = "", Machine = "", Os = "", Ip = "", State = "pending";
     public DateTime Created = DateTime.UtcNow;
-    public Session? Session;
 }
 
 public sealed class StoredFile
@@ -132,7 +126,7 @@ public sealed class PushJob
 public sealed class Payment
 {
     public int Id, Cents;
-    public string Via = "", From = "", Cs = "";
+    public string Via = "", Cs = "";
     public bool Paid;
     public DateTime Created = DateTime.UtcNow;
 }

@@ -103,7 +103,13 @@ public class SiteTests
     [Fact]
     public async Task A_revoked_computer_gets_401_and_the_app_hears_of_it()
     {
+        await SignIn();
+        var key = Secrets.Get("api-key");
+        await Api.LoadDevices();
         Assert.Equal((401, true), await RevokeThisComputer());
+        Secrets.Set("api-key", key);
+        await Assert.ThrowsAnyAsync<Exception>(Api.LoadDevices);
+        Secrets.Clear("api-key");
     }
 
     [Fact]
@@ -193,6 +199,8 @@ public class SiteTests
         var before = (await Cab.Dashboard("7d"))!.Devices;
         var ext = await NewPhone("Test phone");
         Assert.Contains((await Cab.AppsList())!.Targets, t => t.manifest == ext && t.kind == "Test phone");
+        await Api.LoadDevices();
+        Assert.Contains(Api.Devices, x => x.Label == "Test phone" && x.Running);
         var d = (await Cab.Dashboard("30d"))!;
         Assert.Equal((before + 1, "30d"), (d.Devices, d.Period));
         var usage = (await Account.GetJson("/api/app/usage.php"))!.Value;
@@ -218,25 +226,40 @@ public class SiteTests
     }
 
     [Fact]
+    public async Task A_proxy_added_through_the_API_is_on_the_network_page()
+    {
+        await SignIn();
+        // Nothing listens on port 9 here: the proxy's check finds it down.
+        var id = (await Cab.ProxyAddOwn("127.0.0.1:9", "static", "", "Office line")).Json!.Value.GetProperty("id").GetInt32();
+        var row = (await Cab.Network())!.Rows.Single(r => r.Id == id);
+        Assert.Equal(("own", "Office line", "down"), (row.Source, row.Name, row.StatusCode));
+        Assert.True((await Cab.NetBulk("group", [id], "Office")).ok);
+        Assert.Equal("Office", (await Cab.Network())!.Rows.Single(r => r.Id == id).Group);
+        Assert.True((await Cab.NetBulk("delete", [id], null)).ok);
+        Assert.DoesNotContain((await Cab.Network())!.Rows, r => r.Id == id);
+    }
+
+    [Fact]
     public async Task A_schedule_is_saved_run_and_shows_in_tasks()
     {
         await SignIn();
         var (_, name) = await RunningPhone();
+        const string task = "Open Gmail and ask me which mail to read";
         object When(string at) => new[] { new { type = "time", freq = "day", value = at, days = new[] { 1, 2, 3, 4, 5 } } };
         Assert.Equal("09:70 is not a time (HH:MM).", Api.J((await Account.PostJson("/api/app/schedules.php",
-            new { op = "add", name = "Mail", task = "Open the mail app", phones = new[] { name }, when = When("09:70"), tz = "UTC" }))!.Value, "error"));
+            new { op = "add", name = "Mail", task, phones = new[] { name }, when = When("09:70"), tz = "UTC" }))!.Value, "error"));
         var id = Api.J((await Account.PostJson("/api/app/schedules.php",
-            new { op = "add", name = "Mail", task = "Open the mail app", phones = new[] { name }, when = When("09:00"), tz = "UTC" }))!.Value, "id");
+            new { op = "add", name = "Mail", task, phones = new[] { name }, when = When("09:00"), tz = "UTC" }))!.Value, "id");
         JsonElement Sched(JsonElement? page) => page!.Value.GetProperty("schedules").EnumerateArray().Single(s => Api.J(s, "id") == id);
         Assert.Equal("Mon, Tue, Wed, Thu, Fri at 09:00", Api.J(Sched(await Account.GetJson("/api/app/schedules.php?tz=UTC")), "when"));
         Assert.True((await Account.PostJson("/api/app/schedules.php", new { a = "pause", id }))!.Value.GetProperty("ok").GetBoolean());
         Assert.True((await Account.PostJson("/api/app/schedules.php", new { a = "run", id }))!.Value.GetProperty("ok").GetBoolean());
         Assert.False(Sched(await Account.GetJson("/api/app/schedules.php")).GetProperty("enabled").GetBoolean());
 
-        async Task<JsonElement[]> Rows(string st) => (await Account.GetJson($"/api/app/tasks.php?page=1&per=5&st={st}&ty=schedule&q=mail+app"))!
+        async Task<JsonElement[]> Rows(string st) => (await Account.GetJson($"/api/app/tasks.php?page=1&per=5&st={st}&ty=schedule&q=gmail"))!
             .Value.GetProperty("rows").EnumerateArray().ToArray();
         var run = (await Rows("")).First();
-        Assert.Equal("Open the mail app", Api.J(run, "task"));
+        Assert.Equal((task, true), (Api.J(run, "task"), run.GetProperty("live").GetBoolean()));
         var act = await Account.PostForm("/api/app/tasks.php", [new("a", "cancel"), new("id", Api.J(run, "id"))]);
         Assert.True(act!.Value.GetProperty("ok").GetBoolean());
         Assert.Contains(await Rows("stopped"), r => Api.J(r, "id") == Api.J(run, "id"));
