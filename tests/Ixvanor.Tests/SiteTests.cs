@@ -58,14 +58,14 @@ public class SiteTests
     }
 
     /// <summary>A phone made through the new-device page and booted; its ext.</summary>
-    static async Task<string> NewPhone(string label, string proxy = "")
+    static async Task<string> NewPhone(string label)
     {
         var v = (await NewDevSite.Load(default))!;
         var made = await NewDevSite.Create(new Dictionary<string, object>
         {
             ["rid"] = Guid.NewGuid().ToString("N"), ["kind"] = "cloud", ["android"] = v.AndroidValue, ["label"] = label,
-            ["net"] = proxy.Length > 0 ? "custom" : "off", ["ntype"] = "", ["ncountry"] = "", ["region"] = v.Region,
-            ["proto"] = "socks5", ["proxy"] = proxy, ["billing_mode"] = v.PlanValue, ["real_model"] = "",
+            ["net"] = "off", ["ntype"] = "", ["ncountry"] = "", ["region"] = v.Region,
+            ["proto"] = "socks5", ["proxy"] = "", ["billing_mode"] = v.PlanValue, ["real_model"] = "",
         }, default);
         var ext = made!.Value.GetProperty("devices")[0].GetProperty("ext").GetString()!;
         while (!(await NewDevSite.Boot(ext, default))!.Value.GetProperty("done").GetBoolean()) await Task.Delay(40);
@@ -103,6 +103,7 @@ public class SiteTests
     [Fact]
     public async Task A_revoked_computer_gets_401_and_the_app_hears_of_it()
     {
+        await Account.Logout();
         await SignIn();
         var key = Secrets.Get("api-key");
         await Api.LoadDevices();
