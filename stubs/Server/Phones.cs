@@ -62,7 +62,7 @@ public static partial class Phones
 
     static Phone? Find(State s, string name) => s.Phones.Find(p => p.Name == name);
 
-    static string Title(Phone p) => p.Label.Length > 0 ? p.Label : p.Model.Length > 0 ? p.Model : p.Name;
+    internal static string Title(Phone p) => p.Label.Length > 0 ? p.Label : p.Model.Length > 0 ? p.Model : p.Name;
 
     public static object DeviceJson(Phone p) => new
     {

@@ -52,7 +52,7 @@ public static partial class Site
                     locked = false, can_upload = true, max = Kinds[3].Max, max_text = Size(Kinds[3].Max),
                     mine = st.Files.Where(f => f.Kind == "apk").Select(f => new { id = f.Id, t = f.Name, size = Size(f.Bytes.Length) }),
                     targets = st.Phones.Where(p => p.State == "running")
-                        .Select(p => new { ext = p.Ext, name = Title(p), region = Country(p.Country), phone = p.Name }),
+                        .Select(p => new { ext = p.Ext, name = Phones.Title(p), region = Country(p.Country), phone = p.Name }),
                 });
         });
 
@@ -106,8 +106,6 @@ public static partial class Site
         });
     }
 
-    static string Title(Phone p) => p.Label.Length > 0 ? p.Label : p.Name;
-
     static object Library(State st)
     {
         var used = st.StorageUsed;
@@ -122,7 +120,7 @@ public static partial class Site
                 source_text = "Uploaded", created = Iso(f.Created),
             }),
             folders = st.Folders.Select(d => new { id = d.Id, name = d.Name, n = st.Files.Count(f => f.Folder == d.Id) }),
-            phones = st.Phones.Where(p => p.State == "running").Select(p => new { ext = p.Ext, name = Title(p), phone = p.Name }),
+            phones = st.Phones.Where(p => p.State == "running").Select(p => new { ext = p.Ext, name = Phones.Title(p), phone = p.Name }),
             kinds = Kinds.Select(k => new { k = k.K, label = k.Label, exts = k.Exts, max = k.Max, max_text = Size(k.Max) }),
             packs = Packs.Select(p => new { gb = p.Gb, cents = p.Cents, price = Money(p.Cents) }),
             usage = new

@@ -178,7 +178,7 @@ public static partial class Site
     static object NewDevice(State st, In i)
     {
         if (st.Rids.TryGetValue(i["rid"], out var made) && st.Phones.FirstOrDefault(p => p.Name == made) is { } again)
-            return new { ok = true, devices = new[] { new { name = Title(again), ext = again.Ext } }, notice = "", warn = Array.Empty<string>() };
+            return new { ok = true, devices = new[] { new { name = Phones.Title(again), ext = again.Ext } }, notice = "", warn = Array.Empty<string>() };
         if (Blocked(st) is { } why) return new { ok = false, message = why };
         var phys = i["kind"] == "phys";
         (string Code, string Name, string Android) model = phys ? RealModels.FirstOrDefault(m => m.Code == i["real_model"])
@@ -214,7 +214,7 @@ public static partial class Site
         }
         Phones.Boot(st, p);
         st.Rids[i["rid"]] = p.Name;
-        return new { ok = true, devices = new[] { new { name = Title(p), ext = p.Ext } }, notice = "", warn = Array.Empty<string>() };
+        return new { ok = true, devices = new[] { new { name = Phones.Title(p), ext = p.Ext } }, notice = "", warn = Array.Empty<string>() };
     }
 
     /// <summary>A new phone's boot (Phones.Boot: running three steps after it starts): boot, check, ready.</summary>
@@ -223,6 +223,6 @@ public static partial class Site
         var p = st.PhoneByExt(ext);
         if (p == null) return new { ok = false, error = "No such phone." };
         var stage = p.State == "running" ? "ready" : (DateTime.UtcNow - p.Started).TotalMilliseconds < 2 * st.StepMs ? "boot" : "check";
-        return new { ok = true, name = Title(p), ext, state = p.State, stage, done = p.State == "running" };
+        return new { ok = true, name = Phones.Title(p), ext, state = p.State, stage, done = p.State == "running" };
     }
 }

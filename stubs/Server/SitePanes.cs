@@ -50,6 +50,9 @@ public static partial class Site
         app.MapGet("/api/app/context.php", () => { lock (st.Sync) return J(new { context = Context(st) }); });
     }
 
+    /// <summary>A phone's title by its name; the name when the phone is gone.</summary>
+    static string TitleOf(State st, string name) => st.Phones.FirstOrDefault(p => p.Name == name) is { } p ? Phones.Title(p) : name;
+
     static string Num(double v) => v.ToString("0.#", CultureInfo.InvariantCulture);
 
     static object Dashboard(State st, string period)
@@ -110,7 +113,7 @@ public static partial class Site
                     "ok" => new { code = "ok", word = p.Devices.Count > 0 ? "In use" : "Up", tip = p.Ip, rank = 2 },
                     _ => new { code = "unchecked", word = "Not checked", tip = "Check it to see if it is up", rank = 1 },
                 },
-                devices = p.Devices.Select(n => new { name = n, label = st.Phones.FirstOrDefault(x => x.Name == n) is { } ph ? Title(ph) : n }),
+                devices = p.Devices.Select(n => new { name = n, label = TitleOf(st, n) }),
             }),
             summary = new
             {
@@ -183,7 +186,7 @@ public static partial class Site
             },
             rows = rows.Skip((page - 1) * per).Take(per).Select(r => new
             {
-                id = r.Id, name = r.Title.Length > 0 ? r.Title : r.Task, dev = string.Join(", ", r.Devices.Select(d => st.Phones.FirstOrDefault(p => p.Name == d) is { } ph ? Title(ph) : d)),
+                id = r.Id, name = r.Title.Length > 0 ? r.Title : r.Task, dev = string.Join(", ", r.Devices.Select(d => TitleOf(st, d))),
                 task = r.Task, status = StatusOf(r), status_label = StatusOf(r) switch { "done" => "Done", "failed" => "Failed", "stopped" => "Stopped", _ => "Running" },
                 type = TypeOf(r), type_label = TypeOf(r) switch { "chat" => "Chat", "schedule" => "Schedule", _ => "Task" },
                 dur_text = Num(((r.Ended ?? DateTime.UtcNow) - r.Created).TotalMinutes) + " min", live = Phones.IsLive(r), at = Iso(r.Created),
@@ -237,14 +240,14 @@ public static partial class Site
             id = s.Id, name = s.Name, icon = s.Icon, task = s.Task, at = s.At, every = s.Every, trigger = s.Trigger, tz = s.Tz,
             when = s.Trigger == "api" && s.At.Length == 0 ? "On request (API)"
                 : string.Join(" · ", new[] { When(s.At, s.Every, s.Days) }.Concat(s.Times.Select(t => When(t.At, t.Every, t.Days)))),
-            phones = s.Phones, phone_titles = s.Phones.Select(n => st.Phones.FirstOrDefault(p => p.Name == n) is { } ph ? Title(ph) : n),
+            phones = s.Phones, phone_titles = s.Phones.Select(n => TitleOf(st, n)),
             days = s.Days, enabled = s.Enabled,
             more = s.Times.Select(t => new { at = t.At, every = t.Every, days = t.Days }),
             last_runs = st.Runs.Where(r => r.Source == "schedule" && r.Parent.Length == 0 && r.Task == s.Task).OrderByDescending(r => r.Created).Take(3)
                 .Select(r => new { device = string.Join(", ", r.Devices), title = r.Title, state = StatusOf(r), at = Iso(r.Created) }),
         }),
         templates = Templates.Select(t => new { key = t.Key, icon = t.Icon, name = t.Name, when = "Every day at " + t.At, at = t.At, task = t.Task }),
-        phones = st.Phones.Select(p => new { name = p.Name, title = Title(p), on = p.State == "running" }),
+        phones = st.Phones.Select(p => new { name = p.Name, title = Phones.Title(p), on = p.State == "running" }),
     };
 
     static object SchedAct(State st, string a, string id)
@@ -377,7 +380,7 @@ public static partial class Site
     /// <summary>The assistant's reference: what the account holds now, as plain sentences.</summary>
     static string Context(State st)
     {
-        var phones = st.Phones.Select(p => $"{Title(p)} ({p.Model}, Android {p.Android}, {p.State})").ToList();
+        var phones = st.Phones.Select(p => $"{Phones.Title(p)} ({p.Model}, Android {p.Android}, {p.State})").ToList();
         return string.Join(" ", new[]
         {
             $"The account {st.Email} is on the {st.PlanName} plan" + (st.Trial ? $" with {st.MinutesLeft} trial minutes left." : "."),
