@@ -281,45 +281,49 @@ public partial class MainWindow
 		{
 			if (api!.CanFork) row("", Key.D, () => ForkChat(c));
 			row("", Key.F, () => { c.Pinned = !c.Pinned; Store.SaveChat(c); RefreshChats(); });
-			async void rename()
-			{
-				var tb = new TextBox { Style = (Style)FindResource("Field"), Text = c.Title, Width = 420 };
-				tb.Loaded += (_, _) => { tb.Focus(); tb.SelectAll(); };
-				// A name that is blank after trimming is ignored, leaving the old title in place.
-				if (await Dialog(L.T("Rename chat"), tb, L.T("Save")) && tb.Text.Trim().Length > 0)
-				{
-					c.Title = tb.Text.Trim();
-					// TitleOwn marks the title as set by hand.
-					c.TitleOwn = true;
-					Store.SaveChat(c);
-					if (c == cur) ChatTitle.Text = c.Title;
-					RefreshChats();
-				}
-			}
-			row("", Key.E, rename);
-			row("", Key.T, () => { c.Archived = !c.Archived; Store.SaveChat(c); RefreshChats(); });
-			async void del()
-			{
-				if (!await Dialog(L.T("Delete chat?"), new TextBlock
-				{
-					Text = L.T("«{0}» goes to the trash folder.", c.Title) + (LiveOf(c) != null ? " " + L.T("The running task will be stopped.") : ""),
-					TextWrapping = TextWrapping.Wrap, MaxWidth = 460,
-				}, L.T("Delete"))) return;
-				// A running task is stopped before the chat is trashed.
-				if (LiveOf(c) != null) StopRun(c);
-				Store.TrashChat(c);
-				chats.Remove(c);
-				// When the open chat is deleted, a fresh chat in the current mode is shown in its
-				// place.
-				if (c == cur) ShowChat(new Chat { Mode = S.Mode });
-				RefreshChats();
-			}
-			row("", Key.Delete, del, true);
+			row("", Key.E, () => Rename(c));
+			row("", Key.T, () => Archive(c));
+			row("", Key.Delete, () => Delete(c), true);
 		}
 		m.IsOpen = true;
 		// Focus is given only when the menu actually appeared, so the shortcut keys reach
 		// PreviewKeyDown.
 		if (m.IsVisible) m.Focus();
+	}
+
+	async void Rename(Chat c)
+	{
+		var tb = new TextBox { Style = (Style)FindResource("Field"), Text = c.Title, Width = 420 };
+		tb.Loaded += (_, _) => { tb.Focus(); tb.SelectAll(); };
+		// A name that is blank after trimming is ignored, leaving the old title in place.
+		if (await Dialog(L.T("Rename chat"), tb, L.T("Save")) && tb.Text.Trim().Length > 0)
+		{
+			c.Title = tb.Text.Trim();
+			// TitleOwn marks the title as set by hand.
+			c.TitleOwn = true;
+			Store.SaveChat(c);
+			if (c == cur) ChatTitle.Text = c.Title;
+			RefreshChats();
+		}
+	}
+
+	void Archive(Chat c) { c.Archived = !c.Archived; Store.SaveChat(c); RefreshChats(); }
+
+	async void Delete(Chat c)
+	{
+		if (!await Dialog(L.T("Delete chat?"), new TextBlock
+		{
+			Text = L.T("«{0}» goes to the trash folder.", c.Title) + (LiveOf(c) != null ? " " + L.T("The running task will be stopped.") : ""),
+			TextWrapping = TextWrapping.Wrap, MaxWidth = 460,
+		}, L.T("Delete"))) return;
+		// A running task is stopped before the chat is trashed.
+		if (LiveOf(c) != null) StopRun(c);
+		Store.TrashChat(c);
+		chats.Remove(c);
+		// When the open chat is deleted, a fresh chat in the current mode is shown in its
+		// place.
+		if (c == cur) ShowChat(new Chat { Mode = S.Mode });
+		RefreshChats();
 	}
 
 	sealed partial class mg

@@ -44,7 +44,7 @@ public partial class MainWindow
         var ids = kids.Count > 0 ? kids : [r.Id];
         foreach (var id in ids)
         {
-            var (child, traj) = await Runs.Trajectory(id);
+            var (child, traj) = await Runs.Trajectory(id, default);
             if (child == null) continue;
             // The device suffix is only added when several trajectories share one chat, so steps
             // from different devices stay distinguishable.
@@ -170,7 +170,7 @@ public partial class MainWindow
         if (m.Image != null) { var imgb = ImageFromData(m.Image); if (imgb != null) col.Children.Add(new Border { CornerRadius = new CornerRadius(10), ClipToBounds = true,
             Margin = new Thickness(0, 0, 0, m.Content.Length > 0 ? 8 : 0), Child = new System.Windows.Controls.Image { Source = imgb, MaxHeight = 260, MaxWidth = 420, Stretch = Stretch.Uniform, HorizontalAlignment = System.Windows.HorizontalAlignment.Right } }); }
         if (m.Files != null) foreach (var a in m.Files) col.Children.Add(FileChip(a.Name,
-            a.Text.Length > 0 ? $"{a.Text.Length / 1024.0:0.#} KB" : string.Join(" · ", new[] { a.Kind, a.Size }.Where(x => x.Length > 0)), margin: new Thickness(0, 0, 0, 6)));
+            a.Text.Length > 0 ? $"{a.Text.Length / 1024.0:0.#} KB" : string.Join(" · ", new[] { a.Kind, a.Size }.Where(x => x.Length > 0)), null, new Thickness(0, 0, 0, 6)));
         if (m.Content.Length > 0) col.Children.Add(new TextBox { Style = new Style(typeof(TextBox)), Text = m.Content, IsReadOnly = true, TextWrapping = TextWrapping.Wrap,
             Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = TextBrush, FontSize = 14, Padding = new Thickness(0),
             SelectionBrush = Md.Select });

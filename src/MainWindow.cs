@@ -129,13 +129,11 @@ public partial class MainWindow {
                 int next = from;
                 bool connected = false;
                 try {
-                    await foreach (var ev in Runs.Follow(rid, next, l.Cts.Token)) {
+                    // The stream returns after the run's "done"; its end is then read below.
+                    await Runs.Stream(rid, next, async ev => {
                         connected = true;
-                        await Dispatch(() => OnEvent(l, rid, ev));
-                        // Breaks after an end event so the loop does not fall through to the
-                        // reconnect below for a run that is already over.
-                        if (ev.Kind is "run.completed" or "run.failed" or "run.timed_out" or "run.cancelled") break;
-                    }
+                        await Dispatch(() => ApplyRunEvent(rid, l, ev));
+                    }, l.Cts.Token);
                 } catch (OperationCanceledException) {
                     return; // the chat was stopped; Finish already closed the mark
                 } catch (Exception ex) { Paths.Log("stream " + rid + ": " + ex.Message); }
@@ -173,7 +171,7 @@ public partial class MainWindow {
         // Events queued on the dispatcher can arrive after Finish has removed the run; they are
         // dropped here.
         if (!live.ContainsValue(l)) return;
-        switch (ev.Kind) {
+        switch (ev.Type) {
             case "run.message":
                 break;
             case "run.progress":
@@ -191,17 +189,17 @@ public partial class MainWindow {
                 if (n != 0 && l.LastStep != n) {
                     l.LastStep = n;
                     l.Steps = Math.Max(l.Steps, n);
-                    var shot = await Runs.FetchScreenshot(rid, n, l.Cts.Token);
+                    var shot = await Runs.Shot(rid, n, l.Cts.Token);
                     // For a chat in the background every step is stored even without a summary or
                     // screenshot, so the step count survives a reload; on screen empty steps are
                     // not stored.
                     if (cur != l.Chat)
                         l.Chat.Messages.Add(new Msg { Role = "step", Content = ev.Data.P("step_summary"),
-                            ImagePath = shot.path, Stats = L.T("step {0}", n), N = n, Run = rid });
-                    else if (ev.Data.P("step_summary").Length > 0 || shot.path != null)
+                            Image = shot != null ? $"run:{rid}:{n}" : null, Stats = L.T("step {0}", n), N = n, Run = rid });
+                    else if (ev.Data.P("step_summary").Length > 0 || shot != null)
                         l.Chat.Messages.Add(new Msg { Role = "step", Content = ev.Data.P("step_summary"),
-                            ImagePath = shot.path, Stats = L.T("step {0}", n), N = n, Run = rid });
-                    if (cur == l.Chat) AppendStep(ev.Data.P("step_summary"), shot.pix, l.Cts.Token, run: rid, n: n);
+                            Image = shot != null ? $"run:{rid}:{n}" : null, Stats = L.T("step {0}", n), N = n, Run = rid });
+                    if (cur == l.Chat) AddLiveStep(new Msg { Role = "step", Content = ev.Data.P("step_summary"), Image = shot != null ? $"run:{rid}:{n}" : null, N = n, Run = rid });
                     l.Phase = L.T("Step {0} done · {1}", n, ev.Data.P("device_title"));
                     l.Chat.Updated = DateTime.Now;
                     RefreshChats();
@@ -213,7 +211,7 @@ public partial class MainWindow {
             case "run.action.requested":
                 ShowCard(l, rid, new RunCard {
                     Kind = "permission",
-                    ActionId = ev.Data.P("action_id"), ToolName = ev.Data.P("tool_name"),
+                    Id = ev.Data.P("action_id"),
                     Action = ev.Data.P("reason", ev.Data.P("question")).Trim(),
                 });
                 break;
@@ -223,7 +221,7 @@ public partial class MainWindow {
                     foreach (var o in a.EnumerateArray()) opts.Add(o.GetString() ?? "");
                 ShowCard(l, rid, new RunCard {
                     Kind = "question", Question = ev.Data.P("question"), Options = [.. opts.Where(o => o.Length > 0)],
-                    AllowText = ev.Data.B("allow_text"), Placeholder = ev.Data.P("placeholder"),
+                    AllowText = ev.Data.B("allow_text"),
                 });
                 break;
             case "run.action.executed":
@@ -328,7 +326,7 @@ public partial class MainWindow {
             Run = l.Id.Length > 0 ? l.Id : null
         };
         chat.Messages.Add(msg);
-        if (cur == chat) Msgs.Children.Add(TL(AssistBubble(msg).Root, DotFor(msg)));
+        if (cur == chat) Msgs.Children.Add(TL(AssistBubble(msg, false).Root, DotFor(msg), 14));
         chat.Updated = DateTime.Now;
         if (cur != chat) chat.Unread = true;
         Store.SaveChat(chat);
@@ -427,8 +425,8 @@ public partial class MainWindow {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
             var allow = new Button { Content = L.T("Allow"), Style = (Style)FindResource("Solid"), Margin = new Thickness(0, 0, 8, 0) };
             var no = new Button { Content = L.T("Decline"), Style = (Style)FindResource("Outline") };
-            allow.Click += async (_, _) => { var err = await Runs.Decide(rid, card.ActionId, "approve"); if (err != null) Toast(err, false); RemoveCard(l); };
-            no.Click += async (_, _) => { var err = await Runs.Decide(rid, card.ActionId, "reject"); if (err != null) Toast(err, false); RemoveCard(l); };
+            allow.Click += async (_, _) => { var err = await Runs.Answer(rid, card.Id, null, true); if (err != null) Toast(err, false); RemoveCard(l); };
+            no.Click += async (_, _) => { var err = await Runs.Answer(rid, card.Id, null, false); if (err != null) Toast(err, false); RemoveCard(l); };
             row.Children.Add(allow); row.Children.Add(no);
             sp.Children.Add(row);
         } else {
@@ -438,7 +436,7 @@ public partial class MainWindow {
             // At most 8 option buttons are shown.
             foreach (var o in card.Options.Take(8)) {
                 var opt = new Button { Content = o, Style = (Style)FindResource("Outline"), Margin = new Thickness(0, 0, 8, 8) };
-                opt.Click += async (_, _) => { var err = await Runs.Answer(rid, card.Kind == "permission" ? card.ActionId : "", o); if (err != null) Toast(err, false); RemoveCard(l); };
+                opt.Click += async (_, _) => { var err = await Runs.Answer(rid, card.Kind == "permission" ? card.Id : "", o); if (err != null) Toast(err, false); RemoveCard(l); };
                 opts.Children.Add(opt);
             }
             sp.Children.Add(opts);
@@ -448,7 +446,7 @@ public partial class MainWindow {
                 var ok = new Button { Content = L.T("Answer"), Style = (Style)FindResource("Solid"), Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
                 ok.Click += async (_, _) => {
                     if (tb.Text.Length == 0) return;
-                    var err = await Runs.Answer(rid, card.ActionId, tb.Text);
+                    var err = await Runs.Answer(rid, card.Id, tb.Text);
                     if (err != null) Toast(err, false); RemoveCard(l);
                 };
                 tb.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) ok.RaiseEvent(new System.Windows.RoutedEventArgs(Button.ClickEvent)); };
@@ -495,7 +493,7 @@ public partial class MainWindow {
         chat.Messages.Add(msg);
         if (cur == chat) {
             CloseLiveGroup();
-            InsertBefore(runWait, TL(AssistBubble(msg, false, !error).Root, DotFor(msg)));
+            InsertBefore(runWait, TL(AssistBubble(msg, false, !error).Root, DotFor(msg), 14));
         }
     }
 }

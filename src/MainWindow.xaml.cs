@@ -141,14 +141,14 @@ public partial class MainWindow : FluentWindow
         if (m.Image != null && m.Image.StartsWith("run:"))
         {
             var cached = ShotCache.Get(m.Image);
-            if (cached != null) ShowShot(cached);
+            if (cached != null) MsgShotShow(imgHost, cached);
             else
             {
                 var p = m.Image.Split(':');
                 if (p.Length == 3 && int.TryParse(p[2], out int n))
                     _ = Task.Run(async () =>
                     {
-                        try { ShowShot(await Cab.Shot(p[1], n)); }
+                        try { await MsgShotLoad(imgHost, m, p, n); }
                         catch { }
                     });
             }

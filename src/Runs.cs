@@ -127,7 +127,7 @@ public static class Runs
         catch (Exception e) { return e.Message; }
     }
 
-    public static async Task<string?> Answer(string id, string card, string? answer, bool? allow)
+    public static async Task<string?> Answer(string id, string card, string? answer, bool? allow = null)
     {
         var body = new Dictionary<string, object?> { ["card"] = card };
         if (answer != null) body["answer"] = answer;
