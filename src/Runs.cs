@@ -89,7 +89,7 @@ public static class Runs
         return list;
     }
 
-    public static async Task<(RunInfo? Run, List<RunInfo> Children)> Get(string id, CancellationToken ct)
+    public static async Task<(RunInfo? Run, List<RunInfo> Children)> Get(string id, CancellationToken ct = default)
     {
         var r = await Api.Request("GET", "/runs/" + Uri.EscapeDataString(id), null, ct, 30);
         if (!r.Ok || r.Json is not { } j || !j.TryGetProperty("run", out var rj)) return (null, new());
