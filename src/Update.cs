@@ -111,7 +111,9 @@ namespace Ixvanor
         public static bool Dry => false;
         public static bool Now => false;
 
+        // IXVANOR_SERVER, when set, points the check at that server.
         private static string Endpoint =>
+            Environment.GetEnvironmentVariable("IXVANOR_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') + "/api/app/update.php?" :
             "https://updates.example/api/app/update.php?";
 
         // A bare dotted version, 1-4 parts of digits.
@@ -264,7 +266,7 @@ namespace Ixvanor
         /// Download, prove, and (unless dry) run. Reports the download as
         /// 0..1; verification is quick and has no progress.
         /// </summary>
-        public static async Task<Result> Install(Info u, IProgress<double> progress, CancellationToken ct)
+        public static async Task<Result> Install(Info u, IProgress<double> progress, CancellationToken ct = default)
         {
             // Cancellation by the caller is not a failure, so it propagates instead of becoming
             // DownloadFailed.
