@@ -259,6 +259,18 @@ public partial class MainWindow
 		internal bool IsOther(string n) => n != dev;
 	}
 
+	// What the chat menu may offer: a fork is a copy made here, so it needs nothing of the server.
+	sealed record ChatApi(bool CanFork);
+	readonly ChatApi api = new(true);
+
+	// A chat menu entry with its shortcut key beside it; a dangerous one reads in red.
+	MenuItem abq(string header, string key, System.Action act, bool danger)
+	{
+		var m = Item(header, act, danger);
+		m.InputGestureText = key;
+		return m;
+	}
+
 	void ChatMenuOpen(Chat c)
 	{
 		var acts = new Dictionary<Key, System.Action>();

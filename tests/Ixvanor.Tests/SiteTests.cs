@@ -177,11 +177,11 @@ public class SiteTests
         Assert.Contains((await Cab.AppsList())!.Mine, m => m.id == id);
         Assert.True((await Cab.ApkAppAsync(ext, id)).Ok);
         var wall = (await Cab.WallApps([name], true))!;
-        var app = wall.Apps.Single(a => a.title == "Notes.apk");
+        var app = wall.Apps.Single(a => a.name == "Notes.apk");
         var mine = wall.Mine.Single(m => m.id == id);
-        Assert.Equal((1, 1, ext), (app.accounts, mine.accounts, wall.Ext[name]));
+        Assert.Equal((1, 1, ext), (app.n, mine.n, wall.Ext[name]));
         var saved = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Notes.apk");
-        await Cab.GetAppFile(mine.kind, saved, apk.Length, default);
+        await Cab.GetAppFile(mine.file, saved, apk.Length, default);
         Assert.Equal(apk, File.ReadAllBytes(saved));
         var w = await Cab.WallAct(new() { ["op"] = "key", ["key"] = "home" }, [name]);
         Assert.Equal((true, 1, 1), (w.ok, w.done, w.total));
