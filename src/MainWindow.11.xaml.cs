@@ -351,9 +351,10 @@ public partial class MainWindow : WioUi.Controls.FluentWindow
                 _ = LoadThumb(id, pimg);
             }
         }
-        q.TextChanged += (_, _) => Render();
-        Render();
-        q.Loaded += (_, _) => q.Focus();
+        var pg = new mg { hint = hint, q = q, list = list, lib = lib, picked = picked, win = this, thumbs = thumbs };
+        q.TextChanged += pg.OnQueryChanged;
+        pg.rebuild();
+        q.Loaded += pg.FocusQuery;
 
         if (!await Dialog(L.T("From Library"), panel, L.T("Attach"), "Cancel")) return;
         // Library files unticked in the panel leave the draft; local files and pictures stay as

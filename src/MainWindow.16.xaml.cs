@@ -348,9 +348,9 @@ public partial class MainWindow : FluentWindow
     /// Copy is allowed only for file drops when the view permits uploads; the drop highlight is
     /// shown either way.
     /// </summary>
-    void LibDrag(object a, DragEventArgs e) { e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) && (v?.CanUpload ?? false) ? DragDropEffects.Copy : DragDropEffects.None; Drop(true); e.Handled = true; }
-    void LibLeave(object a, DragEventArgs e) => Drop(false);
-    void LibDrop(object a, DragEventArgs e) { Drop(false); if (e.Data.GetData(DataFormats.FileDrop) is string[] fs) _ = Upload(fs); }
+    void LibDrag(object a, DragEventArgs e) { e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) && (v?.CanUpload ?? false) ? DragDropEffects.Copy : DragDropEffects.None; DropHighlight(dash, drop, true); e.Handled = true; }
+    void LibLeave(object a, DragEventArgs e) => DropHighlight(dash, drop, false);
+    void LibDrop(object a, DragEventArgs e) { DropHighlight(dash, drop, false); if (e.Data.GetData(DataFormats.FileDrop) is string[] fs) _ = Upload(fs); }
 
     void PopShade_Up(object a, MouseButtonEventArgs e) => p0.IsOpen = false;
 

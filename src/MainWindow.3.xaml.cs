@@ -62,9 +62,9 @@ public partial class MainWindow : FluentWindow   {
 		var highv = new DockPanel();
 		var kinds = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
 		foreach (var k in lib.Kinds) {
-			kinds.Children.Add(new TextBlock { Text = KindGlyph(k.Name), FontFamily = (FontFamily)FindResource("Glyphs"),
+			kinds.Children.Add(new TextBlock { Text = KindGlyph(k.Kind), FontFamily = (FontFamily)FindResource("Glyphs"),
 				FontSize = 11.0, Foreground = Faint, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 4, 0), ToolTip = k.Label });
-			kinds.Children.Add(new TextBlock { Text = (lib.Counts.TryGetValue(k.Name, out int n) ? n : 0).ToString(),
+			kinds.Children.Add(new TextBlock { Text = (lib.Counts.TryGetValue(k.Kind, out int n) ? n : 0).ToString(),
 				FontFamily = (FontFamily)FindResource("Mono"), FontSize = 11.5, Foreground = Muted, VerticalAlignment = VerticalAlignment.Center });
 		}
 		DockPanel.SetDock(kinds, Dock.Right); highv.Children.Add(kinds);
@@ -119,7 +119,7 @@ public partial class MainWindow : FluentWindow   {
 
 	// Upload to the Library.
 	void LibUpload_Click(object sender, RoutedEventArgs e) {
-		if (!Account.SignedIn) { ShowLogin(); return; }
+		if (!Account.SignedIn) { ShowLogin(null); return; }
 		if (lib == null) { Toast(L.T("The library is still loading")); return; }
 		// The first filter lists every extension the library accepts; "All files" still lets
 		// others be picked, and those are rejected per file during upload.
@@ -224,7 +224,7 @@ public partial class MainWindow : FluentWindow   {
 			var phone = new Grid { Width = 150, Height = 64, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
 			phone.Children.Add(Bar(10, 40, 0.45));
 			phone.Children.Add(Bar(100, 40, 0.45));
-			phone.Children.Add(Bar(47, 56, 1, Glyph("\uE7B8", 20, TextBrush)));
+			phone.Children.Add(Bar(47, 56, 1, G("\uE7B8", 20, TextBrush)));
 			body.Children.Add(phone);
 			body.Children.Add(new TextBlock { Text = L.T("No apps here yet"), FontSize = 15, FontWeight = FontWeights.SemiBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 14, 0, 0) });
 			body.Children.Add(new TextBlock { Text = appsV.CanUpload ? L.T("Upload your own APK and install it on any of your phones in one go.")
@@ -269,7 +269,7 @@ public partial class MainWindow : FluentWindow   {
 		}
 		// Borderless app icon, same weight as a Library file's glyph.
 		var icon = new Border { Width = 34, Height = 34, CornerRadius = new CornerRadius(9), Background = (WpfBrush)FindResource("Control"), Margin = new Thickness(0, 0, 12, 0) };
-		icon.Child = Glyph("\uE7B8", 14);
+		icon.Child = G("\uE7B8", 14);
 		DockPanel.SetDock(icon, Dock.Left); d.Children.Add(icon);
 		var txt = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
 		txt.Children.Add(new TextBlock { Text = a.Name, FontSize = 13.5, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = a.Name });
@@ -281,5 +281,12 @@ public partial class MainWindow : FluentWindow   {
 		row.Cursor = Cursors.Hand;
 		return row;
 	}
+
+	// One phone of the empty state's outline: a rounded frame at x, w wide, faded to opacity, with
+	// what it shows inside.
+	Border Bar(double x, double w, double opacity, UIElement? child = null) => new() {
+		Width = w, Height = w + 8, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom,
+		Margin = new Thickness(x, 0, 0, 0), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1.5), Opacity = opacity,
+		BorderBrush = (WpfBrush)FindResource("PaneStroke"), Background = (WpfBrush)FindResource("Control"), Child = child };
 }
 }

@@ -57,7 +57,7 @@ public partial class MainWindow {
         return boxes.Where(c => c.Box.IsChecked == true).Select(c => c.Value).ToList();
     }
 
-    async Task<(int Ok, int Fail, string Why)> PushMany(IList<int> ids, IList<string> exts, string verb)
+    async Task<(int Done, int Fail, string Note)> PushMany(IList<int> ids, IList<string> exts, string verb)
     {
         // n counts every id and extension pair. For example, 3 ids and 2 extensions give 6 pushes.
         int done = 0, ok = 0, bad = 0, n = ids.Count * exts.Count;
@@ -75,7 +75,7 @@ public partial class MainWindow {
             await sem.WaitAsync();
             tasks.Add(Task.Run(async () =>
             {
-                try { var r = await Cab.PushCopy(j.Id, j.Ext); ok += r.Ok; bad += r.Fail; why = r.Why; }
+                try { var r = await Cab.LibPush(j.Id, j.Ext); ok += r.Ok ? 1 : 0; bad += r.Ok ? 0 : 1; why = r.Err; }
                 finally
                 {
                     sem.Release();
@@ -315,7 +315,7 @@ public partial class MainWindow {
                 pop!.Close();
                 // This folder value is handed to the manager. The callback's id becomes the new
                 // filter and reloads the library.
-                int folder = libFolder > 0 && libFolder < lib.Folders.Count ? libFolder : 0;
+                int folder = lib.Folders.Any(f => f.Id == libFolder) ? libFolder : 0;
                 FolderManager(true, folder, id =>
                 { libFolder = id; _ = RenderLibrary(); Toast(L.T("Folders changed."), true); });
             }));
@@ -364,5 +364,81 @@ public partial class MainWindow {
         System.Windows.Automation.AutomationProperties.SetName(but, L.T("Storage"));
         but.Click += LibUsage_Click;
         return but;
+    }
+
+    // One line of a checklist: the label, and a faint figure at its right; the "All" line reads bold.
+    CheckBox xg(string label, string size, bool all)
+    {
+        var line = new DockPanel { LastChildFill = true };
+        var right = new TextBlock { Text = size, FontSize = 12.5, Foreground = Faint, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+        DockPanel.SetDock(right, Dock.Right);
+        line.Children.Add(right);
+        line.Children.Add(new TextBlock { Text = label, FontSize = 13.5, FontWeight = all ? FontWeights.SemiBold : FontWeights.Normal, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
+        return new CheckBox { Content = line, HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(8, 0, 0, 0), Margin = new Thickness(0, 6, 0, 6) };
+    }
+
+    // A toolbar button's dropdown: a borderless window just under the button (its right edges
+    // lined up when alignRight), gone when it loses the focus or Close is called.
+    Window BarPop(System.Windows.Controls.Button anchor, UIElement content, double width, bool alignRight = false)
+    {
+        var at = anchor.PointToScreen(new Point(alignRight ? anchor.ActualWidth : 0, anchor.ActualHeight + 6));
+        if (PresentationSource.FromVisual(anchor)?.CompositionTarget is { } ct) at = ct.TransformFromDevice.Transform(at);
+        var pop = new Window
+        {
+            Owner = this, WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent,
+            ShowInTaskbar = false, ResizeMode = ResizeMode.NoResize, SizeToContent = SizeToContent.Height, Width = width,
+            Left = alignRight ? at.X - width : at.X, Top = at.Y,
+            Content = new Border
+            {
+                Child = content, Padding = new Thickness(6), CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(1),
+                Background = (Brush)FindResource("Pane"), BorderBrush = (Brush)FindResource("PaneStroke"),
+            },
+        };
+        bool closing = false;
+        pop.Closing += (_, _) => closing = true;
+        pop.Deactivated += (_, _) => { if (!closing) pop.Close(); };
+        pop.Show();
+        return pop;
+    }
+
+    /// The folders: pick the one to browse (folder is picked first), and with edit a folder is
+    /// renamed or deleted, or a new one added, each after the manager closes.
+    async void FolderManager(bool edit, int folder, Action<int> changed)
+    {
+        if (lib is null) return;
+        var box = new StackPanel { Width = 400 };
+        var opts = new List<(RadioButton Rb, int Id)>();
+        System.Windows.Controls.Button tool(string glyph, string tip, Action act, bool danger = false)
+        {
+            var b = new System.Windows.Controls.Button { Style = (Style)FindResource("Subtle"), Content = G(glyph, 12, danger ? Brushes2.Red : Muted), Width = 28, Height = 28, Padding = new Thickness(0), ToolTip = tip };
+            b.Click += (_, _) => { CloseDialog(false); act(); };
+            return b;
+        }
+        void line(string name, int id)
+        {
+            var rb = new RadioButton { Style = (Style)FindResource("Choice"), Content = name, GroupName = "fm", IsChecked = id == folder, VerticalAlignment = VerticalAlignment.Center };
+            opts.Add((rb, id));
+            var row = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
+            if (edit && id != 0)
+            {
+                var acts = new StackPanel { Orientation = Orientation.Horizontal };
+                acts.Children.Add(tool("\uE70F", L.T("Rename"), () => _ = LibFolderRename(id, name)));
+                acts.Children.Add(tool("\uE74D", L.T("Delete"), () => _ = LibFolderDelete(id, name), true));
+                DockPanel.SetDock(acts, Dock.Right);
+                row.Children.Add(acts);
+            }
+            row.Children.Add(rb);
+            box.Children.Add(row);
+        }
+        line(L.T("All files"), 0);
+        foreach (var (id, name, _) in lib.Folders) line(name, id);
+        if (edit)
+        {
+            var add = BarButton("\uE710", L.T("New folder"), false, (_, _) => { CloseDialog(false); _ = LibFolderAdd(); });
+            add.HorizontalAlignment = HorizontalAlignment.Left;
+            box.Children.Add(add);
+        }
+        if (!await Dialog(L.T("Folders"), box, L.T("Open"), "Cancel")) return;
+        changed(opts.FirstOrDefault(o => o.Rb.IsChecked == true).Id);
     }
 }

@@ -300,4 +300,268 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         // Spreading gives phones proxies, so the device list is reloaded as well.
         if (a == "spread") RefreshDevices(true);
     }
+
+    // ── the network pane: the page as last loaded, its toolbar parts and the table under them
+    NetView? net;
+    DockPanel? netBar;
+    StackPanel? netLeft, netRight, netBatch, netTable;
+    Border? netSearch;
+    TextBlock? netSelText;
+    static readonly Brush NetRowSel = Brushes2.Make(0x26, 0x26, 0x32);
+    FontFamily Ico => (FontFamily)FindResource("Glyphs");
+
+    // The columns the table can show: key, title, star width, shown by default. The name and the
+    // row's menu are always there.
+    static (string, string, double, bool)[] NetColDefs => new[]
+    {
+        ("type", L.T("Type"), 1.0, true), ("loc", L.T("Location"), 1.3, true), ("addr", L.T("Address"), 1.6, false),
+        ("devices", L.T("Devices"), 0.8, true), ("status", L.T("Status"), 1.1, true), ("traffic", L.T("Traffic"), 0.9, false),
+        ("price", L.T("Price"), 1.0, false), ("group", L.T("Group"), 1.0, false), ("added", L.T("Added"), 0.9, false),
+    };
+
+    // The saved columns; none saved means the default ones.
+    List<string> NetColsOn() => S.NetCols.Length > 0
+        ? S.NetCols.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList()
+        : NetColDefs.Where(d => d.Item4).Select(d => d.Item1).ToList();
+
+    async Task RenderNetwork()
+    {
+        if (!Account.SignedIn) { ViewNetwork.Children.Clear(); ViewNetwork.Children.Add(Loading(L.T("Sign in to see your network."))); return; }
+        // The old page stays up while it reloads; the first load says it is loading.
+        if (net is null) { ViewNetwork.Children.Clear(); ViewNetwork.Children.Add(Loading("Loading…")); }
+        NetView? got;
+        try { got = await Cab.Network(); }
+        catch (Exception ex) { ViewNetwork.Children.Clear(); ViewNetwork.Children.Add(Loading(L.T("Network: {0}", ex.Message))); return; }
+        if (view != "network") return;   // the user switched away while this was loading
+        ViewNetwork.Children.Clear();
+        net = got;
+        if (net is null) { ViewNetwork.Children.Add(Loading(L.T("The network lives in your Ixvanor account - sign in with it to see it."))); return; }
+        var page = new StackPanel { Margin = new Thickness(0, 0, 0, 24) };
+        page.Children.Add(NetCards(net.Cards));
+        page.Children.Add(NetFilters());
+        page.Children.Add(netTable = new StackPanel());
+        ViewNetwork.Children.Add(new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        RenderNetTable();
+    }
+
+    // The rows the filters and the search let through, in the columns that are on.
+    void RenderNetTable()
+    {
+        if (netTable is null || net is null) return;
+        netTable.Children.Clear();
+        var q = netQ.Trim();
+        netShown = net.Rows.Where(r =>
+            (netGrp.Length == 0 || (netGrp == "__none" ? r.Group.Length == 0 : string.Equals(r.Group, netGrp, StringComparison.OrdinalIgnoreCase)))
+            && (netSrc.Length == 0 || (netSrc == "own") == r.Own)
+            && (netCc.Length == 0 || netCc.Split(',').Contains(r.Country))
+            && (netSt.Length == 0 || r.StatusCode == netSt)
+            && (netUse.Length == 0 || (netUse == "1") == (r.DevicesCount > 0))
+            && (q.Length == 0 || r.Name.Contains(q, StringComparison.OrdinalIgnoreCase) || r.Address.Contains(q, StringComparison.OrdinalIgnoreCase)))
+            .ToList();
+        var on = NetColsOn();
+        netDefs = NetColDefs.Where(d => on.Contains(d.Item1)).ToList();
+        netWidths = new[] { new GridLength(BarH), new GridLength(2.2, GridUnitType.Star) }
+            .Concat(netDefs.Select(d => new GridLength(d.Item3, GridUnitType.Star))).Append(new GridLength(48)).ToArray();
+        UIElement text(string t) => Cell(t.Length > 0 ? t : "—", t.Length > 0 ? TextBrush : Faint, 13);
+
+        var body = new StackPanel();
+        netTable.Children.Add(new Border { CornerRadius = new CornerRadius(14), Background = NetPanelBg, BorderBrush = (Brush)FindResource("PaneStroke"), BorderThickness = new Thickness(1), ClipToBounds = true, Child = body });
+        var head = RowGrid(netWidths);
+        var shown = netShown;
+        bool all = shown.Count > 0 && shown.All(r => netSel.Contains(r.Id));
+        Put(head, 0, NetCheck("NetSelAll", L.T("Select all"), () => all, () =>
+        {
+            if (all) netSel.ExceptWith(shown.Select(r => r.Id)); else netSel.UnionWith(shown.Select(r => r.Id));
+            NetSelPaint();
+            RenderNetTable();
+        }));
+        Put(head, 1, ColTh(L.T("Name")));
+        for (int i = 0; i < netDefs.Count; i++) Put(head, i + 2, ColTh(netDefs[i].Item2));
+        body.Children.Add(TableHead(head));
+        if (shown.Count == 0)
+            body.Children.Add(new Border { Padding = new Thickness(16, 22, 16, 22), Child = new TextBlock { Text = net.Rows.Count == 0 ? L.T("No proxies yet - add one to use it on your phones.") : L.T("Nothing matches the filters."), Foreground = Faint, FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center } });
+        for (int n = 0; n < shown.Count; n++)
+        {
+            var r = shown[n];
+            var g = RowGrid(netWidths);
+            Put(g, 0, NetCheck("NetPick_" + r.Id, L.T("Select {0}", r.Name), () => netSel.Contains(r.Id), () => NetToggle(r.Id)));
+            var name = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+            name.Children.Add(new TextBlock { Text = r.Name, FontSize = 14, FontWeight = FontWeights.Medium, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = r.Name });
+            if (r.Kind.Length > 0) name.Children.Add(new TextBlock { Text = r.Kind, FontSize = 11.5, Foreground = Faint, TextTrimming = TextTrimming.CharacterEllipsis });
+            Put(g, 1, name);
+            for (int i = 0; i < netDefs.Count; i++)
+                Put(g, i + 2, netDefs[i].Item1 switch
+                {
+                    "loc" => NetLocCell(r),
+                    "devices" => NetDevCell(r),
+                    "status" => NetStatusCell(r),
+                    "type" => text(r.TypeLabel),
+                    "addr" => text(r.Address),
+                    "traffic" => text(r.TrafficText),
+                    "price" => text(r.PriceText),
+                    "group" => text(r.Group),
+                    _ => text(DateTime.TryParse(r.Added, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var at) ? TaskAgo(at) : r.Added),
+                });
+            Put(g, netDefs.Count + 2, MoreBtn(() => NetMenu(r)));
+            var row = new Border
+            {
+                Child = g, Cursor = Cursors.Hand, Padding = RowPad, Background = netSel.Contains(r.Id) ? NetRowSel : Brushes.Transparent,
+                BorderBrush = (Brush)FindResource("Hair"), BorderThickness = new Thickness(0, 0, 0, n == shown.Count - 1 ? 0 : 1),
+            };
+            AutomationProperties.SetAutomationId(row, "NetRow_" + r.Id);
+            // A selected row keeps its own background under the pointer.
+            row.MouseEnter += (_, _) => { if (!netSel.Contains(r.Id)) row.Background = NetRowHover; };
+            row.MouseLeave += (_, _) => row.Background = netSel.Contains(r.Id) ? NetRowSel : Brushes.Transparent;
+            row.MouseLeftButtonUp += (_, _) => NetToggle(r.Id);
+            row.MouseRightButtonUp += (_, e) => { var m = NetMenu(r); m.PlacementTarget = row; m.IsOpen = true; e.Handled = true; };
+            body.Children.Add(row);
+        }
+    }
+
+    // A row's selection flips; the Actions button follows.
+    void NetToggle(int id)
+    {
+        if (!netSel.Remove(id)) netSel.Add(id);
+        NetSelPaint();
+        RenderNetTable();
+    }
+
+    static Brush NetStatusBrush(string code) => code switch
+    {
+        "active" => Brushes2.Green,
+        "nodata" or "new" => Brushes2.Amber,
+        "offline" or "expired" => Brushes2.Red,
+        _ => Brushes2.Gray,
+    };
+
+    // A tick box in a table or a list: it reads its state from on and flips it with toggle.
+    Border NetCheck(string id, string name, Func<bool> on, Action toggle)
+    {
+        var cb = new Border
+        {
+            Width = 18, Height = 18, CornerRadius = new CornerRadius(5), BorderThickness = new Thickness(1.5),
+            HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center, Cursor = Cursors.Hand,
+            Child = new TextBlock
+            {
+                Text = "\uE73E", FontFamily = Ico, FontSize = 11, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(20, 20, 28)),
+                HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+            },
+        };
+        AutomationProperties.SetAutomationId(cb, id);
+        AutomationProperties.SetName(cb, name);
+        CheckPaint(cb, on(), false);
+        cb.MouseEnter += (_, _) => CheckPaint(cb, on(), true);
+        cb.MouseLeave += (_, _) => CheckPaint(cb, on(), false);
+        // Handled, so the row under the box does not flip it back.
+        cb.MouseLeftButtonUp += (_, e) => { e.Handled = true; toggle(); CheckPaint(cb, on(), true); };
+        return cb;
+    }
+
+    // A menu line: the text, then a fainter note after it.
+    static TextBlock ComboText(string text, string note)
+    {
+        var t = new TextBlock();
+        t.Inlines.Add(new Run(text));
+        t.Inlines.Add(new Run(note) { Foreground = Faint });
+        return t;
+    }
+
+    // The traffic of the Ixvanor Network: what is left and used, and where to buy more.
+    void NetUsageMenu(Button anchor)
+    {
+        if (net is null) return;
+        var menu = new ContextMenu { PlacementTarget = anchor, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom, VerticalOffset = 6 };
+        menu.Items.Add(new MenuItem { Header = ComboText(L.T("Left") + "    ", net.UseLeft.Length > 0 ? net.UseLeft : "—"), IsEnabled = false });
+        menu.Items.Add(new MenuItem { Header = ComboText(L.T("Used") + "    ", (net.UseUsed.Length > 0 ? net.UseUsed : "—") + " · " + net.UsePct + "%"), IsEnabled = false });
+        if (net.BuyUrl.Length > 0)
+        {
+            var link = net.BuyUrl.StartsWith("/") ? "https://ixvanor.com" + net.BuyUrl : net.BuyUrl;
+            menu.Items.Add(new Separator());
+            menu.Items.Add(IconItem("\uE719", L.T("Buy traffic"), () => OpenUrl(link)));
+        }
+        menu.IsOpen = true;
+    }
+
+    // The selected proxies go into one group; an empty name takes them out of theirs.
+    async void NetGroupDialog()
+    {
+        var grp = await AskName(netSel.Count == 1 ? L.T("Group the proxy") : L.T("Group {0} proxies", netSel.Count), "", L.T("Save"));
+        if (grp is null) return;
+        await NetBulk("group", grp, L.T("Grouping…"));
+    }
+
+    // Which columns the table shows: a line each, ticked when on, and a way back to the defaults.
+    void NetColumnsMenu(Button anchor)
+    {
+        var rows = new List<(Border, string)>();
+        var stack = new StackPanel();
+        foreach (var d in NetColDefs)
+        {
+            var key = d.Item1;
+            var row = PickRow(d.Item2, false, () => NetColOn(key), () => ToggleNetCol(key, rows), null);
+            rows.Add((row, key));
+            stack.Children.Add(row);
+        }
+        stack.Children.Add(LibPopSep());
+        stack.Children.Add(LibPopLine(L.T("Default columns"), false, () => ResetNetCols(rows), "\uE777"));
+        BarPop(anchor, stack, 240, true);
+    }
+
+    // The add-proxy form's pieces: a field's title, and two columns with a gap between them.
+    static TextBlock FormLabel(string text, double top) => new()
+    {
+        Text = text, FontSize = 12.5, Foreground = Muted, Margin = new Thickness(0, top, 0, 6),
+    };
+
+    static Grid FormGrid()
+    {
+        var g = new Grid { Margin = new Thickness(0, 0, 0, 2) };
+        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });
+        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        return g;
+    }
+
+    /// Phones to tick, those in cur ticked already. Returns the ticked names, or null if the
+    /// dialog is backed out of; with many false, ticking one phone unticks the others.
+    async Task<List<string>?> PickDevices(string title, string ok, List<string> cur, bool many)
+    {
+        var panel = new StackPanel { Width = 440 };
+        var boxes = new List<(CheckBox Box, string Name)>();
+        // A phone in cur that the list doesn't know (yet) is still offered, so it isn't dropped unseen.
+        var phones = Api.Devices.Select(d => (d.Name, d.Title, d.Spec))
+            .Concat(cur.Where(n => Api.Devices.All(d => d.Name != n)).Select(n => (n, n, "")));
+        foreach (var (name, label, spec) in phones)
+        {
+            var box = xg(label, spec, false);
+            box.IsChecked = cur.Contains(name);
+            if (!many) box.Checked += (_, _) => { foreach (var b in boxes) if (b.Box != box) b.Box.IsChecked = false; };
+            boxes.Add((box, name));
+            panel.Children.Add(box);
+        }
+        if (boxes.Count == 0) panel.Children.Add(Loading(L.T("No phones yet.")));
+        var scroll = new ScrollViewer { Content = panel, MaxHeight = 380, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        if (!await Dialog(title, scroll, ok, "Cancel")) return null;
+        return boxes.Where(b => b.Box.IsChecked == true).Select(b => b.Name).ToList();
+    }
+
+    // One line of a tick list: the box, the title and, for a phone, what it is. The line's Tag is
+    // its box, so a list can repaint the boxes when its picks change.
+    Border PickRow(string title, bool all, Func<bool> on, Action toggle, Device? d)
+    {
+        var cb = NetCheck("PickRow_" + (d?.Name ?? title), title, on, toggle);
+        cb.Margin = new Thickness(0, 0, 12, 0);
+        var dp = new DockPanel();
+        DockPanel.SetDock(cb, Dock.Left);
+        dp.Children.Add(cb);
+        var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        text.Children.Add(new TextBlock { Text = title, FontSize = 13, FontWeight = all ? FontWeights.SemiBold : FontWeights.Normal, Foreground = TextBrush, TextTrimming = TextTrimming.CharacterEllipsis });
+        if (d != null) text.Children.Add(new TextBlock { Text = d.Spec, FontSize = 11.5, Foreground = Faint, TextTrimming = TextTrimming.CharacterEllipsis });
+        dp.Children.Add(text);
+        var row = new Border { Child = dp, Tag = cb, CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 6, 8, 6), Background = Brushes.Transparent, Cursor = Cursors.Hand };
+        row.MouseEnter += (_, _) => { row.Background = AppHover; CheckPaint(cb, on(), true); };
+        row.MouseLeave += (_, _) => { row.Background = Brushes.Transparent; CheckPaint(cb, on(), false); };
+        row.MouseLeftButtonUp += (_, _) => { toggle(); CheckPaint(cb, on(), true); };
+        return row;
+    }
 }

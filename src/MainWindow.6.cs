@@ -397,7 +397,7 @@ public partial class MainWindow
             ? apk ? L.T("Install {0}", files[0].Name) : L.T("Send {0}", files[0].Name)
             : L.T("Send {0} files", files.Count);
         var picked = await PickList(title, apk ? L.T("Install") : L.T("Send"), L.T("All phones"),
-            lib.Phones.Select(p => (p.Serial, p.Model, "")).ToList(), preselectAll: true);
+            lib.Phones.Select(p => (p.Serial, p.Model, "")).ToList(), checkFirstIfOne: true);
         if (picked is null || picked.Count == 0) return;
         var (done, errs, why) = await PushMany(ids, picked, apk ? L.T("Installing") : L.T("Sending"));
         Toast(errs == 0
@@ -491,5 +491,27 @@ public partial class MainWindow
         var act = await Cab.LibAct("folder_rename", ("id", id.ToString()), ("name", now));
         if (!act.Ok) Toast(act.Err, true);
         await RenderLibrary();
+    }
+
+    // ── the library table: its rows' container, the narrow layout, and the selection's floating bar
+    StackPanel? libTable;
+    bool libNarrow;
+    Border? libFloat;
+    TextBlock? libFloatN;
+    const string PlayGlyph = "\uE768";
+
+    // The files ticked in the table.
+    List<LibFile> xq() => lib?.Files.Where(f => libSel.Contains(f.Id)).ToList() ?? new();
+
+    // One action of the floating bar: its glyph and label; a dangerous one reads in red.
+    Button xp(string id, string glyph, string label, Action act, bool danger)
+    {
+        var body = new StackPanel { Orientation = Orientation.Horizontal };
+        body.Children.Add(G(glyph, 12, danger ? Brushes2.Red : Muted));
+        body.Children.Add(new TextBlock { Text = label, FontSize = 13, Foreground = danger ? Brushes2.Red : TextBrush, Margin = new(7, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
+        var b = new Button { Style = (Style)FindResource("Subtle"), Content = body, Height = 30, Padding = new(10, 0, 10, 0) };
+        AutomationProperties.SetAutomationId(b, id);
+        b.Click += (_, _) => act();
+        return b;
     }
 }

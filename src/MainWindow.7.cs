@@ -33,7 +33,7 @@ public partial class MainWindow
         // The picker allows several targets and starts with all running devices on offer; a null
         // or empty result means the user backed out.
         var targets = await PickList(L.T("Install {0}", name), L.T("Install"),
-            L.T("All running devices"), appsV.Targets.Select(t => (t.Name, t.Sub, t.Tag)).ToList(), true);
+            L.T("All running devices"), appsV.Targets.Select(t => (t.token, t.Sub, t.Tag)).ToList(), true);
         if (targets == null || targets.Count == 0) return;
         var r = await PushMany(new[] { id }, targets, L.T("Installing"));
         // On any failure the toast shows the done and total counts plus the first note and is

@@ -28,7 +28,7 @@ public sealed class NetRow
     public string StatusCode = "", StatusWord = "", StatusTip = "";
     public string RotateHint = "";
     public string Added = "";
-    public List<(string label, string mac)> Devices = new();
+    public List<(string Id, string Title)> Devices = new();
     public List<string> Actions = new();
 }
 
@@ -62,9 +62,9 @@ public sealed class LibView
     public int Pct;
     public bool Locked, CanUpload, CanBuy;
     public List<LibFile> Files = new();
-    public List<(int id, string name, int count)> Folders = new();
-    public List<(string carrier, string phone, string bootState)> Phones = new();
-    public List<(string kind, string title, List<string> on, long bytes, string skip)> Kinds = new();
+    public List<(int Id, string Name, int Count)> Folders = new();
+    public List<(string Serial, string Model, string Phone)> Phones = new();
+    public List<(string Kind, string Label, List<string> Exts, long Max, string MaxText)> Kinds = new();
     public Dictionary<string, int> Counts = new();
     public List<(int id, int tags, string name)> Packs = new();
     public string Accept = "", UsedText = "", LimitText = "", FreeText = "";
@@ -75,8 +75,8 @@ public sealed class AppsView
 {
     public bool Locked, CanUpload;
     public long Max;
-    public List<(int id, string source, string pkg)> Mine = new();
-    public List<(string manifest, string kind, string label, string variant)> Targets = new();
+    public List<(int Id, string Name, string SizeText)> Mine = new();
+    public List<(string token, string Sub, string Tag, string box)> Targets = new();
     public string MaxText = "";
 }
 
