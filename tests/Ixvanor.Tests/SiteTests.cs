@@ -77,7 +77,7 @@ public class SiteTests
     {
         if ((await Cab.AppsList())!.Targets.Count == 0) await NewPhone("Runner");
         var t = (await Cab.AppsList())!.Targets[0];
-        return (t.manifest, t.variant);
+        return (t.token, t.box);
     }
 
     [Fact]
@@ -174,7 +174,7 @@ public class SiteTests
         var (ext, name) = await RunningPhone();
         byte[] apk = [80, 75, 3, 4, 9];
         var id = (await Cab.LibUpload(TempFile("Notes.apk", apk), 0, null)).Json!.Value.GetProperty("ids")[0].GetInt32();
-        Assert.Contains((await Cab.AppsList())!.Mine, m => m.id == id);
+        Assert.Contains((await Cab.AppsList())!.Mine, m => m.Id == id);
         Assert.True((await Cab.ApkAppAsync(ext, id)).Ok);
         var wall = (await Cab.WallApps([name], true))!;
         var app = wall.Apps.Single(a => a.title == "Notes.apk");
@@ -199,7 +199,7 @@ public class SiteTests
         Assert.True(v.Android.Single(o => o.Value == "15").Locked);
         var before = (await Cab.Dashboard("7d"))!.Devices;
         var ext = await NewPhone("Test phone");
-        Assert.Contains((await Cab.AppsList())!.Targets, t => t.manifest == ext && t.kind == "Test phone");
+        Assert.Contains((await Cab.AppsList())!.Targets, t => t.token == ext && t.Sub == "Test phone");
         await Api.LoadDevices();
         Assert.Contains(Api.Devices, x => x.Label == "Test phone" && x.Running);
         var d = (await Cab.Dashboard("30d"))!;
