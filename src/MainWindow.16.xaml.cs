@@ -252,14 +252,6 @@ public partial class MainWindow : FluentWindow
         pk.on = on; pk.go = go; pk.count = count; pk.rows = rows;
         Border? allRow = null;
 
-        void Sync()
-        {
-            go.Content = L.T("Install");
-            // Install stays disabled until at least one device is chosen.
-            go.IsEnabled = on.Count > 0;
-            count.Text = pool.Count > 0 ? on.Count + " / " + pool.Count : "";
-        }
-
         if (pool.Count > 0)
         {
             var list = new StackPanel();
@@ -267,12 +259,7 @@ public partial class MainWindow : FluentWindow
             {
                 // Select all appears only for two or more devices. It clears when everything is
                 // already chosen and selects all otherwise.
-                allRow = PickRow(L.T("Select all"), true, pk.AllOn, () =>
-                {
-                    if (on.Count == pool.Count) on.Clear();
-                    else on.UnionWith(pool.Select(d => d.Name));
-                    Sync();
-                }, null);
+                allRow = pk.allRow = PickRow(L.T("Select all"), true, pk.AllOn, pk.ToggleAll, null);
                 allRow.Margin = new Thickness(4, 4, 4, 4);
                 list.Children.Add(allRow);
                 list.Children.Add(new Border { Height = 1, Background = (Brush)FindResource("Hair") });
@@ -283,11 +270,8 @@ public partial class MainWindow : FluentWindow
             foreach (var d in pool)
             {
                 var n = d.Name;
-                var row = PickRow(d.Title, false, new lb { n = n, picker = pk }.IsOn, () =>
-                {
-                    if (!on.Remove(n)) on.Add(n);
-                    Sync();
-                }, d);
+                var pr = new lb { n = n, picker = pk };
+                var row = PickRow(d.Title, false, pr.IsOn, pr.Toggle, d);
                 rows.Add((row, n));
                 items.Children.Add(row);
             }
@@ -321,7 +305,8 @@ public partial class MainWindow : FluentWindow
         foot.Children.Add(btns);
         foot.Children.Add(count);
         pick.Children.Add(foot);
-        Sync();
+        // Every pick repaints the boxes, the button (disabled until a device is chosen) and the count.
+        pk.paint();
         main.Visibility = Visibility.Collapsed;
         pick.Visibility = Visibility.Visible;
     }

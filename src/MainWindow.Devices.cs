@@ -320,8 +320,8 @@ public partial class MainWindow
         if (v.Mine.Count == 0) { Toast(L.T("No apps yet - upload an APK in Apps"), false); ShowView("apps"); return; }
         // A phone with no target entry gives a default tuple with a null token, which is treated
         // the same as a phone that is not running.
-        var t = v.Targets.FirstOrDefault(x => x.variant == d.Name);
-        if (t.manifest == null) { Toast(L.T("Start the phone first - apps install on running phones"), true); return; }
+        var t = v.Targets.FirstOrDefault(x => x.box == d.Name);
+        if (t.token == null) { Toast(L.T("Start the phone first - apps install on running phones"), true); return; }
 
         var panel = new StackPanel { Width = 420 };
         var radios = new List<(RadioButton b, int id, string name)>();
@@ -341,7 +341,7 @@ public partial class MainWindow
         if (pick.b == null || pick.id <= 0) return;
         Toast(L.T("Installing…"), false);
         // The push uses the phone's own target token, not any account credential held here.
-        var r = await Cab.LibPush(pick.id, t.manifest);
+        var r = await Cab.LibPush(pick.id, t.token);
         Toast(r.Ok ? L.T("{0} is installed on {1}", pick.name, d.Title) : L.T("Could not install: {0}", r.Err), !r.Ok);
     }
 
