@@ -7,7 +7,7 @@ public static partial class Site
     /// <summary>What the library takes: kind, label, extensions, largest file.</summary>
     static readonly (string K, string Label, string[] Exts, long Max)[] Kinds =
     {
-        ("photo", "Photos", ["jpg", "jpeg", "png", "gif", "webp"], 20L << 20),
+        ("image", "Photos", ["jpg", "jpeg", "png", "gif", "webp"], 20L << 20),
         ("video", "Videos", ["mp4", "mov", "webm"], 500L << 20),
         ("doc", "Documents", ["pdf", "txt", "csv", "docx", "xlsx"], 50L << 20),
         ("apk", "Apps", ["apk"], 300L << 20),
@@ -24,7 +24,7 @@ public static partial class Site
                 if (prev is { } id)
                 {
                     var f = st.Files.FirstOrDefault(x => x.Id == id);
-                    return f is { Kind: "photo" } ? Results.Bytes(f.Bytes, "image/" + (f.Ext == "jpg" ? "jpeg" : f.Ext)) : Results.NotFound();
+                    return f is { Kind: "image" } ? Results.Bytes(f.Bytes, "image/" + (f.Ext == "jpg" ? "jpeg" : f.Ext)) : Results.NotFound();
                 }
                 if (mjob != null) return Job(st, use ?? 0);
                 return J(Library(st));
@@ -116,7 +116,7 @@ public static partial class Site
             {
                 id = f.Id, kind = f.Kind, kind_label = Kinds.First(k => k.K == f.Kind).Label, title = Path.GetFileNameWithoutExtension(f.Name),
                 name = f.Name, ext = f.Ext, size = Size(f.Bytes.Length), bytes = f.Bytes.LongLength, folder = f.Folder,
-                prev = f.Kind == "photo", on = f.On, on_text = f.On.Count == 0 ? "" : string.Join(", ", f.On),
+                prev = f.Kind == "image", on = f.On, on_text = f.On.Count == 0 ? "" : string.Join(", ", f.On),
                 source_text = "Uploaded", created = Iso(f.Created),
             }),
             folders = st.Folders.Select(d => new { id = d.Id, name = d.Name, n = st.Files.Count(f => f.Folder == d.Id) }),

@@ -109,9 +109,9 @@ public static partial class Site
                 actions = new[] { "use", "check", "edit", "delete" }.Concat(p.RotateUrl.Length > 0 || p.Source != "own" ? ["rotate"] : Array.Empty<string>()),
                 status = p.Status switch
                 {
-                    "down" => new { code = "down", word = "Down", tip = "The last check could not reach it", rank = 0 },
-                    "ok" => new { code = "ok", word = p.Devices.Count > 0 ? "In use" : "Up", tip = p.Ip, rank = 2 },
-                    _ => new { code = "unchecked", word = "Not checked", tip = "Check it to see if it is up", rank = 1 },
+                    "down" => new { code = "offline", word = "Down", tip = "The last check could not reach it", rank = 0 },
+                    "ok" => new { code = "active", word = p.Devices.Count > 0 ? "In use" : "Up", tip = p.Ip, rank = 2 },
+                    _ => new { code = "new", word = "Not checked", tip = "Check it to see if it is up", rank = 1 },
                 },
                 devices = p.Devices.Select(n => new { name = n, label = TitleOf(st, n) }),
             }),
@@ -124,7 +124,7 @@ public static partial class Site
             add = new
             {
                 types = State.ExitTypes.Select(t => new { code = t, label = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(t) }),
-                countries = State.ExitCountries.Select(c => new { code = c.Key, name = c.Value }),
+                countries = State.ExitCountries.Select(c => new { code = c.Key.ToLowerInvariant(), name = c.Value }),
             },
         };
     }

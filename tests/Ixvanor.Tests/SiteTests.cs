@@ -153,7 +153,7 @@ public class SiteTests
         byte[] png = [137, 80, 78, 71, 1, 2, 3];
         var id = (await Cab.LibUpload(TempFile("a.png", png), folder, null)).Json!.Value.GetProperty("ids")[0].GetInt32();
         var f = (await Cab.Library())!.Files.Single(x => x.Id == id);
-        Assert.Equal((folder, "photo", true), (f.Folder, f.Kind, f.Prev));
+        Assert.Equal((folder, "image", true), (f.Folder, f.Kind, f.Prev));
         Assert.Equal(png, await Cab.LibPreview(id));
         Assert.True((await Cab.LibAct("move", ("ids", id.ToString()), ("folder", "0"))).Ok);
         Assert.True((await Cab.LibPush(id, ext)).Ok);
@@ -233,7 +233,7 @@ public class SiteTests
         // Nothing listens on port 9 here: the proxy's check finds it down.
         var id = (await Cab.ProxyAddOwn("127.0.0.1:9", "static", "", "Office line")).Json!.Value.GetProperty("id").GetInt32();
         var row = (await Cab.Network())!.Rows.Single(r => r.Id == id);
-        Assert.Equal(("own", "Office line", "down"), (row.Source, row.Name, row.StatusCode));
+        Assert.Equal(("own", "Office line", "offline"), (row.Source, row.Name, row.StatusCode));
         Assert.True((await Cab.NetBulk("group", [id], "Office")).ok);
         Assert.Equal("Office", (await Cab.Network())!.Rows.Single(r => r.Id == id).Group);
         Assert.True((await Cab.NetBulk("delete", [id], null)).ok);
