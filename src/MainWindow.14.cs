@@ -17,7 +17,7 @@ public partial class MainWindow
 {
 	sealed partial class ks
 	{
-		async Task GoUploads(IEnumerable<string> files)
+		internal async Task GoUploads(IEnumerable<string> files)
 		{
 			if (v == null || !v.CanUpload) return;
 			foreach (var f in files)
@@ -257,6 +257,18 @@ public partial class MainWindow
 		public string dev;
 
 		internal bool IsOther(string n) => n != dev;
+	}
+
+	// What the chat menu may offer: a fork is a copy made here, so it needs nothing of the server.
+	sealed record ChatApi(bool CanFork);
+	readonly ChatApi api = new(true);
+
+	// A chat menu entry with its shortcut key beside it; a dangerous one reads in red.
+	MenuItem abq(string header, string key, System.Action act, bool danger)
+	{
+		var m = Item(header, act, danger);
+		m.InputGestureText = key;
+		return m;
 	}
 
 	void ChatMenuOpen(Chat c)
