@@ -96,7 +96,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     string updNote = "";
     readonly HashSet<string> wallSel = new();
     readonly Dictionary<string, System.Windows.Controls.Border> wallBusy = new();
-    readonly Dictionary<int, (bool, int, int, int, string)> appInst = new();
+    readonly Dictionary<int, (bool ins, int n, int done, int bad, string info)> appInst = new();
     readonly List<WallPlayer> wallPlayers = new();
     readonly Dictionary<string, FrameworkElement> wallScreens = new();
     readonly Dictionary<string, System.Windows.Controls.Border> wallCards = new();
@@ -361,7 +361,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     static string Money(int cents) => (cents < 0 ? "-" : "") + "$" + (Math.Abs(cents) / 100.0).ToString("0.00", CultureInfo.InvariantCulture);
 
     // ── account top-up
-    void OpenFunds_Click(object sender, RoutedEventArgs e) => FundsOpen("client_account", 0);
+    void OpenFunds_Click(object sender, RoutedEventArgs e) => OpenFunds("client_account", 0);
 
     // ── window + sidebar chrome ───────────────────────────────────
     void RestoreWindow()

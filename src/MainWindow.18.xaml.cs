@@ -136,6 +136,8 @@ namespace Ixvanor
             PaintSchedules();
         }
 
+        JsonElement? usageLast; // the usage as last answered
+
         // Fills the usage tab of the settings overlay.
         private async Task LoadUsage()
         {
@@ -332,7 +334,7 @@ namespace Ixvanor
                         break;
                     }
                     // mirror the gesture onto the other synced phones
-                    List<string> to = WallTargets().Where(t => t != dev).ToList();
+                    List<string> to = WallTargets().Where(new li { dev = dev }.IsOther).ToList();
                     if (to.Count == 0)
                     {
                         break;
