@@ -124,15 +124,6 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
     return b;
   }
 
-  // an outlined button that runs act; a dangerous one reads in red
-  private Button Outline(string text, Action act, bool danger = false)
-  {
-    var b = new Button { Style = (Style)FindResource("Outline"), Content = text, Margin = new Thickness(0, 0, 8, 0) };
-    if (danger) b.Foreground = Brushes2.Red;
-    b.Click += (_, _) => act();
-    return b;
-  }
-
   // 36px rounded badge holding a glyph
   private Border SetGlyph(string glyph) => new()
   {
