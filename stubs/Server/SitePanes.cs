@@ -187,7 +187,7 @@ public static partial class Site
             rows = rows.Skip((page - 1) * per).Take(per).Select(r => new
             {
                 id = r.Id, name = r.Title.Length > 0 ? r.Title : r.Task, dev = string.Join(", ", r.Devices.Select(d => TitleOf(st, d))),
-                task = r.Task, status = StatusOf(r), status_label = StatusOf(r) switch { "done" => "Done", "failed" => "Failed", "stopped" => "Stopped", _ => "Running" },
+                task = r.Task, status = StatusOf(r) is { Length: > 0 } ended ? ended : r.Status == "paused" ? "waiting" : "running", status_label = StatusOf(r) switch { "done" => "Done", "failed" => "Failed", "stopped" => "Stopped", _ => "Running" },
                 type = TypeOf(r), type_label = TypeOf(r) switch { "chat" => "Chat", "schedule" => "Schedule", _ => "Task" },
                 dur_text = Num(((r.Ended ?? DateTime.UtcNow) - r.Created).TotalMinutes) + " min", live = Phones.IsLive(r), at = Iso(r.Created),
             }),
@@ -220,7 +220,7 @@ public static partial class Site
     static readonly (string Key, string Icon, string Name, string At, string Task)[] Templates =
     {
         ("checkin", "calendar", "Daily check-in", "09:00", "Open the app and collect the daily reward"),
-        ("feed", "news", "Read the feed", "18:00", "Scroll the feed for five minutes and like two posts"),
+        ("feed", "heart", "Read the feed", "18:00", "Scroll the feed for five minutes and like two posts"),
         ("update", "sync", "Update apps", "03:00", "Open the Play Store and update all apps"),
     };
 
