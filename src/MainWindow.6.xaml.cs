@@ -38,7 +38,7 @@ public partial class MainWindow
     }
 
     // The schedule card: what should happen (name, task), when and on which days, optional minute lists.
-    private async Task EditSchedule(SchedCard ed, (string Key, string Icon, string Name, string Hint, string At, string Task)? tpl)
+    private async Task EditSchedule(SchedCard ed, (string Key, string Icon, string Name, string Hint, string At, string Task)? tpl = null)
     {
         // Signing in and having at least one phone are checked before any UI is built; without
         // phones the card would have nothing to target.
@@ -62,10 +62,10 @@ public partial class MainWindow
             // icon.
             string pick = iname;
             var mi = new MenuItem { Header = iname, Icon = G(glyph, 13, TextBrush) };
-            mi.Click += (_, _) => { ico = pick; icBtn.Content = G(SchedGlyph(pick), 15, TextBrush); };
+            mi.Click += (_, _) => { ico = pick; SchedIconShow(icBtn, pick); };
             icMenu.Items.Add(mi);
         }
-        icBtn.Click += (_, _) => { icMenu.PlacementTarget = icBtn; icMenu.IsOpen = true; };
+        icBtn.Click += (_, _) => SchedIconMenu(icBtn, icMenu);
         DockPanel.SetDock(icBtn, Dock.Left);
         head.Children.Add(icBtn);
         var name = new TextBox { Style = (Style)FindResource("Field"), Text = ed?.Name ?? tpl?.Name ?? "", VerticalContentAlignment = VerticalAlignment.Center,
@@ -153,11 +153,9 @@ public partial class MainWindow
                 });
             var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
                                            Margin = new Thickness(0, 14, 0, 0) };
-            actions.Children.Add(Outline(L.T("Run now"), async () => { await SchedAct("run", ed, L.T("Started"), L.T("Could not run it")); }));
-            actions.Children.Add(Outline(ed.Enabled ? L.T("Pause") : L.T("Turn on"),
-                async () => { await SchedAct(ed.Enabled ? "pause" : "resume", ed,
-                              ed.Enabled ? L.T("Paused") : L.T("Running again"), L.T("Could not save")); }));
-            actions.Children.Add(Outline(L.T("Delete"), async () => { await SchedDelete(ed); }, danger: true));
+            actions.Children.Add(SchedButton(L.T("Run now"), () => SchedRun(ed)));
+            actions.Children.Add(SchedButton(ed.Enabled ? L.T("Pause") : L.T("Turn on"), () => SchedToggle(ed)));
+            actions.Children.Add(SchedButton(L.T("Delete"), async () => { await SchedDelete(ed); }, danger: true));
             panel.Children.Add(actions);
         }
 
