@@ -473,9 +473,6 @@ public static class Cab
         return (B(root, "ok") ?? false, H(root, "error"));
     }
 
-    /// <summary>Installs an app of the library on a running phone, the phone named by its ext.</summary>
-    public static Task<Act> ApkAppAsync(string ext, int id) => LibPush(id, ext);
-
     /// <summary>
     /// Saves an app file of the site (a site path) to path; throws when it can't be had or, with a
     /// size given, is not that size.

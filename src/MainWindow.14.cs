@@ -259,9 +259,9 @@ public partial class MainWindow
 		internal bool IsOther(string n) => n != dev;
 	}
 
-	// What the chat menu may offer: a fork is a copy made here, so it needs nothing of the server.
-	sealed record ChatApi(bool CanFork);
-	readonly ChatApi api = new(true);
+	// What the chat menu may offer: a fork is saved in the chat home of the signed-in account.
+	sealed class ChatApi { public bool CanFork => Account.SignedIn; }
+	readonly ChatApi api = new();
 
 	// A chat menu entry with its shortcut key beside it; a dangerous one reads in red.
 	MenuItem abq(string header, string key, System.Action act, bool danger)

@@ -203,7 +203,7 @@ public partial class MainWindow : FluentWindow
         // Devices are installed two at a time; each pair finishes before the next pair starts.
         foreach (var part in dest.Chunk(2))
         {
-            var rs = await Task.WhenAll(part.Select(p => Cab.ApkAppAsync(p, id)));
+            var rs = await Task.WhenAll(part.Select(new kz { id = id }.Push));
             var x = appInst[id];
             appInst[id] = (true, x.n, x.done + rs.Count(r => r.Ok), x.bad + rs.Count(r => !r.Ok),
                 rs.FirstOrDefault(r => !r.Ok)?.Err is { Length: > 0 } e ? e : x.info);

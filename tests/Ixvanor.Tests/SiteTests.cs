@@ -175,7 +175,7 @@ public class SiteTests
         byte[] apk = [80, 75, 3, 4, 9];
         var id = (await Cab.LibUpload(TempFile("Notes.apk", apk), 0, null)).Json!.Value.GetProperty("ids")[0].GetInt32();
         Assert.Contains((await Cab.AppsList())!.Mine, m => m.Id == id);
-        Assert.True((await Cab.ApkAppAsync(ext, id)).Ok);
+        Assert.True((await Cab.LibPush(id, ext)).Ok);
         var wall = (await Cab.WallApps([name], true))!;
         var app = wall.Apps.Single(a => a.name == "Notes.apk");
         var mine = wall.Mine.Single(m => m.id == id);
