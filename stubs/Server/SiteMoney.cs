@@ -146,8 +146,8 @@ public static partial class Site
             },
             network = new
             {
-                label = "Network", value = "ixvanor", region = "us",
-                cards = new[] { new { code = "ixvanor", title = "Ixvanor Network", sub = "An exit in the country you pick" },
+                label = "Network", value = "cn", region = "us",
+                cards = new[] { new { code = "cn", title = "Ixvanor Network", sub = "An exit in the country you pick" },
                                 new { code = "custom", title = "Your proxy", sub = "host:port:user:password" },
                                 new { code = "off", title = "No proxy", sub = "The data center's own address" } },
                 types = new { label = "Type", value = "residential", options = State.ExitTypes.Select(t => new { value = t, label = t, list = "all" }) },
@@ -196,12 +196,12 @@ public static partial class Site
         var net = i["net"];
         var proxy = i["proxy"].Trim();
         if (net == "custom" && proxy.Split(':').Length is not (2 or 4)) return new { ok = false, message = "Write the proxy as host:port or host:port:user:password." };
-        if (net == "ixvanor" && !State.ExitCountries.ContainsKey(i["ncountry"])) return new { ok = false, message = "Pick a country." };
+        if (net == "cn" && !State.ExitCountries.ContainsKey(i["ncountry"])) return new { ok = false, message = "Pick a country." };
         var p = new Phone
         {
             Name = "ph-" + st.NextId(), Label = i["label"].Trim(), Model = model.Name, Android = i["android"],
-            Kind = phys ? "physical" : "cloud", Country = net == "ixvanor" ? i["ncountry"] : "",
-            NetType = net == "ixvanor" ? i["ntype"] : net, Ip = net == "off" ? "" : State.NewAddress(),
+            Kind = phys ? "physical" : "cloud", Country = net == "cn" ? i["ncountry"] : "",
+            NetType = net == "cn" ? i["ntype"] : net, Ip = net == "off" ? "" : State.NewAddress(),
         };
         st.Phones.Add(p);
         if (net == "custom")

@@ -57,8 +57,8 @@ public static partial class Site
 
     static object Dashboard(State st, string period)
     {
-        var days = period switch { "24h" => 1, "30d" => 30, _ => 7 };
-        var since = DateTime.UtcNow.AddDays(-days);
+        var days = period switch { "today" => 1, "30d" => 30, _ => 7 };
+        var since = days == 1 ? DateTime.UtcNow.Date : DateTime.UtcNow.AddDays(-days);
         var running = st.Phones.Count(p => p.State == "running");
         var minutes = st.Phones.Where(p => p.State == "running")
             .Sum(p => (DateTime.UtcNow - (p.Started > since ? p.Started : since)).TotalMinutes);
@@ -66,7 +66,7 @@ public static partial class Site
         var traffic = Size(st.TrafficUsed).Split(' ');
         return new
         {
-            ok = true, state = st.Phones.Count == 0 ? "new" : "active", period = days switch { 1 => "24h", 30 => "30d", _ => "7d" },
+            ok = true, state = st.Phones.Count == 0 ? "new" : "active", period = days switch { 1 => "today", 30 => "30d", _ => "7d" },
             hero = st.Phones.Count == 0
                 ? new { h1 = "Start your first phone", sub = "A cloud Android phone, ready in a minute.",
                         cta = new[] { new { label = "New device", href = "", primary = true, @do = "new" } } }
@@ -80,7 +80,7 @@ public static partial class Site
                 new { left = Math.Max(0, State.GbBytes - st.TrafficUsed), total = State.GbBytes, txt = Size(State.GbBytes - st.TrafficUsed).Split(' ')[0],
                       label = Size(State.GbBytes - st.TrafficUsed).Split(' ')[1], title = "Network", sub = "traffic left" },
             },
-            periods = new[] { new { code = "24h", label = "24 h" }, new { code = "7d", label = "7 days" }, new { code = "30d", label = "30 days" } },
+            periods = new[] { new { code = "today", label = "Today" }, new { code = "7d", label = "7 days" }, new { code = "30d", label = "30 days" } },
             overview = new { devices = st.Phones.Count, cap = st.Cap, minutes_text = ((int)minutes).ToString(), spent_text = Money(spent), traffic_text = traffic },
         };
     }
