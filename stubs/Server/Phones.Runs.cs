@@ -144,8 +144,9 @@ public static partial class Phones
             }
             if (asked == null) continue;
             var reply = await asked;
+            // The step's result is the answer itself, as the chat's ask-user row reads it.
             lock (s.Sync)
-                if (IsLive(r)) done.Add(AddStep(r, "ask_user", plan[i].Args, plan[i].Goal, $"you answered «{reply}»", s.StepMs));
+                if (IsLive(r)) { AddStep(r, "ask_user", plan[i].Args, "", reply, s.StepMs); done.Add($"you answered «{reply}»"); }
         }
     }
 
