@@ -87,7 +87,14 @@ public class PhoneTests
     {
         var a = await Phone("Pixel 7");
         var made = await Create("Ask me what to do", a.Name);
-        var evs = await Follow(made.Run!.Id, 0, async e => { if (e.Type == "card") Assert.Null(await Runs.Cancel(made.Run.Id)); });
+        var evs = await Follow(made.Run!.Id, 0, async e =>
+        {
+            if (e.Type != "card") return;
+            // A request that outlasts its time (the open stream of the waiting run) ends with no answer.
+            var slow = await Api.Request("GET", $"/runs/{made.Run.Id}/events", null, default, 1);
+            Assert.Equal((false, 0), (slow.Ok, slow.Status));
+            Assert.Null(await Runs.Cancel(made.Run.Id));
+        });
         Assert.Equal("cancelled", Api.J(evs[^1].Data, "status"));
         Assert.Equal("cancelled", (await Runs.Get(made.Run.Id, default)).Run!.Status);
         Assert.NotNull(await Runs.Cancel(made.Run.Id));   // it has ended
