@@ -591,6 +591,8 @@ public partial class MainWindow : WioUi.Controls.FluentWindow
         if (!IsLoaded) return;
         S.PhoneAuto = PhoneAutoTgl.IsChecked == true;
         SaveSettings();
+        PhoneAuto.IsChecked = S.PhoneAuto;
+        PhoneHeader();
     }
 
     private void SaveSettings_Click(object sender, RoutedEventArgs e)
