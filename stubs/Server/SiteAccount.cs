@@ -24,6 +24,8 @@ public static partial class Site
                 {
                     var a = new Approval { Ticket = State.Token(), Key = i["install"], Machine = i["machine"], Os = i["os"], Ip = ip };
                     st.Approvals[a.Ticket] = a;
+                    // The app opens only https pages: over http, the page is opened from the console.
+                    Console.WriteLine($"[stand-in] browser sign-in page: {Here(c)}/app/signin.php?t={a.Ticket}");
                     return J(new { url = Here(c) + "/app/signin.php?t=" + a.Ticket, poll = a.Ticket });
                 }
                 st.LoginFails.RemoveAll(t => DateTime.UtcNow - t > FailWindow);
