@@ -92,7 +92,7 @@ public static partial class Site
                                net = "1 GB traffic included", on = false, btn = Btn(1900, "ao") },
                     packs = new[]
                     {
-                        new { code = "traffic", title = "Network traffic", icon = "globe", items = new[] { (5, 500), (20, 1500) }.Select(x => new
+                        new { code = "gb", title = "Network traffic", icon = "globe", items = new[] { (5, 500), (20, 1500) }.Select(x => new
                         {
                             id = "gb" + x.Item1, name = x.Item1 + " GB", price = Money(x.Item2), unit_price = Money(x.Item2 / x.Item1), unit = "/ GB",
                             off = x.Item1 == 20 ? "25% off" : "", best = x.Item1 == 20, @short = st.BalanceCents < x.Item2, btn = Btn(x.Item2, "gb" + x.Item1),
