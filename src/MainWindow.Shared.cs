@@ -95,7 +95,17 @@ public partial class MainWindow
     void ChatDrawerApply() => ChatDrawer.Visibility = chatDrawer ? Visibility.Visible : Visibility.Collapsed;
 
     // The devices view shows the wall of tiles unless the list was chosen.
-    void ApplyDevView() => DevViewTiles.IsChecked = S.DevicesView != "list";
+    void ApplyDevView() { DevViewTiles.IsChecked = S.DevicesView != "list"; DevViewList.IsChecked = S.DevicesView == "list"; }
+
+    // Tiles | List above the devices: each tab's Tag is its view; the list left under the wall goes.
+    void DevView_Click(object sender, RoutedEventArgs e)
+    {
+        S.DevicesView = (string)((FrameworkElement)sender).Tag;
+        SaveSettings();
+        ApplyDevView();
+        DevicesList.Children.Clear();
+        RenderDevices();
+    }
 
     // The sidebar marks the destination in front; each nav button's Tag is its view.
     void NavHighlight(string v)
