@@ -146,6 +146,7 @@ public static partial class Phones
                     case "reset":
                         // Apps and data go; a running phone boots again as new, a stopped one stays stopped.
                         if (p.State != "stopped") Boot(s, p);
+                        p.Packages.Clear();
                         return Results.Json(new { ok = true, state = p.State });
                     case "power":
                         return Power(s, p, Str(b, "op"));
