@@ -518,6 +518,9 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     // secondary destination opens the same way: from the ⋯ button.
     void MenuDevices_Click(object sender, RoutedEventArgs e) => ShowView("devices");
     void MenuTasks_Click(object sender, RoutedEventArgs e) => ShowView("tasks");
+    void MenuNetwork_Click(object sender, RoutedEventArgs e) => ShowView("network");
+    void MenuLibrary_Click(object sender, RoutedEventArgs e) => ShowView("library");
+    void MenuApps_Click(object sender, RoutedEventArgs e) => ShowView("apps");
     void MenuSettings_Click(object sender, RoutedEventArgs e) => ShowView("settings");
     // The "Open chat" bar: back to the chat view.
     void BackToChat_Click(object sender, RoutedEventArgs e) => ShowView("chat");

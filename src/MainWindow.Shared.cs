@@ -101,7 +101,7 @@ public partial class MainWindow
     void NavHighlight(string v)
     {
         var sel = (Brush)FindResource("Selected");
-        foreach (var b in new[] { NavChat, NavDashboard, NavDevices, NavTasks, NavSupport, NavShop })
+        foreach (var b in new[] { NavChat, NavDashboard, NavDevices, NavNetwork, NavLibrary, NavApps, NavTasks, NavSupport, NavShop })
             b.Background = (string)b.Tag == v ? sel : Brushes.Transparent;
     }
 
