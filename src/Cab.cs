@@ -490,8 +490,7 @@ public static class Cab
     {
         var j = await FundsSite.Pay(amount, method, "", ct);
         if (j is not { ValueKind: JsonValueKind.Object } o) return new CabFunds();
-        return new CabFunds { Ok = B(o, "ok") ?? false, Kind = S(o, "kind"), Url = S(o, "url"), PayId = S(o, "id"),
-                              ClientSecret = S(o, "client_secret"), Pk = S(o, "pk") };
+        return new CabFunds { Ok = B(o, "ok") ?? false, Kind = S(o, "kind"), Url = S(o, "url") };
     }
 
     public static async Task<WallAppsView?> WallApps(IEnumerable<string> phones, bool fresh, CancellationToken ct = default)
@@ -579,13 +578,9 @@ public static class Cab
         => Api.Request("POST", "/schedules/" + Uri.EscapeDataString(id) + "/delete", "{}", ct, 60);
 }
 
-/// <summary>A checkout the site started: Kind "web" (a page to show), "stripe" (a card form with
-/// its client secret and publishable key) or another kind of payment page.</summary>
+/// <summary>A checkout the site started: its kind of payment page ("web", "stripe" ...) and address.</summary>
 public sealed class CabFunds
 {
     public bool Ok;
-    public string Kind = "", Url = "", PayId = "", ClientSecret = "", Pk = "";
+    public string Kind = "", Url = "";
 }
-
-/// <summary>What the card form needs to take a card payment.</summary>
-public sealed record CardClientSecret(string PayId, string ClientSecret, string Pk);
