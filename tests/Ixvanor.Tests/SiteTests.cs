@@ -215,10 +215,11 @@ public class SiteTests
         var view = (await FundsSite.Load("test", default))!;
         Assert.Contains(view.Methods, m => m.Item1 == "card");
         var before = (await Account.Me()).BalanceCents;
-        var p = await Cab.Funds("card", 5);
-        Assert.Equal((true, "stripe", true), (p.Ok, p.Kind, p.ClientSecret.Length > 0));
-        Assert.False((await Cab.Funds("card", 5000)).Ok);
-        var cs = p.Url[(p.Url.LastIndexOf('/') + 1)..];
+        var p = (await FundsSite.Pay(5, "card", "", default))!.Value;
+        Assert.Equal((true, "stripe"), (p.GetProperty("ok").GetBoolean(), Api.J(p, "kind")));
+        Assert.False((await FundsSite.Pay(5000, "card", "", default))!.Value.GetProperty("ok").GetBoolean());
+        var url = Api.J(p, "url");
+        var cs = url[(url.LastIndexOf('/') + 1)..];
         Assert.False((await FundsSite.Done(cs, default))!.Value.GetProperty("paid").GetBoolean());
         Assert.Equal(before, (await Account.Me()).BalanceCents);
         await TestPath("/test/pay?cs=" + cs, true);
