@@ -1,13 +1,12 @@
 using System.IO;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace Ixvanor;
 
 /// <summary>
 /// The key that ties a sign-in to this computer. It is made once and kept in the security chip
 /// (TPM) when there is one, else in the Windows key store of the user, else in a file in the data
-/// folder. Sign-in sends its public half; every site request is then signed with it.
+/// folder. Sign-in sends its public half, which the site ties the sign-in to.
 /// </summary>
 public static class InstallKey
 {
@@ -23,12 +22,6 @@ public static class InstallKey
 
     /// <summary>The public half, as base64 of its SubjectPublicKeyInfo.</summary>
     public static string Public { get { lock (sync) return Convert.ToBase64String(Load().ExportSubjectPublicKeyInfo()); } }
-
-    /// <summary>An ECDSA P-256 / SHA-256 signature of the text, base64.</summary>
-    public static string Sign(string text)
-    {
-        lock (sync) return Convert.ToBase64String(Load().SignData(Encoding.UTF8.GetBytes(text), HashAlgorithmName.SHA256));
-    }
 
     static IEnumerable<(CngProvider, string)> Stores()
     {
