@@ -30,7 +30,7 @@ namespace Ixvanor
         {
             var b = new Button { Style = (Style)FindResource("Subtle"), Padding = new Thickness(0),
                                  HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center,
-                                 ToolTip = r.Devices.Count > 0 ? string.Join("\n", r.Devices.Select(d => d.Title.Length > 0 ? d.Title : DeviceTitle(d.Id))) : L.T("Use on devices") };
+                                 ToolTip = r.Devices.Count > 0 ? string.Join("\n", r.Devices.Select(d => d.Title.Length > 0 ? d.Title : DevTitle(d.Id))) : L.T("Use on devices") };
             b.Content = new Border { MinWidth = 24, Height = 22, CornerRadius = new CornerRadius(6),
                                      BorderBrush = new SolidColorBrush(Color.FromRgb(61, 61, 75)), BorderThickness = new Thickness(1),
                                      Padding = new Thickness(6, 0, 6, 0),

@@ -289,9 +289,6 @@ public partial class MainWindow
         VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis,
     };
 
-    /// <summary>A phone's name as the account shows it; the name itself for a phone not in the list.</summary>
-    private static string DeviceTitle(string name) => Api.Devices.FirstOrDefault(d => d.Name == name)?.Title ?? name;
-
     private static string UptimeText(int secs)
     {
         // Under an hour shows minutes with at least 1, so 30 seconds reads as 1 min; 5400 seconds
