@@ -39,7 +39,6 @@ public sealed class Msg
     public bool Error { get; set; }
     /// <summary>A picture: a data: URL, or "run:&lt;id&gt;:&lt;n&gt;" for a step's screenshot.</summary>
     public string? Image { get; set; }
-    public string? ImagePath { get; set; }
     /// <summary>null when no file is attached.</summary>
     public List<FileAtt>? Files { get; set; }
     /// <summary>The run this entry belongs to, and the step's number in it.</summary>
