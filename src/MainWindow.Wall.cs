@@ -143,13 +143,15 @@ public partial class MainWindow
 
     const int WallLiveMax = 4;
 
+    // The overlays a player (a native window, above all WPF content) must not show through.
+    UIElement[] Overlays => new UIElement[] { Overlay, LoginOverlay, NewDevOverlay, SetOverlay, FundsOverlay };
+
     void WallLiveInit()
     {
         // The players follow their tiles as the wall scrolls and resizes, and hide under the overlays.
         DevScroll.ScrollChanged += (_, _) => WallLivePlace();
         DevStage.SizeChanged += (_, _) => WallLivePlace();
-        foreach (var o in new UIElement[] { Overlay, LoginOverlay, NewDevOverlay, SetOverlay, FundsOverlay })
-            o.IsVisibleChanged += (_, _) => WallLivePlace();
+        foreach (var o in Overlays) o.IsVisibleChanged += (_, _) => WallLivePlace();
         ViewDevices.IsVisibleChanged += (_, _) => WallLiveSync();
     }
 
@@ -241,7 +243,7 @@ public partial class MainWindow
     // covered by an overlay hides (the player is a native window, above all WPF content).
     void WallLivePlace()
     {
-        var covered = new UIElement[] { Overlay, LoginOverlay, NewDevOverlay, SetOverlay, FundsOverlay }.Any(o => o.Visibility == Visibility.Visible);
+        var covered = Overlays.Any(o => o.Visibility == Visibility.Visible);
         foreach (var p in wallPlayers)
         {
             if (p.View == null) continue;
