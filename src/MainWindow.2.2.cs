@@ -82,7 +82,7 @@ public partial class MainWindow
     int taskAll;              // tasks in the account, whatever the filters
 
     // A filter option's count; an option the site did not count reads 0.
-    static int CountOf(Dictionary<string, int> counts, string key) => counts.TryGetValue(key, out var n) ? n : 0;
+    static int CountOf(Dictionary<string, int> counts, string key) => counts.GetValueOrDefault(key);
 
     /// <summary>
     /// Any filter change returns to page 1, since the old page may not exist under the new filter.

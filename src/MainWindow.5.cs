@@ -75,7 +75,7 @@ public partial class MainWindow {
             await sem.WaitAsync();
             tasks.Add(Task.Run(async () =>
             {
-                try { var r = await Cab.LibPush(j.Id, j.Ext); ok += r.Ok ? 1 : 0; bad += r.Ok ? 0 : 1; why = r.Err; }
+                try { var r = await Cab.LibPush(j.Id, j.Ext); if (r.Ok) ok++; else bad++; why = r.Err; }
                 finally
                 {
                     sem.Release();
