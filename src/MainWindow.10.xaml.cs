@@ -154,7 +154,7 @@ public partial class MainWindow : FluentWindow
     }
 
     // Right-click the row, or the dots button that appears on it (ChatMore_Click) - every way
-    // chats get renamed, archived or deleted goes through ChatMenuOpen.
+    // chats get renamed, archived or deleted goes through ChatMenu.
     private void ChatList_RightClick(object sender, MouseButtonEventArgs e)
     {
         if (e.OriginalSource is not System.Windows.DependencyObject src) return;
@@ -164,13 +164,13 @@ public partial class MainWindow : FluentWindow
         if (item?.DataContext is not Chat c) return;
         // Selecting the row first makes the menu's target visibly match the chat it acts on.
         item.IsSelected = true;
-        ChatMenuOpen(c);
+        ChatMenu(c, item);
         e.Handled = true;
     }
 
     private void ChatMore_Click(object sender, RoutedEventArgs e)
     {
-        if (((FrameworkElement)sender).Tag is Chat c) ChatMenuOpen(c);
+        if (((FrameworkElement)sender).Tag is Chat c) ChatMenu(c, (FrameworkElement)sender);
         e.Handled = true;
     }
 
@@ -181,7 +181,7 @@ public partial class MainWindow : FluentWindow
         var menu = new ContextMenu();
         var acts = new Dictionary<Key, Action>();
         void Add(string text, Key key, Action act, bool danger = false)
-        { menu.Items.Add(IconItem("", text, act, danger)); acts[key] = act; }
+        { menu.Items.Add(IconItem(text, key, act, danger)); acts[key] = act; }
         Add(L.T("Rename"), Key.R, () => Rename(c));
         Add(L.T("Fork"), Key.F, () => ForkChat(c));
         Add(c.Pinned ? L.T("Unpin") : L.T("Pin"), Key.P, () => { c.Pinned = !c.Pinned; Store.SaveChat(c); RefreshChats(); });
@@ -228,7 +228,7 @@ public partial class MainWindow : FluentWindow
     {
         // An empty chat has nothing to rename, fork or archive, so its title pill does nothing.
         if (cur.Messages.Count == 0) return;
-        ChatMenuOpen(cur);
+        ChatMenu(cur, ChatTitleBtn);
     }
 
     // The title column tracks the content column's right edge (the top buttons' footprint) and

@@ -124,6 +124,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 
     async Task ApplyRunEvent(string rid, LiveRun l, RunEvent ev)
     {
+        if (!live.ContainsValue(l)) return;     // queued on the dispatcher after Finish removed the run
         // The run marker message records the highest event number seen for this run.
         foreach (var m in l.Chat.Messages)
             if (m.Role == "run" && m.Content == rid && m.N < ev.N) m.N = ev.N;

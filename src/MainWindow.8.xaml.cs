@@ -368,6 +368,9 @@ public partial class MainWindow : FluentWindow
         return m;
     }
 
+    /// <summary>A menu item with its shortcut key shown beside it, as the chat menu's are.</summary>
+    MenuItem IconItem(string header, Key key, Action act, bool danger) => abq(header, key.ToString(), act, danger);
+
     void DevActions_Click(object sender, RoutedEventArgs e)
     {
         // The bulk menu acts on devices currently listed and selected. Names the list no longer
