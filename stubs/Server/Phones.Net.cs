@@ -17,6 +17,14 @@ public static partial class Phones
         if (x.Country.Length > 0) p.Country = x.Country;
     }
 
+    /// <summary>An Ixvanor Network exit of that type and country, as bought on the Network page.</summary>
+    internal static Proxy Exit(string type, string cc)
+    {
+        var x = new Proxy { Source = "exit", Type = type, Country = cc, Name = State.ExitCountries[cc].Name + " " + type, Ip = State.NewAddress(), Proto = "socks5", Status = "ok" };
+        x.Address = x.Ip + ":1080";
+        return x;
+    }
+
     /// <summary>The phone is taken off its proxy and has no internet until another is bound.</summary>
     static void Unbind(State s, Phone p)
     {
@@ -76,10 +84,9 @@ public static partial class Phones
             else
             {
                 var (type, cc) = (Str(b, "type"), Str(b, "country").ToUpperInvariant());
-                if (!State.ExitTypes.Contains(type) || !State.ExitCountries.TryGetValue(cc, out var country))
+                if (!State.ExitTypes.Contains(type) || !State.ExitCountries.ContainsKey(cc))
                     return Err(400, "No exit of that type and country is on sale");
-                x = new Proxy { Source = "exit", Type = type, Country = cc, Name = country + " " + type, Ip = State.NewAddress(), Proto = "socks5", Status = "ok" };
-                x.Address = x.Ip + ":1080";
+                x = Exit(type, cc);
             }
             lock (s.Sync) { x.Id = int.Parse(s.NextId()); s.Proxies.Add(x); }
             return x.Source == "own" ? Results.Json(new { ok = true, id = x.Id, check = await Checked(s, x) }) : Results.Json(new { ok = true, id = x.Id });

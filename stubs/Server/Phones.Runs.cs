@@ -29,7 +29,7 @@ public static partial class Phones
     };
 
     /// <summary>The user's own task, without the chat history the app appends to it.</summary>
-    static string Own(string task) => task.Split("\n\n(Earlier in this chat")[0].Trim();
+    internal static string Own(string task) => task.Split("\n\n(Earlier in this chat")[0].Trim();
 
     /// <summary>What a task asks for, in the order it says it: (tool, args, goal, what was done).</summary>
     static List<(string Tool, Dictionary<string, object?> Args, string Goal, string Done)> Plan(string text)
@@ -102,6 +102,8 @@ public static partial class Phones
     static async Task Drive(State s, Run r)
     {
         var plan = Plan(Own(r.Task));
+        plan.InsertRange(0, r.Files.Select(f => ("push_file", new Dictionary<string, object?> { ["file"] = f.Id, ["name"] = f.Name },
+            $"Put {f.Name} on the phone", $"put {f.Name} from the library")));
         await Task.Delay(s.StepMs);
         lock (s.Sync)
         {
@@ -131,6 +133,7 @@ public static partial class Phones
                     return;
                 }
                 var (tool, args, goal, did) = plan[i];
+                if (tool == "push_file" && s.Files.Find(f => f.Id == (int)args["file"]!) is { } file) Site.Land(file, p);
                 if (tool == "observe") AddStep(r, tool, args, goal, $"A {p.Width}x{p.Height} screen", s.StepMs);
                 else if (tool != "ask_user") done.Add(AddStep(r, tool, args, goal, did, s.StepMs));
                 else
@@ -154,7 +157,7 @@ public static partial class Phones
     /// Starts a run of the task on one phone, or on several (a parent with a child per phone); the
     /// same idempotency key gives back the run it started. Answers the status and the body.
     /// </summary>
-    public static (int Status, object Body) Start(State s, string task, List<string> devices, string source, string idem)
+    public static (int Status, object Body) Start(State s, string task, List<string> devices, string source, string idem, List<int>? files = null)
     {
         lock (s.Sync)
         {
@@ -169,11 +172,12 @@ public static partial class Phones
             var own = Own(task).Split('\n')[0];
             var cut = own.Length <= 50 ? own.Length : own.LastIndexOf(' ', 49, 20) is > 0 and var sp ? sp : 50;
             var title = own[..cut] + (cut < own.Length ? "…" : "");
-            var r = new Run { Id = s.NextId("r"), Task = task, Source = source, Title = title, Devices = devices.ToList(), Device = devices.Count == 1 ? devices[0] : "" };
+            var r = new Run { Id = s.NextId("r"), Task = task, Source = source, Title = title, Devices = devices.ToList(), Device = devices.Count == 1 ? devices[0] : "",
+                Files = s.Files.Where(f => files?.Contains(f.Id) == true).ToList() };
             s.Runs.Add(r);
             if (idem.Length > 0) s.Idem[idem] = r.Id;
             var leaves = devices.Count == 1 ? new List<Run> { r } : on.Select(n => new Run
-                { Id = s.NextId("r"), Parent = r.Id, Device = n, Devices = [n], Task = task, Source = source, Title = title }).ToList();
+                { Id = s.NextId("r"), Parent = r.Id, Device = n, Devices = [n], Task = task, Source = source, Title = title, Files = r.Files }).ToList();
             foreach (var k in leaves.Where(k => k != r)) { r.Children.Add(k.Id); s.Runs.Add(k); Emit(k, "status", new { status = "queued" }); }
             Emit(r, "status", new { status = "queued" });
             foreach (var k in leaves) _ = Task.Run(() => Drive(s, k));
@@ -198,7 +202,8 @@ public static partial class Phones
         {
             var b = await Body(q);
             var devices = Str(b, "device") is { Length: > 0 } one ? [one] : Strs(b, "devices");
-            var (status, body) = Start(s, Str(b, "task"), devices, Str(b, "source"), Str(b, "idempotency_key"));
+            var files = b.TryGetProperty("files", out var fs) && fs.ValueKind == JsonValueKind.Array ? fs.EnumerateArray().Select(v => v.GetInt32()).ToList() : new();
+            var (status, body) = Start(s, Str(b, "task"), devices, Str(b, "source"), Str(b, "idempotency_key"), files);
             return Results.Json(body, statusCode: status);
         });
 

@@ -95,7 +95,7 @@ public static partial class Phones
                 if (s.Runs.Any(r => r.Device == name && IsLive(r))) return Err(409, "A task is running on this phone - stop it first");
                 Unbind(s, p);
                 s.Phones.Remove(p);
-                return Results.Json(new { ok = true, trashed = true });
+                return Results.Json(new { ok = true, trashed = !s.Trial });
             }
         });
 
@@ -237,6 +237,8 @@ public static partial class Phones
                 return Uri.TryCreate(Str(b, "url"), UriKind.Absolute, out var u) ? (200, "opened " + u) : (400, "Not a link");
             case "open_app" or "close_app":
                 return Str(b, "package").Length > 0 ? (200, op + " " + Str(b, "package")) : (400, "No app given");
+            case "notifications_open" or "notifications_close" or "notifications_clear":
+                return (200, op.Replace('_', ' '));
             case "restart":
                 Boot(s, p);
                 return (200, "restarting");

@@ -17,6 +17,10 @@ public static class Program
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        // Uploads go up to the largest file the library takes (SiteFiles.cs), with room for the form around it.
+        var upload = Site.Kinds.Max(k => k.Max) + (1 << 20);
+        builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = upload);
+        builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(f => f.MultipartBodyLengthLimit = upload);
         var cfg = builder.Configuration;
         var state = new State(
             cfg["email"] ?? Environment.GetEnvironmentVariable("IXVANOR_STUB_EMAIL") ?? "demo@ixvanor.test",

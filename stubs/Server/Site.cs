@@ -53,7 +53,7 @@ public static partial class Site
     /// <summary>The address this request came to, for links back to the stand-in.</summary>
     static string Here(HttpContext c) => c.Request.Scheme + "://" + c.Request.Host;
 
-    static string Country(string code) => State.ExitCountries.TryGetValue(code.ToUpperInvariant(), out var n) ? n : code;
+    static string Country(string code) => State.ExitCountries.TryGetValue(code.ToUpperInvariant(), out var n) ? n.Name : code;
 
     /// <summary>The request's fields: the query, then a form (multipart too) or a JSON object's
     /// top-level values as text; arrays stay in Json.</summary>

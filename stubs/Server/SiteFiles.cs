@@ -5,7 +5,7 @@ namespace Ixvanor.Stub;
 public static partial class Site
 {
     /// <summary>What the library takes: kind, label, extensions, largest file.</summary>
-    static readonly (string K, string Label, string[] Exts, long Max)[] Kinds =
+    internal static readonly (string K, string Label, string[] Exts, long Max)[] Kinds =
     {
         ("image", "Photos", ["jpg", "jpeg", "png", "gif", "webp"], 20L << 20),
         ("video", "Videos", ["mp4", "mov", "webm"], 500L << 20),
@@ -77,7 +77,7 @@ public static partial class Site
                         id = f.Id, t = f.Name, p = "/api/app/wall.php?file=" + f.Id,
                         n = on.Count(p => p.Packages.Contains(f.Package)), sz = Size(f.Bytes.Length),
                     }),
-                    ext = on.Where(p => p.State == "running").ToDictionary(p => p.Name, p => p.Ext),
+                    ext = st.Phones.Where(p => p.State == "running").ToDictionary(p => p.Name, p => p.Ext),
                 });
             }
         });
@@ -93,15 +93,12 @@ public static partial class Site
                     var n = st.Phones.Count(p => i["act"] == "remove" && p.Packages.Remove(i["app"]));
                     return J(new { ok = n > 0, error = n > 0 ? "" : "No phone has that app.", done = n, total = n });
                 }
-                // One command to several phones: the running ones take it.
+                // One command to several phones: each takes it as the phone API's input does, and is done when that says so.
                 var to = i.Strs("phones");
-                var run = st.Phones.Where(p => to.Contains(p.Name) && p.State == "running").ToList();
-                foreach (var p in run)
-                {
-                    if (i["op"] == "restart") p.Started = DateTime.UtcNow;
-                    if (i["op"] == "close_app") p.Packages.Remove(i["package"]);
-                }
-                return J(new { ok = run.Count > 0, error = run.Count > 0 ? "" : "None of these phones is running.", done = run.Count, total = to.Count });
+                var said = st.Phones.Where(p => to.Contains(p.Name)).Select(p => (p, a: Phones.Input(st, p, i.Json))).ToList();
+                var run = said.Where(x => x.a.Status == 200).Select(x => x.p).ToList();
+                if (i["op"] == "close_app") run.ForEach(p => p.Packages.Remove(i["package"]));
+                return J(new { ok = run.Count > 0, error = run.Count > 0 ? "" : said.Count > 0 ? said[0].a.Said : "None of these phones is running.", done = run.Count, total = to.Count });
             }
         });
     }
@@ -116,7 +113,7 @@ public static partial class Site
             {
                 id = f.Id, kind = f.Kind, kind_label = Kinds.First(k => k.K == f.Kind).Label, title = Path.GetFileNameWithoutExtension(f.Name),
                 name = f.Name, ext = f.Ext, size = Size(f.Bytes.Length), bytes = f.Bytes.LongLength, folder = f.Folder,
-                prev = f.Kind == "image", on = f.On, on_text = f.On.Count == 0 ? "" : string.Join(", ", f.On),
+                prev = f.Kind == "image", on = f.On, on_text = f.On.Count == 0 ? "" : string.Join(", ", f.On.Select(n => TitleOf(st, n))),
                 source_text = "Uploaded", created = Iso(f.Created),
             }),
             folders = st.Folders.Select(d => new { id = d.Id, name = d.Name, n = st.Files.Count(f => f.Folder == d.Id) }),
@@ -217,10 +214,16 @@ public static partial class Site
             else
             {
                 job.State = "done";
-                if (!f.On.Contains(ph.Name)) f.On.Add(ph.Name);
-                if (f.Package.Length > 0 && !ph.Packages.Contains(f.Package)) ph.Packages.Add(f.Package);
+                Land(f, ph);
             }
         }
         return J(new { state = job.State, error = job.Error });
+    }
+
+    /// <summary>A library file lands on a phone (a push, or a file sent with a run): an app is installed.</summary>
+    internal static void Land(StoredFile f, Phone ph)
+    {
+        if (!f.On.Contains(ph.Name)) f.On.Add(ph.Name);
+        if (f.Package.Length > 0 && !ph.Packages.Contains(f.Package)) ph.Packages.Add(f.Package);
     }
 }

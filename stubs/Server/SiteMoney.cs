@@ -151,7 +151,7 @@ public static partial class Site
                                 new { code = "custom", title = "Your proxy", sub = "host:port:user:password" },
                                 new { code = "off", title = "No proxy", sub = "The data center's own address" } },
                 types = new { label = "Type", value = "residential", options = State.ExitTypes.Select(t => new { value = t, label = t, list = "all" }) },
-                countries = new { label = "Country", value = "US", lists = new { all = State.ExitCountries.Select(c => new { value = c.Key, label = c.Value, off = false, tz = "UTC" }) } },
+                countries = new { label = "Country", value = "US", lists = new { all = State.ExitCountries.Select(c => new { value = c.Key, label = c.Value.Name, off = false, tz = c.Value.Tz }) } },
                 proxy = new { protocol_label = "Protocol", label = "Proxy", placeholder = "host:port:user:password", formats = "host:port or host:port:user:password",
                               protocols = new[] { new { value = "socks5", label = "SOCKS5" }, new { value = "http", label = "HTTP" } } },
             },
@@ -209,6 +209,13 @@ public static partial class Site
             var host = proxy.Split(':')[0];
             var x = new Proxy { Id = int.Parse(st.NextId()), Source = "own", Type = "static", Name = host, Address = host + ":" + proxy.Split(':')[1],
                                 Proto = i["proto"], Ip = host };
+            st.Proxies.Add(x);
+            Phones.Bind(x, p);
+        }
+        if (net == "cn")
+        {
+            var x = Phones.Exit(i["ntype"], i["ncountry"]);
+            x.Id = int.Parse(st.NextId());
             st.Proxies.Add(x);
             Phones.Bind(x, p);
         }

@@ -124,7 +124,7 @@ public static partial class Site
             add = new
             {
                 types = State.ExitTypes.Select(t => new { code = t, label = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(t) }),
-                countries = State.ExitCountries.Select(c => new { code = c.Key.ToLowerInvariant(), name = c.Value }),
+                countries = State.ExitCountries.Select(c => new { code = c.Key.ToLowerInvariant(), name = c.Value.Name }),
             },
         };
     }
@@ -171,7 +171,7 @@ public static partial class Site
         var all = st.Runs.Where(r => r.Parent.Length == 0).OrderByDescending(r => r.Created).ToList();
         var text = q["q"].ToString().Trim();
         var rows = all.Where(r => (q["st"] == "" || StatusOf(r) == q["st"]) && (q["ty"] == "" || TypeOf(r) == q["ty"])
-            && (text.Length == 0 || (r.Task + " " + r.Title + " " + string.Join(" ", r.Devices)).Contains(text, StringComparison.OrdinalIgnoreCase))).ToList();
+            && (text.Length == 0 || (r.Task + " " + r.Title + " " + string.Join(" ", r.Devices.Concat(r.Devices.Select(d => TitleOf(st, d))))).Contains(text, StringComparison.OrdinalIgnoreCase))).ToList();
         var per = Math.Clamp(int.TryParse(q["per"], out var n) ? n : 20, 1, 100);
         var pages = Math.Max(1, (rows.Count + per - 1) / per);
         var page = Math.Clamp(int.TryParse(q["page"], out var g) ? g : 1, 1, pages);
@@ -187,7 +187,7 @@ public static partial class Site
             rows = rows.Skip((page - 1) * per).Take(per).Select(r => new
             {
                 id = r.Id, name = r.Title.Length > 0 ? r.Title : r.Task, dev = string.Join(", ", r.Devices.Select(d => TitleOf(st, d))),
-                task = r.Task, status = StatusOf(r) is { Length: > 0 } ended ? ended : r.Status == "paused" ? "waiting" : "running", status_label = StatusOf(r) switch { "done" => "Done", "failed" => "Failed", "stopped" => "Stopped", _ => "Running" },
+                task = Phones.Own(r.Task), status = StatusOf(r) is { Length: > 0 } ended ? ended : r.Status == "paused" ? "waiting" : "running", status_label = StatusOf(r) switch { "done" => "Done", "failed" => "Failed", "stopped" => "Stopped", _ => r.Status == "paused" ? "Waiting for you" : "Running" },
                 type = TypeOf(r), type_label = TypeOf(r) switch { "chat" => "Chat", "schedule" => "Schedule", _ => "Task" },
                 dur_text = Num(((r.Ended ?? DateTime.UtcNow) - r.Created).TotalMinutes) + " min", live = Phones.IsLive(r), at = Iso(r.Created),
             }),

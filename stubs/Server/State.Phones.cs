@@ -12,11 +12,12 @@ public sealed partial class State
     /// <summary>Idempotency key of a run's POST -> the run it started.</summary>
     public readonly Dictionary<string, string> Idem = new();
 
-    /// <summary>What the Ixvanor Network sells as exits: types, and countries by code.</summary>
+    /// <summary>What the Ixvanor Network sells as exits: types, and countries by code (name and time zone).</summary>
     public static readonly string[] ExitTypes = { "residential", "mobile", "isp", "datacenter" };
-    public static readonly Dictionary<string, string> ExitCountries = new()
+    public static readonly Dictionary<string, (string Name, string Tz)> ExitCountries = new()
     {
-        ["US"] = "United States", ["DE"] = "Germany", ["GB"] = "United Kingdom", ["JP"] = "Japan", ["BR"] = "Brazil",
+        ["US"] = ("United States", "America/New_York"), ["DE"] = ("Germany", "Europe/Berlin"), ["GB"] = ("United Kingdom", "Europe/London"),
+        ["JP"] = ("Japan", "Asia/Tokyo"), ["BR"] = ("Brazil", "America/Sao_Paulo"),
     };
 
     int seq;
@@ -65,5 +66,7 @@ public sealed partial class Run
     public TaskCompletionSource Pulse = new(TaskCreationOptions.RunContinuationsAsynchronously);
     /// <summary>Messages the user sent while it runs; each may add steps.</summary>
     public readonly Queue<string> Notes = new();
+    /// <summary>Library files sent with the task: the run puts each on its phone first.</summary>
+    public List<StoredFile> Files = new();
     public DateTime? Ended;
 }

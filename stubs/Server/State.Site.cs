@@ -16,7 +16,7 @@ public sealed partial class State
     public const int TrialMinutes = 120;
     /// <summary>When the account opened (the stand-in started): its trial counts from then.</summary>
     public readonly DateTime Opened = DateTime.UtcNow;
-    public const long GbBytes = 1L << 30;
+    public const long GbBytes = 1_000_000_000;
     public long TrafficUsed;
     public int ExtraGb;
     public int Cap => Trial ? 5 : 10;
