@@ -13,20 +13,19 @@ public class LangTests
     [Fact]
     public void A_saved_language_gives_its_table_and_every_table_holds_every_English_text()
     {
-        var saved = File.Exists(Store.SettingsFile) ? File.ReadAllText(Store.SettingsFile) : null;
+        // L reads the language once a process: its cache is emptied so it reads settings.json
+        // again, and put back after, so the other tests keep the language they started in.
+        var cache = new[] { "lang", "dict" }.Select(f => typeof(L).GetField(f, BindingFlags.Static | BindingFlags.NonPublic)!).ToArray();
+        var before = cache.Select(f => f.GetValue(null)).ToArray();
         Store.Save(Store.SettingsFile, new Settings { Lang = "es" });
-        Resolve();
+        foreach (var f in cache) f.SetValue(null, null);
         try
         {
             var es = Table("es");
             Assert.Equal(es["Wrong email or password."], L.T("Wrong email or password."));
             Assert.Equal(string.Format(es["Tapped {0}"], "OK"), L.T("Tapped {0}", "OK"));
         }
-        finally
-        {
-            if (saved != null) File.WriteAllText(Store.SettingsFile, saved); else File.Delete(Store.SettingsFile);
-            Resolve();
-        }
+        finally { for (var i = 0; i < cache.Length; i++) cache[i].SetValue(null, before[i]); }
 
         var texts = EnglishTexts().Distinct().ToList();
         Assert.Contains("Sidebar (Ctrl+B)", texts);
@@ -35,13 +34,6 @@ public class LangTests
             var t = Table(code);
             Assert.Empty(texts.Where(en => !t.TryGetValue(en, out var v) || Holes(v) != Holes(en)).Select(en => code + ": " + en));
         }
-    }
-
-    /// <summary>L resolves its language once a process: this makes it read settings.json again.</summary>
-    static void Resolve()
-    {
-        foreach (var f in new[] { "lang", "dict" })
-            typeof(L).GetField(f, BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
     }
 
     static Dictionary<string, string> Table(string code)
