@@ -204,17 +204,12 @@ public static partial class Site
             NetType = net == "cn" ? i["ntype"] : net, Ip = net == "off" ? "" : State.NewAddress(),
         };
         st.Phones.Add(p);
-        if (net == "custom")
+        // Its own proxy, or an exit of the Ixvanor network as one bought on the Network page.
+        var host = proxy.Split(':')[0];
+        var x = net == "custom" ? new Proxy { Source = "own", Type = "static", Name = host, Address = host + ":" + proxy.Split(':')[1], Proto = i["proto"], Ip = host }
+              : net == "cn" ? Phones.Exit(i["ntype"], i["ncountry"]) : null;
+        if (x != null)
         {
-            var host = proxy.Split(':')[0];
-            var x = new Proxy { Id = int.Parse(st.NextId()), Source = "own", Type = "static", Name = host, Address = host + ":" + proxy.Split(':')[1],
-                                Proto = i["proto"], Ip = host };
-            st.Proxies.Add(x);
-            Phones.Bind(x, p);
-        }
-        if (net == "cn")
-        {
-            var x = Phones.Exit(i["ntype"], i["ncountry"]);
             x.Id = int.Parse(st.NextId());
             st.Proxies.Add(x);
             Phones.Bind(x, p);
