@@ -46,9 +46,8 @@ public static class NewDevSite
         foreach (var o in A(r, "kinds")) x.Kinds.Add(new NdOpt { Value = S(o, "code"), Label = S(o, "title"), Price = S(o, "price"), Unit = S(o, "unit") });
         foreach (var o in A(r, "real_models")) x.RealModels.Add(new NdOpt { Value = S(o, "code"), Label = S(o, "name"), Android = A(o, "android").Select(a => a.ToString()).ToList() });
 
-        // NameMax is clamped to at least 1, so a missing, zero or negative max still allows one
-        // character.
-        var nm = O(r, "name"); x.NameLabel = S(nm, "label"); x.NamePh = S(nm, "placeholder"); x.NameMax = Math.Max(1, I(nm, "max"));
+        // A missing, zero or negative max keeps NameMax's default of 34 characters.
+        var nm = O(r, "name"); x.NameLabel = S(nm, "label"); x.NamePh = S(nm, "placeholder"); x.NameMax = I(nm, "max") is > 0 and var max ? max : x.NameMax;
         var an = O(r, "android"); x.AndroidLabel = S(an, "label"); x.AndroidValue = S(an, "value");
         foreach (var o in A(an, "options"))
             x.Android.Add(new NdOpt { Value = S(o, "value"), Label = S(o, "label"), Locked = B(o, "locked"), Url = S(o, "locked_url") });

@@ -197,6 +197,8 @@ public class SiteTests
         // The trial's gates: its own billing, and the newest Android locked.
         Assert.Equal((true, "trial"), (v.Ok, v.PlanValue));
         Assert.True(v.Android.Single(o => o.Value == "15").Locked);
+        // A page without a name section keeps the 34-character default.
+        Assert.Equal(34, NewDevSite.Parse(JsonDocument.Parse("{\"ok\":true}").RootElement)!.NameMax);
         var before = (await Cab.Dashboard("7d"))!.Devices;
         var ext = await NewPhone("Test phone");
         Assert.Contains((await Cab.AppsList())!.Targets, t => t.token == ext && t.Sub == "Test phone");
