@@ -79,7 +79,8 @@ public static class IxvanorModel
             // question without rebuilding the client.
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
             // Cancelling through ct ends in the OperationCanceledException catch, which returns
-            // neither answer nor error, so the dialog shows nothing.
+            // neither answer nor error, so the dialog shows nothing; the client's own timeout is
+            // a connection error.
             using var r = await Http.SendAsync(req, ct);
             var txt = await r.Content.ReadAsStringAsync(ct);
             if (!r.IsSuccessStatusCode)
@@ -102,7 +103,7 @@ public static class IxvanorModel
             // Exactly one of answer and error is non-empty, except after cancellation.
             return (clean, clean.Length > 0 ? null : L.T("The Ixvanor model gave no answer."));
         }
-        catch (OperationCanceledException) { return ("", null); }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return ("", null); }
         catch (Exception ex) { return ("", L.T("No connection to the Ixvanor model: {0}", ex.Message)); }
     }
 }
