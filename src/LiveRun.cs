@@ -20,7 +20,9 @@ public sealed class LiveRun
     public bool Multi => Children.Count > 0;
     /// <summary>How each of its runs ended, by run id.</summary>
     public Dictionary<string, RunInfo> Ended = new();
-    public int Steps, LastStep;
+    public int Steps;
+    /// <summary>The last step number recorded, by run id.</summary>
+    public Dictionary<string, int> LastStep = new();
     public string Phase = "";
     public DateTime Start = DateTime.Now;
     /// <summary>The question card waiting on the timeline, and its id.</summary>

@@ -39,15 +39,16 @@ public partial class MainWindow {
             if (S.SystemPrompt.Trim().Length > 0)
                 ctxInfo += "\nUser's own instructions for the agent (from the desktop app settings): " + S.SystemPrompt.Trim();
             if (devs.Count == 0) {
+                var stopped = note.Length > 0;
                 if (files is { Count: > 0 })
                     note += (note.Length > 0 ? " " : "") + "The user attached files from the Library; they reach a phone only with a task on a running phone - say so in one line.";
                 var (answer, link) = await IxvanorModel.Reply(text, note, ctxInfo, l.Cts.Token);
                 if (l.Cts.IsCancellationRequested) { Finish(l, StopMark, false); return; }
                 // With no phone to act on, the model may return only a link; an empty answer is
-                // replaced by a fixed hint, stopped phones when a note was set, no phones
+                // replaced by a fixed hint, stopped phones when DevicesFor set a note, no phones
                 // otherwise.
                 if (link != null && answer.Length == 0)
-                    answer = note.Length > 0 ? L.T("Your phones are stopped - start one in the phone panel (Power), then send the task again.") : L.T("No phones yet - create one at ixvanor.com → Devices, then come back.");
+                    answer = stopped ? L.T("Your phones are stopped - start one in the phone panel (Power), then send the task again.") : L.T("No phones yet - create one at ixvanor.com → Devices, then come back.");
                 Finish(l, answer, link != null && answer.Length == 0);
                 return;
             }
@@ -65,7 +66,7 @@ public partial class MainWindow {
             // What a reload needs: the device of each child, in card order.
             marker.Args = JsonSerializer.Serialize(new {
                 devices = devs, children = l.Children,
-                titles = created.Children.ToDictionary(k => k.Id, k => DevTitle(k.Device))
+                titles = created.Children.Where(k => k.Id.Length > 0).ToDictionary(k => k.Id, k => DevTitle(k.Device))
             });
             chat.Messages.Add(marker);
             chat.Updated = DateTime.Now;
@@ -132,6 +133,7 @@ public partial class MainWindow {
                     // The stream returns after the run's "done"; its end is then read below.
                     await Runs.Stream(rid, next, async ev => {
                         connected = true;
+                        if (ev.N > next) next = ev.N;
                         await Dispatch(() => ApplyRunEvent(rid, l, ev));
                     }, l.Cts.Token);
                 } catch (OperationCanceledException) {
@@ -143,7 +145,8 @@ public partial class MainWindow {
                 await Task.Delay(connected ? 1000 : 3000, l.Cts.Token).ContinueWith(_ => { });
                 // Only re-follow while this LiveRun is still the chat's live run; after Finish the
                 // loop stops instead of reconnecting forever.
-                if (!l.Cts.IsCancellationRequested && live.ContainsValue(l))
+                // live and the chat's messages belong to the UI thread, so both are read there.
+                if (!l.Cts.IsCancellationRequested && await Dispatcher.InvokeAsync(() => live.ContainsValue(l)))
                     _ = Task.Run(async () => {
                         // Did it just end while we were not listening?
                         var (r, _) = await Runs.Get(rid, l.Cts.Token);
@@ -151,7 +154,7 @@ public partial class MainWindow {
                         // the status is asked for directly before following again from the last
                         // event number.
                         if (r != null && Runs.IsTerminal(r.Status)) await Dispatch(() => OnEnded(l, rid));
-                        else Subscribe(l, next);
+                        else await Dispatcher.InvokeAsync(() => Subscribe(l, next));
                     });
             });
         }
@@ -184,10 +187,10 @@ public partial class MainWindow {
                 break;
             case "step.completed": {
                 var n = ev.Data.I("step");
-                // The same step.completed can arrive again after a reconnect; LastStep keeps it
-                // from being stored and drawn twice. Step 0 is never recorded.
-                if (n != 0 && l.LastStep != n) {
-                    l.LastStep = n;
+                // The same step.completed can arrive again after a reconnect; LastStep, kept for
+                // each run, keeps it from being stored and drawn twice. Step 0 is never recorded.
+                if (n != 0 && l.LastStep.GetValueOrDefault(rid) != n) {
+                    l.LastStep[rid] = n;
                     l.Steps = Math.Max(l.Steps, n);
                     var shot = await Runs.Shot(rid, n, l.Cts.Token);
                     // For a chat in the background every step is stored even without a summary or
