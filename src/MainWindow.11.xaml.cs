@@ -409,7 +409,13 @@ public partial class MainWindow : WioUi.Controls.FluentWindow
                     CornerRadius = new CornerRadius(10), ClipToBounds = true,
                     Child = new Image { Source = p.Thumb, Height = 64, MaxWidth = 160, Stretch = Stretch.Uniform },
                 });
-                var x = SmallBtn(L.T("Remove"), "\uE711", (_, _) => { pending.Remove(p); RenderAttachList(); });
+                var x = SmallBtn(L.T("Remove"), "\uE711", (_, _) =>
+                {
+                    pending.Remove(p);
+                    // The prompt carries the first pasted picture still in the draft.
+                    if (p.Bytes != null) attach = pending.FirstOrDefault(o => o.Bytes != null)?.Bytes is { } b ? "data:image/jpeg;base64," + Convert.ToBase64String(b) : null;
+                    RenderAttachList();
+                });
                 x.HorizontalAlignment = HorizontalAlignment.Right;
                 x.VerticalAlignment = VerticalAlignment.Top;
                 x.Background = new SolidColorBrush(Color.FromArgb(204, 25, 25, 34));

@@ -31,11 +31,12 @@ public partial class MainWindow
         JsonElement? dd;
         string url = $"/api/app/tasks.php?page={taskPage}&per={TaskPer}" +
                      $"&st={Uri.EscapeDataString(taskSt)}&ty={Uri.EscapeDataString(taskTy)}&q={Uri.EscapeDataString(taskQ.Trim())}";
+        int load = ++taskLoads;
         try { dd = await Account.GetJson(url); }
         catch (Exception ex) { TasksList.Children.Clear(); TasksList.Children.Add(Loading(L.T("Tasks: {0}", ex.Message))); return; }
-        // The user may have left the view or switched to the schedule tab during the await; the
-        // stale result is then dropped.
-        if (view != "tasks" || S.TasksTab == "schedule") return;
+        // The user may have left the view, switched to the schedule tab or asked for another page
+        // during the await; the stale result is then dropped.
+        if (view != "tasks" || S.TasksTab == "schedule" || load != taskLoads) return;
         if (dd is not { } d || d.ValueKind != JsonValueKind.Object) { TasksBar.Children.Clear(); TasksList.Children.Clear();
             TasksList.Children.Add(Loading(L.T("Tasks live in your Ixvanor account - sign in with it to see them."))); return; }
 
@@ -77,6 +78,7 @@ public partial class MainWindow
         RenderTaskTable();
     }
     StackPanel taskTable;
+    int taskLoads;            // counts the task pages asked for; only the newest answer is shown
     List<TaskRow>? taskRows;  // the page as last loaded; null until the first answer
     int taskTotal;            // tasks the filters match, over all pages
     int taskAll;              // tasks in the account, whatever the filters

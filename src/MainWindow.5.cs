@@ -75,11 +75,11 @@ public partial class MainWindow {
             await sem.WaitAsync();
             tasks.Add(Task.Run(async () =>
             {
-                try { var r = await Cab.LibPush(j.Id, j.Ext); if (r.Ok) ok++; else bad++; why = r.Err; }
+                try { var r = await Cab.LibPush(j.Id, j.Ext); if (r.Ok) Interlocked.Increment(ref ok); else Interlocked.Increment(ref bad); why = r.Err; }
                 finally
                 {
                     sem.Release();
-                    // The tasks finish off the UI thread, so the counter goes up atomically and
+                    // The tasks finish off the UI thread, so the counters go up atomically and
                     // the toast is sent back to the dispatcher.
                     int d = Interlocked.Increment(ref done);
                     Dispatcher.BeginInvoke(() => Toast(L.T("{0}… {1} of {2}", verb, d, n)));
@@ -296,7 +296,7 @@ public partial class MainWindow {
             Window? pop = null;
             var stack = new StackPanel();
             stack.Children.Add(LibPopLine(L.T("All files"), libFolder == 0, () => { libFolder = 0; RenderLibTable(); pop!.Close(); },
-                "", lib.Files.Count(f => f.Folder == 0).ToString(CultureInfo.InvariantCulture), false, "LibFolder_all"));
+                "", lib.Files.Count.ToString(CultureInfo.InvariantCulture), false, "LibFolder_all"));
             foreach (var f in lib.Folders)
             {
                 // A non-zero Item3 marks a folder that is on the 16 GB phone, and only its

@@ -79,8 +79,12 @@ public partial class MainWindow
     {
         // A fresh list is fetched only while the session checks live. Otherwise the last reply in
         // installsLast is reused, which may be null.
-        if (await Account.SignedInLive())
-            installsLast = await Account.PostJson("/api/app/installs.php", new() { ["a"] = "list" });
+        try
+        {
+            if (await Account.SignedInLive())
+                installsLast = await Account.PostJson("/api/app/installs.php", new() { ["a"] = "list" });
+        }
+        catch (Exception ex) { Paths.Log("installs: " + ex.Message); }
 
         var d = installsLast;
         // The list is painted only when the reply carries ok. Otherwise a signed-in user gets the
