@@ -182,7 +182,7 @@ public partial class MainWindow
     {
         // Runs of whitespace, line breaks included, collapse to single spaces before measuring.
         string t = Regex.Replace(text ?? "", @"\s+", " ").Trim();
-        int cut = t.IndexOfAny(new[] { '.', '!', '?' });
+        int cut = t.IndexOfAny(new[] { '.', '!', '?' }, Math.Min(12, t.Length));
         // A sentence end counts only between 12 and max-1 characters; e.g. "Hi. The app
         // crashes..." is not cut at index 2, and "The sync stops after login. Then..." is cut at
         // 26.
@@ -268,8 +268,9 @@ public partial class MainWindow
     {
         string body = SupInput.Text.Trim();
         int id = supSel;
-        // A thread must be selected; whitespace-only input is never sent.
-        if (body.Length == 0 || id <= 0) return;
+        // A thread must be selected; whitespace-only input is never sent, nor a message again
+        // while it is being sent.
+        if (body.Length == 0 || id <= 0 || !SupSendBtn.IsEnabled) return;
         SupSendBtn.IsEnabled = false;
         try
         {

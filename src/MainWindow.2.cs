@@ -237,7 +237,7 @@ public partial class MainWindow
         if (final != null && (final.Stats != null || final.Run != null))
         {
             // Final pass: add the copy button and stats.
-            while (v.Footer.Children.Count > 1) v.Footer.Children.RemoveAt(1);   // strip previous copy/retry before re-adding
+            while (v.Footer.Children.Count > 1) v.Footer.Children.RemoveAt(0);   // strip previous copy/retry before re-adding
             v.Footer.Children.Insert(0, SmallBtn(L.T("Copy"), "", (_, _) => { try { System.Windows.Clipboard.SetText(final.Content); Toast(L.T("Copied")); } catch { } }));
             v.Footer.Children.Insert(1, SmallBtn(L.T("Run again"), "", async (_, _) =>
             {

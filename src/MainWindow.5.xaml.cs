@@ -79,10 +79,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                      System.Func<string> get, System.Action<string> set, bool flags = false,
                      System.Action? changed = null, System.Func<string, string>? right = null)
     {
-        // A stored value matching no option yields a default tuple whose Shown is null, so the
-        // label reads All.
-        var shown = opts.FirstOrDefault(o => o.Value == get()).Shown ?? L.T("All");
-        var label = new TextBlock { Text = name + ": " + shown, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 200 };
+        var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 200 };
+        Paint();
         var content = new StackPanel { Orientation = Orientation.Horizontal };
         content.Children.Add(G(glyph, 12, Muted));
         content.Children.Add(label);
@@ -100,7 +98,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 var it = new MenuItem
                 {
                     Header = val.Length == 0 ? L.T("All") : txt, // the All choice wears its own name, wherever the filter is used
-                    IsCheckable = true, IsChecked = On(val),
+                    IsCheckable = true, IsChecked = On(val), Tag = val,
                     StaysOpenOnClick = flags, // countries come 25 at a time, so you can tick several
                     Icon = new TextBlock { Text = "", FontFamily = Ico, FontSize = 11, Foreground = Muted },
                 };
@@ -120,12 +118,15 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                         // added otherwise, so the same value never appears twice.
                         if (val.Length == 0) cur.Clear(); else if (!cur.Remove(val)) cur.Add(val);
                         set(string.Join(",", cur));
-                        it.IsChecked = On(val);
-                        ((TextBlock)it.Icon).Visibility = On(val) ? Visibility.Visible : Visibility.Hidden;
+                        foreach (MenuItem o in menu.Items)
+                        {
+                            o.IsChecked = On((string)o.Tag);
+                            ((TextBlock)o.Icon).Visibility = o.IsChecked ? Visibility.Visible : Visibility.Hidden;
+                        }
                         changed?.Invoke();
                         _ = RenderNetwork();
                         Paint();
-                        // The menu stays open for multi-pick, so the item's own tick and icon are
+                        // The menu stays open for multi-pick, so every item's tick and icon are
                         // refreshed here rather than by rebuilding the menu.
                         return;
                     }

@@ -438,7 +438,7 @@ public partial class MainWindow : FluentWindow
     void DevRate_Click(object sender, RoutedEventArgs e)
     {
         var m = new ContextMenu { PlacementTarget = DevRate, Placement = PlacementMode.Bottom, VerticalOffset = 6 };
-        foreach (var v in new[] { 2, 5, TaskPer, 0 })
+        foreach (var v in new[] { 2, 5, 10, 0 })
         { int s = v; var it = Item(RateLabel(v), () => { S.WallRate = s; SaveSettings(); DevRateText.Text = RateLabel(s); WallTimerApply(); }); it.IsCheckable = true; it.IsChecked = S.WallRate == v; m.Items.Add(it); }
         m.IsOpen = true;
     }

@@ -107,7 +107,8 @@ namespace Ixvanor
                 if (off.Count > 0)
                 {
                     var rs = await Cab.ProxyUnbind(off);
-                    if (!rs.Ok) { Toast(L.T("Could not unbind: {0}", rs.Err), true); return; }
+                    // A failed unbind still redraws the table below: the bind before it went through.
+                    if (!rs.Ok) throw new Exception(L.T("Could not unbind: {0}", rs.Err));
                 }
                 Toast(on.Count > 0
                     ? L.T("Switching - time zone, locale and SIM follow the exit; a minute or two")

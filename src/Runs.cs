@@ -160,9 +160,9 @@ public static class Runs
             int mid = (lo + hi + 1) / 2;
             if (Encoding.UTF8.GetByteCount(s.AsSpan(0, mid)) <= max) lo = mid; else hi = mid - 1;
         }
-        // Never end on the high half of a surrogate pair: if the last kept char is a low
-        // surrogate, drop it too. For "a😀" with max 4, lo is 3, and dropping back leaves "a".
-        if (lo > 0 && char.IsLowSurrogate(s[lo - 1])) lo--;
+        // Never end on the high half of a surrogate pair: if the last kept char is a high
+        // surrogate, drop it too. For "a😀" with max 4, lo is 2, and dropping back leaves "a".
+        if (lo > 0 && char.IsHighSurrogate(s[lo - 1])) lo--;
         return s[..lo];
     }
 
@@ -260,8 +260,7 @@ public static class Runs
         var t = rd.ReadLineAsync(ct).AsTask();
         // ReadLineAsync may ignore the token on a stalled socket, so waiting on the token as well
         // lets cancellation break out; the abandoned read is left pending.
-        if (await Task.WhenAny(t, Task.Delay(Timeout.Infinite, ct)) != t) ct.ThrowIfCancellationRequested();
-        return await t;
+        return await t.WaitAsync(ct);
     }
 
     /// <summary>Poll the parent run every 4 seconds, reporting it and its children, until it is no
