@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using WioUi = Wpf.Ui;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
@@ -23,7 +22,7 @@ namespace Ixvanor;
 /// The main window: a frameless shell that pairs Ixvanor's cloud phones with the
 /// assistant.
 /// </summary>
-public partial class MainWindow : WioUi.Controls.FluentWindow
+public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 {
     // ------------------------------------------------------------ Library
 
