@@ -350,7 +350,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 _ = LoadThumb(id, pimg);
             }
         }
-        var pg = new mg { hint = hint, q = q, list = list, lib = lib, picked = picked, win = this, thumbs = thumbs };
+        var pg = new LibraryPicker { hint = hint, q = q, list = list, lib = lib, picked = picked, win = this, thumbs = thumbs };
         q.TextChanged += pg.OnQueryChanged;
         pg.rebuild();
         q.Loaded += pg.FocusQuery;

@@ -15,7 +15,7 @@ namespace Ixvanor;
 
 public partial class MainWindow
 {
-	sealed partial class ks
+	sealed partial class WallAppsPage
 	{
 		internal async Task GoUploads(IEnumerable<string> files)
 		{
@@ -24,18 +24,18 @@ public partial class MainWindow
 			{
 				var name = Path.GetFileName(f);
 				if (!name.EndsWith(".apk", StringComparison.OrdinalIgnoreCase))
-				{ bvw(L.T("Only .apk files"), name, true); continue; }
+				{ dropNote(L.T("Only .apk files"), name, true); continue; }
 				// Files over 314572800 bytes (300 × 1024 × 1024, the 300 MB in the message) are
 				// refused before any upload starts; the loop moves on to the next file.
-				if (new FileInfo(f).Length > 314572800L) { bvw(L.T("Over 300 MB"), name, true); continue; }
+				if (new FileInfo(f).Length > 314572800L) { dropNote(L.T("Over 300 MB"), name, true); continue; }
 				// upBusy counts uploads still in flight across overlapping drops, so a later batch
 				// can tell whether an earlier one is still running.
 				upBusy++;
-				bvw(L.T("Uploading… {0}%", 0), name, false);
+				dropNote(L.T("Uploading… {0}%", 0), name, false);
 				// Progress is capped at 99% so the bar never shows 100 before the server reply
 				// confirms the file was saved.
 				var act = await Cab.LibUpload(f, 0,
-					p => bvi.Dispatcher.Invoke(() => bvw(L.T("Uploading… {0}%",
+					p => win.Dispatcher.Invoke(() => dropNote(L.T("Uploading… {0}%",
 						Math.Min(99, (int)Math.Round(p * 100))), name, false)));
 				upBusy--;
 				int id = 0;
@@ -45,40 +45,40 @@ public partial class MainWindow
 					ids.ValueKind == JsonValueKind.Array)
 					id = ids.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Number)
 						.Select(x => x.GetInt32()).FirstOrDefault();
-				if (id > 0) { upDone.Add((id, Path.GetFileNameWithoutExtension(name))); bvw(L.T("Saved to your Library"), name, false); }
-				else bvw(act.Err.Length > 0 ? act.Err : L.T("Could not upload"), name, true);
+				if (id > 0) { upDone.Add((id, Path.GetFileNameWithoutExtension(name))); dropNote(L.T("Saved to your Library"), name, false); }
+				else dropNote(act.Err.Length > 0 ? act.Err : L.T("Could not upload"), name, true);
 			}
 			// While another batch is still uploading, this call stops here so the last batch to
 			// finish offers one install prompt for every collected file.
 			if (upBusy > 0) return;
-			await bvq(false);
+			await refresh(false);
 			if (upDone.Count > 0)
 			{
 				var ids = upDone.Select(x => x.id).ToList();
 				var label = upDone.Count == 1 ? L.T("Install {0}", upDone[0].title) : L.T("Install {0} apps", upDone.Count);
-				// upDone is cleared before bvu runs so the same ids are never offered twice by a
+				// upDone is cleared before makePick runs so the same ids are never offered twice by a
 				// later batch.
 				upDone.Clear();
-				bvu(ids, label);
+				makePick(ids, label);
 			}
 			// The result message stays up for 2.5 seconds; the idle hint is restored only if no
 			// new upload began during the wait.
 			await Task.Delay(2500);
-			if (upBusy == 0) bvw(L.T("Drop an .apk here or click to upload"), L.T("Up to 300 MB · kept in your Library"), false);
+			if (upBusy == 0) dropNote(L.T("Drop an .apk here or click to upload"), L.T("Up to 300 MB · kept in your Library"), false);
 		}
 	}
 
-	sealed class kt
+	sealed class ClickClose
 	{
 		public System.Action close;
 
 		internal void OnClick(object sender, RoutedEventArgs e) => close();
 	}
 
-	sealed class kv
+	sealed class AppSearch
 	{
 		public string s;
-		public ks page;
+		public WallAppsPage page;
 
 		/// <summary>
 		/// An empty search string matches everything; otherwise the title and the second text are
@@ -92,41 +92,41 @@ public partial class MainWindow
 		internal bool MatchesRunning((string, string, string, int) a) => Matches(a.Item2, a.Item1);
 	}
 
-	sealed class kw
+	sealed class AppRow
 	{
 		public Border line;
-		public kv filter;
+		public AppSearch filter;
 
 		internal void OnEnter(object sender, MouseEventArgs e) => line.Background = AppHover;
 
 		internal void OnLeave(object sender, MouseEventArgs e) => line.Background = Brushes.Transparent;
 	}
 
-	sealed class kx
+	sealed class UploadedApp
 	{
 		public (int, string, string, int, string) app;
-		public kw row;
+		public AppRow row;
 
 		internal void Open(object sender, RoutedEventArgs e) =>
-			row.filter.page.bvi.WallSend(new Dictionary<string, object> { ["op"] = "open_app", ["package"] = app.Item3 },
+			row.filter.page.win.WallSend(new Dictionary<string, object> { ["op"] = "open_app", ["package"] = app.Item3 },
 				row.filter.page.to, false, L.T("Opened"));
 
 		internal void Install(object sender, RoutedEventArgs e) =>
-			row.filter.page.bvu(new List<int> { app.Item1 }, L.T("Install {0}", app.Item2));
+			row.filter.page.makePick(new List<int> { app.Item1 }, L.T("Install {0}", app.Item2));
 	}
 
-	sealed class ky
+	sealed class LibraryAppCell
 	{
 		public (string, string, string, int) app;
 		public Border cell;
 		public TextBlock name;
 		public Button x;
-		public kv filter;
+		public AppSearch filter;
 
 		internal void Close(object sender, RoutedEventArgs e)
 		{
 			e.Handled = true;
-			_ = filter.page.bvi.WallSend(new Dictionary<string, object> { ["op"] = "close_app", ["package"] = app.Item1 },
+			_ = filter.page.win.WallSend(new Dictionary<string, object> { ["op"] = "close_app", ["package"] = app.Item1 },
 				filter.page.to, false, L.T("Closed"));
 		}
 
@@ -145,18 +145,18 @@ public partial class MainWindow
 		}
 
 		internal void Open(object sender, MouseButtonEventArgs e) =>
-			filter.page.bvi.WallSend(new Dictionary<string, object> { ["op"] = "open_app", ["package"] = app.Item1 },
+			filter.page.win.WallSend(new Dictionary<string, object> { ["op"] = "open_app", ["package"] = app.Item1 },
 				filter.page.to, false, L.T("Opened"));
 	}
 
-	sealed class kz
+	sealed class AppPush
 	{
 		public int id;
 
 		internal Task<Cab.Act> Push(string x) => Cab.LibPush(id, x, default);
 	}
 
-	sealed class la
+	sealed class InstallPicker
 	{
 		public List<Device> pool;
 		public List<(Border, string)> rows;
@@ -165,7 +165,7 @@ public partial class MainWindow
 		public Button go;
 		public TextBlock count;
 		public List<int> ids;
-		public ks page;
+		public WallAppsPage page;
 
 		/// <summary>
 		/// A device starts checked when it was already selected on the page, or when it is the only
@@ -200,19 +200,19 @@ public partial class MainWindow
 		internal void Go(object sender, RoutedEventArgs e)
 		{
 			if (on.Count == 0) return;
-			// The names are copied before bvt runs so later changes to the set do not affect the
+			// The names are copied before closePick runs so later changes to the set do not affect the
 			// installs being started.
 			var names = on.ToList();
-			page.bvt();
+			page.closePick();
 			foreach (var id in ids)
-				page.bvr(id, names);
+				page.installApp(id, names);
 		}
 	}
 
-	sealed class lb
+	sealed class InstallPickerRow
 	{
 		public string n;
-		public la picker;
+		public InstallPicker picker;
 
 		internal bool IsOn() => picker.on.Contains(n);
 
@@ -226,7 +226,7 @@ public partial class MainWindow
 		}
 	}
 
-	sealed class lh
+	sealed class WallPlayerEvents
 	{
 		public TaskCompletionSource<bool> loaded;
 		public MainWindow win;
@@ -252,7 +252,7 @@ public partial class MainWindow
 		}
 	}
 
-	sealed class li
+	sealed class OtherDevice
 	{
 		public string dev;
 
@@ -264,7 +264,7 @@ public partial class MainWindow
 	readonly ChatApi api = new();
 
 	// A chat menu entry with its shortcut key beside it; a dangerous one reads in red.
-	MenuItem abq(string header, string key, System.Action act, bool danger)
+	MenuItem ShortcutItem(string header, string key, System.Action act, bool danger)
 	{
 		var m = Item(header, act, danger);
 		m.InputGestureText = key;
@@ -284,7 +284,7 @@ public partial class MainWindow
 			a();
 		};
 		void row(string h, Key k, System.Action a, bool danger = false)
-		{ m.Items.Add(abq(h, k.ToString(), a, danger));
+		{ m.Items.Add(ShortcutItem(h, k.ToString(), a, danger));
 		// Each shortcut closes the menu before its action so dialogs opened by the action are not
 		// covered by the menu.
 		acts[k] = () => { m.IsOpen = false; a(); }; }
@@ -338,7 +338,7 @@ public partial class MainWindow
 		RefreshChats();
 	}
 
-	sealed partial class mg
+	sealed partial class LibraryPicker
 	{
 		public TextBlock hint;
 		public TextBox q;

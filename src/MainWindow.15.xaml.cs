@@ -191,7 +191,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 Content = G("\uE711", 10),
                 ToolTip = L.T("Back"),
             };
-            back.Click += new kt { close = close }.OnClick;
+            back.Click += new ClickClose { close = close }.OnClick;
             DockPanel.SetDock(back, Dock.Right);
             head.Children.Add(back);
         }

@@ -28,11 +28,11 @@ public partial class MainWindow : FluentWindow
     /// text. Returns early until a view has loaded; every handler that changes the view or install
     /// state calls it again.
     /// </summary>
-    void EmptyInstall()
+    void RenderWallApps()
     {
         if (v == null) return;
         var s = q.Text.Trim().ToLowerInvariant();
-        var f = new kv { s = s, page = wallApps! };
+        var f = new AppSearch { s = s, page = wallApps! };
         // The search box only appears once uploaded and library apps together number more than 8,
         // e.g. 5 + 4 = 9 shows it and 4 + 4 = 8 hides it.
         qBox.Visibility = v.Mine.Count + v.Apps.Count > 8 ? Visibility.Visible : Visibility.Collapsed;
@@ -44,7 +44,7 @@ public partial class MainWindow : FluentWindow
             if (shown.Count == 0) mine.Children.Add(Loading(L.T("Nothing matches")));
             foreach (var app in shown)
             {
-                var lr = new kw { filter = f };
+                var lr = new AppRow { filter = f };
                 // A missing entry leaves ins at its default, so every read of ins below is guarded
                 // by instOn.
                 appInst.TryGetValue(app.id, out var ins);
@@ -73,7 +73,7 @@ public partial class MainWindow : FluentWindow
                     // least one phone.
                     if (app.file.Length > 0 && app.n > 0)
                     {
-                        var open = Mib(L.T("Open"), false);
+                        var open = MiniButton(L.T("Open"), false);
                         open.Click += (_, _) =>
                         {
                             var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixvanor", "apps");
@@ -102,9 +102,9 @@ public partial class MainWindow : FluentWindow
                     // none.
                     if (app.n == 0 || app.n < v.Phones)
                     {
-                        var inst = Mib(L.T("Install"), true);
+                        var inst = MiniButton(L.T("Install"), true);
                         AutomationProperties.SetAutomationId(inst, "AppInstall_" + app.id);
-                        inst.Click += new kx { app = app, row = lr }.Install;
+                        inst.Click += new UploadedApp { app = app, row = lr }.Install;
                         acts.Children.Add(inst);
                     }
                 }
@@ -156,12 +156,12 @@ public partial class MainWindow : FluentWindow
                 // The view is replaced with a copy that omits the removed app, because its lists
                 // are not changed in place.
                 if (v != null) v = new WallAppsView { Phones = v.Phones, CanUpload = v.CanUpload, Site = v.Site, Apps = new(v.Apps.Where(a => a.id != app.id)), Mine = v.Mine, Ext = v.Ext };
-                EmptyInstall();
+                RenderWallApps();
             };
             var dock = new Grid();
             dock.Children.Add(cell);
             dock.Children.Add(x);
-            var k = new ky { app = app, cell = cell, name = name, x = x, filter = f };
+            var k = new LibraryAppCell { app = app, cell = cell, name = name, x = x, filter = f };
             dock.MouseEnter += k.OnEnter;
             dock.MouseLeave += k.OnLeave;
             cell.MouseLeftButtonUp += k.Open;
@@ -169,7 +169,7 @@ public partial class MainWindow : FluentWindow
         }
     }
 
-    void q_TextChanged(object sender, TextChangedEventArgs ev) => EmptyInstall();
+    void q_TextChanged(object sender, TextChangedEventArgs ev) => RenderWallApps();
 
     async Task RefreshWallApps(bool fresh)
     {
@@ -181,7 +181,7 @@ public partial class MainWindow : FluentWindow
         if (r == null) { if (v == null) { mine.Children.Clear(); mine.Children.Add(Loading(L.T("No answer from the server"))); } return; }
         v = r;
         drop.Visibility = v.CanUpload ? Visibility.Visible : Visibility.Collapsed;
-        EmptyInstall();
+        RenderWallApps();
     }
 
     /// <summary>
@@ -199,15 +199,15 @@ public partial class MainWindow : FluentWindow
         // The tuple holds running flag, target count, succeeded, failed and last error, in that
         // order.
         appInst[id] = (true, dest.Count, 0, 0, "");
-        EmptyInstall();
+        RenderWallApps();
         // Devices are installed two at a time; each pair finishes before the next pair starts.
         foreach (var part in dest.Chunk(2))
         {
-            var rs = await Task.WhenAll(part.Select(new kz { id = id }.Push));
+            var rs = await Task.WhenAll(part.Select(new AppPush { id = id }.Push));
             var x = appInst[id];
             appInst[id] = (true, x.n, x.done + rs.Count(r => r.Ok), x.bad + rs.Count(r => !r.Ok),
                 rs.FirstOrDefault(r => !r.Ok)?.Err is { Length: > 0 } e ? e : x.info);
-            EmptyInstall();
+            RenderWallApps();
         }
         var done = appInst[id];
         // Clearing the running flag while keeping the counts lets the row show the final result.
@@ -232,7 +232,7 @@ public partial class MainWindow : FluentWindow
         // The running devices are copied once, so the picker works on a fixed list while it is
         // open.
         var pool = running.ToList();
-        var pk = new la { pool = pool, page = wallApps!, ids = ids };
+        var pk = new InstallPicker { pool = pool, page = wallApps!, ids = ids };
         pick.Children.Clear();
         var head = AppsHeader(title, "", ClosePick);
         head.Margin = new Thickness(0, -2, 0, 12);
@@ -270,7 +270,7 @@ public partial class MainWindow : FluentWindow
             foreach (var d in pool)
             {
                 var n = d.Name;
-                var pr = new lb { n = n, picker = pk };
+                var pr = new InstallPickerRow { n = n, picker = pk };
                 var row = PickRow(d.Title, false, pr.IsOn, pr.Toggle, d);
                 rows.Add((row, n));
                 items.Children.Add(row);
@@ -338,11 +338,11 @@ public partial class MainWindow : FluentWindow
     void LibLeave(object a, DragEventArgs e) => DropHighlight(dash, drop, false);
     void LibDrop(object a, DragEventArgs e) { DropHighlight(dash, drop, false); if (e.Data.GetData(DataFormats.FileDrop) is string[] fs) _ = Upload(fs); }
 
-    void PopShade_Up(object a, MouseButtonEventArgs e) => p0.IsOpen = false;
+    void PopShade_Up(object a, MouseButtonEventArgs e) => AppsPop.IsOpen = false;
 
     void PopDeactivated(object a, EventArgs e)
     {
-        if (!inDialog) p0.IsOpen = false;
+        if (!inDialog) AppsPop.IsOpen = false;
     }
 
     void PopKey(object a, KeyEventArgs e)
@@ -352,7 +352,7 @@ public partial class MainWindow : FluentWindow
             e.Handled = true;
             // Escape closes the picker first if it is open and otherwise closes the popup.
             if (pick.Visibility == Visibility.Visible) { ClosePick(); return; }
-            p0.IsOpen = false;
+            AppsPop.IsOpen = false;
         }
     }
 }

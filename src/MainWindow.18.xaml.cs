@@ -334,7 +334,7 @@ namespace Ixvanor
                         break;
                     }
                     // mirror the gesture onto the other synced phones
-                    List<string> to = WallTargets().Where(new li { dev = dev }.IsOther).ToList();
+                    List<string> to = WallTargets().Where(new OtherDevice { dev = dev }.IsOther).ToList();
                     if (to.Count == 0)
                     {
                         break;

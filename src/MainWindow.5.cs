@@ -24,12 +24,12 @@ public partial class MainWindow {
     {
         var panel = new StackPanel { Width = 440 };
         var boxes = new List<(CheckBox Box, string Value)>();
-        var all = xg(allLabel, items.Count.ToString(CultureInfo.InvariantCulture), true);
+        var all = ChecklistLine(allLabel, items.Count.ToString(CultureInfo.InvariantCulture), true);
         panel.Children.Add(all);
         panel.Children.Add(new Border { Height = 1, Background = (Brush)FindResource("Hair"), Margin = new Thickness(0, 4, 0, 4) });
         foreach (var it in items)
         {
-            var box = xg(it.Label, it.Size, false);
+            var box = ChecklistLine(it.Label, it.Size, false);
             // A lone item starts checked when checkFirstIfOne is set. With more items, every row
             // starts unchecked.
             box.IsChecked = checkFirstIfOne && items.Count == 1;
@@ -367,7 +367,7 @@ public partial class MainWindow {
     }
 
     // One line of a checklist: the label, and a faint figure at its right; the "All" line reads bold.
-    CheckBox xg(string label, string size, bool all)
+    CheckBox ChecklistLine(string label, string size, bool all)
     {
         var line = new DockPanel { LastChildFill = true };
         var right = new TextBlock { Text = size, FontSize = 12.5, Foreground = Faint, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };

@@ -534,7 +534,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             .Concat(cur.Where(n => Api.Devices.All(d => d.Name != n)).Select(n => (n, n, "")));
         foreach (var (name, label, spec) in phones)
         {
-            var box = xg(label, spec, false);
+            var box = ChecklistLine(label, spec, false);
             box.IsChecked = cur.Contains(name);
             if (!many) box.Checked += (_, _) => { foreach (var b in boxes) if (b.Box != box) b.Box.IsChecked = false; };
             boxes.Add((box, name));

@@ -191,9 +191,9 @@ public partial class MainWindow
             var row = new StackPanel { Orientation = Orientation.Horizontal };
             row.Children.Add(libFloatN);
             row.Children.Add(new Border { Width = 1, Height = 18, Background = new SolidColorBrush(Color.FromRgb(58, 58, 72)), Margin = new(0, 0, 6, 0) });
-            row.Children.Add(xp("LibSelSend", "\uE8EA", L.T("Send to phone"), () => LibSend(xq()), false));
-            row.Children.Add(xp("LibSelMove", "\uE8DE", L.T("Move to folder"), () => LibMove(xq()), false));
-            row.Children.Add(xp("LibSelDelete", "\uE74D", L.T("Delete"), () => LibDelete(xq()), true));
+            row.Children.Add(LibBarButton("LibSelSend", "\uE8EA", L.T("Send to phone"), () => LibSend(SelectedFiles()), false));
+            row.Children.Add(LibBarButton("LibSelMove", "\uE8DE", L.T("Move to folder"), () => LibMove(SelectedFiles()), false));
+            row.Children.Add(LibBarButton("LibSelDelete", "\uE74D", L.T("Delete"), () => LibDelete(SelectedFiles()), true));
             row.Children.Add(clear);
             libFloat = new Border
             {
@@ -501,10 +501,10 @@ public partial class MainWindow
     const string PlayGlyph = "\uE768";
 
     // The files ticked in the table.
-    List<LibFile> xq() => lib?.Files.Where(f => libSel.Contains(f.Id)).ToList() ?? new();
+    List<LibFile> SelectedFiles() => lib?.Files.Where(f => libSel.Contains(f.Id)).ToList() ?? new();
 
     // One action of the floating bar: its glyph and label; a dangerous one reads in red.
-    Button xp(string id, string glyph, string label, Action act, bool danger)
+    Button LibBarButton(string id, string glyph, string label, Action act, bool danger)
     {
         var body = new StackPanel { Orientation = Orientation.Horizontal };
         body.Children.Add(G(glyph, 12, danger ? Brushes2.Red : Muted));

@@ -369,7 +369,7 @@ public partial class MainWindow : FluentWindow
     }
 
     /// <summary>A menu item with its shortcut key shown beside it, as the chat menu's are.</summary>
-    MenuItem IconItem(string header, Key key, Action act, bool danger) => abq(header, key.ToString(), act, danger);
+    MenuItem IconItem(string header, Key key, Action act, bool danger) => ShortcutItem(header, key.ToString(), act, danger);
 
     void DevActions_Click(object sender, RoutedEventArgs e)
     {

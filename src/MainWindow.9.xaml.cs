@@ -430,7 +430,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         pop = RailFly(anchor, L.T("Notifications"), "", grid, true);
     }
 
-    private Button Mib(string text, bool primary)
+    private Button MiniButton(string text, bool primary)
     {
         return new Button
         {

@@ -21,8 +21,8 @@ public partial class MainWindow
 
     static readonly Brush AppTile = Brushes2.Make(0x2A, 0x2A, 0x36);
 
-    // ── the apps popup (p0): the state its methods share
-    ks? wallApps;                 // the open page
+    // ── the apps popup (AppsPop): the state its methods share
+    WallAppsPage? wallApps;                 // the open page
     WallAppsView? v;              // the page as last loaded
     List<string> to = new();      // the phones the page is for
     bool inDialog;                // a file dialog is open over the popup
@@ -32,20 +32,20 @@ public partial class MainWindow
     IEnumerable<Device> running => Api.Devices.Where(d => d.Running);
 
     /// <summary>The apps page's own state, and the window's methods it calls (handed on by OpenWallApps).</summary>
-    sealed partial class ks
+    sealed partial class WallAppsPage
     {
-        public MainWindow bvi = null!;
+        public MainWindow win = null!;
         public int upBusy;
         public readonly List<(int id, string title)> upDone = new();
-        public Action<string, string, bool> bvw = null!;           // DropNote
-        public Func<bool, Task> bvq = null!;                        // RefreshWallApps
-        public Action<List<int>, string> bvu = null!;               // MakePick
-        public Action bvt = null!;                                  // ClosePick
-        public Func<int, List<string>, Task> bvr = null!;           // InstallApp
+        public Action<string, string, bool> dropNote = null!;
+        public Func<bool, Task> refresh = null!;
+        public Action<List<int>, string> makePick = null!;
+        public Action closePick = null!;
+        public Func<int, List<string>, Task> installApp = null!;
 
-        WallAppsView? v => bvi.v;
-        public List<string> to => bvi.to;
-        public HashSet<string> sel => bvi.wallSel;
+        WallAppsView? v => win.v;
+        public List<string> to => win.to;
+        public HashSet<string> sel => win.wallSel;
     }
 
     // The rail's apps: the ticked running phones' apps (every running phone's when none is ticked),
@@ -55,7 +55,7 @@ public partial class MainWindow
         to = WallTargets();
         if (to.Count == 0) to = running.Select(d => d.Name).ToList();
         v = null;
-        wallApps = new ks { bvi = this, bvw = DropNote, bvq = RefreshWallApps, bvu = MakePick, bvt = ClosePick, bvr = InstallApp };
+        wallApps = new WallAppsPage { win = this, dropNote = DropNote, refresh = RefreshWallApps, makePick = MakePick, closePick = ClosePick, installApp = InstallApp };
         q.Text = "";
         ClosePick();
         mine.Children.Clear();
@@ -63,7 +63,7 @@ public partial class MainWindow
         alsoH.Visibility = alsoSv.Visibility = Visibility.Collapsed;
         mine.Children.Add(Loading(L.T("Loading…")));
         DropNote(L.T("Drop an .apk here or click to upload"), L.T("Up to 300 MB · kept in your Library"));
-        p0.IsOpen = true;
+        AppsPop.IsOpen = true;
         await RefreshWallApps(false);
     }
 
@@ -179,7 +179,7 @@ public partial class MainWindow
                 p.View = await LivePlayer(DevStage);
                 p.View.HorizontalAlignment = HorizontalAlignment.Left;
                 p.View.VerticalAlignment = VerticalAlignment.Top;
-                var h = new lh { loaded = new TaskCompletionSource<bool>(), win = this, p = p };
+                var h = new WallPlayerEvents { loaded = new TaskCompletionSource<bool>(), win = this, p = p };
                 p.View.NavigationCompleted += h.OnNavigated;
                 p.View.CoreWebView2.WebMessageReceived += h.OnMessage;
                 p.View.CoreWebView2.ProcessFailed += h.OnProcessFailed;
