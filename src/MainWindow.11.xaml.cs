@@ -187,7 +187,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                         var pc = (int)(x * 100);
                         // last keeps the same percentage from being shown twice when the callback
                         // reports it more than once.
-                        if (pc != last && pc % TaskPer == 0)
+                        if (pc != last && pc % 10 == 0)
                         {
                             last = pc;
                             // The toast never shows 100% while the upload is still in progress;
@@ -522,7 +522,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(new TextBlock { Text = "\uE8A5", FontFamily = (FontFamily)FindResource("Glyphs"),
-            FontSize = PopPad, Foreground = IconBrush, VerticalAlignment = VerticalAlignment.Center,
+            FontSize = 16, Foreground = IconBrush, VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 9, 0) });
         var info = new StackPanel();
         info.Children.Add(new TextBlock { Text = name, FontSize = 13, Foreground = TextBrush,

@@ -383,7 +383,7 @@ public partial class MainWindow
 				if (img.Parent is Border op) op.Child = null;
 				thumb.Child = f.Prev ? img : new TextBlock { Text = f.Kind switch
 					{ "video" => "\uE714", "apk" => "\uE7B8", "image" => "\uEB9F", _ => "\uE8A5" },
-					FontFamily = (FontFamily)win.FindResource("Glyphs"), FontSize = PopPad, Foreground = IconBrush,
+					FontFamily = (FontFamily)win.FindResource("Glyphs"), FontSize = 16, Foreground = IconBrush,
 					HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 				DockPanel.SetDock(thumb, Dock.Left);
 				dp.Children.Add(thumb);

@@ -264,7 +264,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         tile.Child = new TextBlock
         {
             Text = (title.Length > 0 ? title.Substring(0, 1) : "?").ToUpperInvariant(),
-            FontSize = PopPad,
+            FontSize = 16,
             FontWeight = FontWeights.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,

@@ -66,7 +66,7 @@ public partial class MainWindow : FluentWindow
                 // A spinner replaces every action while an install runs, so the same app cannot be
                 // opened or started again mid-run.
                 if (instOn && ins.ins)
-                    acts.Children.Add(new ProgressRing { IsIndeterminate = true, Width = PopPad, Height = PopPad, Margin = new Thickness(6, 0, 6, 0) });
+                    acts.Children.Add(new ProgressRing { IsIndeterminate = true, Width = 16, Height = 16, Margin = new Thickness(6, 0, 6, 0) });
                 else
                 {
                     // Open is offered only when the app has a server file and is installed on at

@@ -174,7 +174,7 @@ public partial class MainWindow
         if (m.Content.Length > 0) col.Children.Add(new TextBox { Style = new Style(typeof(TextBox)), Text = m.Content, IsReadOnly = true, TextWrapping = TextWrapping.Wrap,
             Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = TextBrush, FontSize = 14, Padding = new Thickness(0),
             SelectionBrush = Md.Select });
-        return new Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Right, MaxWidth = 620, CornerRadius = new CornerRadius(PopPad), Background = (Brush)FindResource("UserBubble"), Padding = new Thickness(16, 10, 16, 10), Margin = new Thickness(80, 16, 0, 4), Child = col };
+        return new Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Right, MaxWidth = 620, CornerRadius = new CornerRadius(16), Background = (Brush)FindResource("UserBubble"), Padding = new Thickness(16, 10, 16, 10), Margin = new Thickness(80, 16, 0, 4), Child = col };
     }
 
     record AssistView

@@ -370,7 +370,7 @@ public partial class MainWindow
             Background = (NBrush)FindResource("Pane"),
             BorderBrush = new SolidColorBrush(Color.FromRgb(52, 52, 66)),
             BorderThickness = new System.Windows.Thickness(1),
-            CornerRadius = new System.Windows.CornerRadius(PopPad),
+            CornerRadius = new System.Windows.CornerRadius(16),
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
             ClipToBounds = true,
@@ -486,7 +486,7 @@ public partial class MainWindow
         if (code == "pix")
         {
             chip.Background = FnRgb(3325101);
-            chip.Child = Shape(FnPathPix, PopPad, System.Windows.Media.Brushes.White, 22);
+            chip.Child = Shape(FnPathPix, 16, System.Windows.Media.Brushes.White, 22);
             return chip;
         }
         if (code == "upi")

@@ -113,7 +113,7 @@ public partial class MainWindow
         UniformGrid presets2 = new() { Rows = 1, Margin = new Thickness(-4, 0, 4, 0) };
         foreach (var d in v.Presets)
         {
-            var b = NdBtn(TaskPer, new TextBlock { Text = "$" + d, FontSize = 14, FontWeight = FontWeights.Medium, HorizontalAlignment = HorizontalAlignment.Center }, fnAmount == d, new Thickness(0), "FnAmt_" + d);
+            var b = NdBtn(10, new TextBlock { Text = "$" + d, FontSize = 14, FontWeight = FontWeights.Medium, HorizontalAlignment = HorizontalAlignment.Center }, fnAmount == d, new Thickness(0), "FnAmt_" + d);
             b.Height = 42; b.Margin = new Thickness(4, 0, 4, 0);
             b.HorizontalContentAlignment = HorizontalAlignment.Center;
             var val = d;

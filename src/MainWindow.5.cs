@@ -144,7 +144,7 @@ public partial class MainWindow {
         });
         card.Children.Add(new TextBlock
         {
-            Text = lib.LockTitle, FontSize = PopPad, FontWeight = FontWeights.SemiBold,
+            Text = lib.LockTitle, FontSize = 16, FontWeight = FontWeights.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap,
         });
         card.Children.Add(new TextBlock
@@ -237,7 +237,7 @@ public partial class MainWindow {
         if (glyph is not null)
         {
             var g = G(glyph, 14, danger ? Brushes2.Red : Muted);
-            g.Width = PopPad; g.Margin = new Thickness(0, 0, 13, 0);
+            g.Width = 16; g.Margin = new Thickness(0, 0, 13, 0);
             DockPanel.SetDock(g, Dock.Left);
             row.Children.Add(g);
         }

@@ -377,7 +377,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
     UsageRoot.Children.Clear();
 
     JsonElement ov = Obj(root, "overview");
-    var header = new DockPanel { Margin = new Thickness(22, 14, PopPad, 12), MinHeight = 28 };
+    var header = new DockPanel { Margin = new Thickness(22, 14, 16, 12), MinHeight = 28 };
 
     long resets = Long(ov, "resets_at");
     JsonElement more = Obj(ov, "more");

@@ -60,7 +60,7 @@ public partial class MainWindow : FluentWindow
             empty.Children.Add(new TextBlock { Text = L.T("Tasks you give the agent show up here as they run."), FontSize = 13,
                 Foreground = Muted, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0,6,0,0) });
             var go = new Button { Style = (Style)FindResource("Solid"), Content = L.T("New task"),
-                Margin = new Thickness(0,PopPad,0,0), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+                Margin = new Thickness(0,16,0,0), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
             go.Click += TasksNew_Click;
             empty.Children.Add(go);
             taskTable.Children.Add(Panel(empty, new Thickness(30,44,30,44)));

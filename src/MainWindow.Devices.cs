@@ -220,7 +220,7 @@ public partial class MainWindow
             if (d.Country.Length > 0)
             {
                 var loc = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
-                loc.Children.Add(Flag(d.Country, PopPad));
+                loc.Children.Add(Flag(d.Country, 16));
                 loc.Children.Add(new TextBlock { Text = DevCountry(d.Country), FontSize = 13, Foreground = TextBrush, Margin = new Thickness(9, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
                 Put(row, 2, loc);
             }

@@ -149,7 +149,7 @@ public partial class MainWindow
         panel.Children.Add(body);
         ndFrame = new Border { Background = (Brush)FindResource("Pane"),
             BorderBrush = new SolidColorBrush(Color.FromRgb(0x34, 0x34, 0x42)), BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(PopPad), HorizontalAlignment = HorizontalAlignment.Center,
+            CornerRadius = new CornerRadius(16), HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center, ClipToBounds = true, Child = panel, Tag = width,
             Effect = new System.Windows.Media.Effects.DropShadowEffect
             { BlurRadius = 40, ShadowDepth = 8, Opacity = 0.55 } };

@@ -68,7 +68,7 @@ public partial class MainWindow
     static readonly Brush NdErrText = Brushes2.Red;
     static readonly Thickness RowPad = new(18, 10, 18, 10);
 
-    /// <summary>Rows a page of tasks holds; the add-funds tiles' corners and an upload's ten-percent steps use the same 10.</summary>
+    /// <summary>Rows a page of tasks holds.</summary>
     const int TaskPer = 10;
 
     /// <summary>The site's app pages, opened in the browser.</summary>
