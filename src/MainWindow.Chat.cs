@@ -16,9 +16,9 @@ public partial class MainWindow
     string? attach;               // the draft's first picture, as a data: URL the message carries
 
     // ── the dots on the rail: a reply, the wait mark, a group of steps, a question
-    static readonly Brush DotText = Brushes2.Muted, DotRun = Brushes2.Amber, DotOk = Brushes2.Green, DotAsk = Brushes2.Amber;
+    static readonly Brush DotText = Palette.Muted, DotRun = Palette.Amber, DotOk = Palette.Green, DotAsk = Palette.Amber;
     // ── a step's tool call: its box, the box's lines, what came back
-    static readonly Brush BoxBg = Brushes2.Make(0x14, 0x14, 0x1B), BoxStroke = Brushes2.Make(0x2A, 0x2A, 0x36), OutBg = Brushes2.Make(0x1A, 0x1A, 0x23);
+    static readonly Brush BoxBg = Palette.Make(0x14, 0x14, 0x1B), BoxStroke = Palette.Make(0x2A, 0x2A, 0x36), OutBg = Palette.Make(0x1A, 0x1A, 0x23);
 
     /// <summary>Runs a handler on the window's thread and waits until it is done.</summary>
     Task Dispatch(Func<Task> f) => Dispatcher.InvokeAsync(f).Task.Unwrap();

@@ -102,10 +102,10 @@ public partial class MainWindow : FluentWindow
 
     static Brush StateBrush(Device d) => d.State switch
     {
-        "running" => Brushes2.Green,
-        "starting" => Brushes2.Amber,
-        "error" => Brushes2.Red,
-        _ => Brushes2.Gray,
+        "running" => Palette.Green,
+        "starting" => Palette.Amber,
+        "error" => Palette.Red,
+        _ => Palette.Gray,
     };
 
     void RefreshChats()

@@ -29,10 +29,10 @@ namespace Ixvanor;
 public partial class MainWindow
 {
     // The dashboard's own colours: card lines and faces, and a ring's filled part over its track.
-    static readonly NBrush DashBorder = Brushes2.Make(0x2A, 0x2A, 0x36);
-    static readonly NBrush DashSurface = Brushes2.Make(0x1B, 0x1B, 0x24);
-    static readonly NBrush RingOn = Brushes2.Make(0x4A, 0xDE, 0x80);
-    static readonly NBrush RingTrack = Brushes2.Make(0x2C, 0x2C, 0x38);
+    static readonly NBrush DashBorder = Palette.Make(0x2A, 0x2A, 0x36);
+    static readonly NBrush DashSurface = Palette.Make(0x1B, 0x1B, 0x24);
+    static readonly NBrush RingOn = Palette.Make(0x4A, 0xDE, 0x80);
+    static readonly NBrush RingTrack = Palette.Make(0x2C, 0x2C, 0x38);
 
     System.Windows.Controls.Grid Ring(long left, long total, string txt, string label, double fs)
     {

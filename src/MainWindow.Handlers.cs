@@ -388,7 +388,7 @@ public partial class MainWindow
 				DockPanel.SetDock(thumb, Dock.Left);
 				dp.Children.Add(thumb);
 				dp.Children.Add(new TextBlock { Text = on ? "\uE73E" : "", FontFamily = (FontFamily)win.FindResource("Glyphs"), FontSize = 14,
-					Foreground = Brushes2.Green, VerticalAlignment = VerticalAlignment.Center, Width = 20 });
+					Foreground = Palette.Green, VerticalAlignment = VerticalAlignment.Center, Width = 20 });
 				var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
 				text.Children.Add(new TextBlock { Text = f.Name, FontSize = 13, Foreground = TextBrush, TextTrimming = TextTrimming.CharacterEllipsis });
 				text.Children.Add(new TextBlock { Text = string.Join(" · ", new[] { f.KindLabel, f.Size }.Where(x => x.Length > 0)),

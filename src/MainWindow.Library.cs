@@ -227,7 +227,7 @@ public partial class MainWindow {
         bool danger = false, string? id = null)
     {
         var row = new DockPanel { LastChildFill = true };
-        Brush fg = danger ? Brushes2.Red : TextBrush;
+        Brush fg = danger ? Palette.Red : TextBrush;
         if (right.Length > 0)
         {
             var r = new TextBlock { Text = right, FontSize = 13, Foreground = Faint, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
@@ -236,7 +236,7 @@ public partial class MainWindow {
         }
         if (glyph is not null)
         {
-            var g = G(glyph, 14, danger ? Brushes2.Red : Muted);
+            var g = G(glyph, 14, danger ? Palette.Red : Muted);
             g.Width = 16; g.Margin = new Thickness(0, 0, 13, 0);
             DockPanel.SetDock(g, Dock.Left);
             row.Children.Add(g);
@@ -350,7 +350,7 @@ public partial class MainWindow {
             g.Children.Add(new System.Windows.Shapes.Path
             {
                 Data = new System.Windows.Media.PathGeometry(new[] { arc }),
-                Stroke = frac > 0.9 ? Brushes2.Red : TextBrush, StrokeThickness = 2.5,
+                Stroke = frac > 0.9 ? Palette.Red : TextBrush, StrokeThickness = 2.5,
                 StrokeStartLineCap = System.Windows.Media.PenLineCap.Round, StrokeEndLineCap = System.Windows.Media.PenLineCap.Round,
             });
         }
@@ -410,7 +410,7 @@ public partial class MainWindow {
         var opts = new List<(RadioButton Rb, int Id)>();
         System.Windows.Controls.Button tool(string glyph, string tip, Action act, bool danger = false)
         {
-            var b = new System.Windows.Controls.Button { Style = (Style)FindResource("Subtle"), Content = G(glyph, 12, danger ? Brushes2.Red : Muted), Width = 28, Height = 28, Padding = new Thickness(0), ToolTip = tip };
+            var b = new System.Windows.Controls.Button { Style = (Style)FindResource("Subtle"), Content = G(glyph, 12, danger ? Palette.Red : Muted), Width = 28, Height = 28, Padding = new Thickness(0), ToolTip = tip };
             b.Click += (_, _) => { CloseDialog(false); act(); };
             return b;
         }

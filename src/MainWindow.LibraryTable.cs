@@ -507,8 +507,8 @@ public partial class MainWindow
     Button LibBarButton(string id, string glyph, string label, Action act, bool danger)
     {
         var body = new StackPanel { Orientation = Orientation.Horizontal };
-        body.Children.Add(G(glyph, 12, danger ? Brushes2.Red : Muted));
-        body.Children.Add(new TextBlock { Text = label, FontSize = 13, Foreground = danger ? Brushes2.Red : TextBrush, Margin = new(7, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
+        body.Children.Add(G(glyph, 12, danger ? Palette.Red : Muted));
+        body.Children.Add(new TextBlock { Text = label, FontSize = 13, Foreground = danger ? Palette.Red : TextBrush, Margin = new(7, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
         var b = new Button { Style = (Style)FindResource("Subtle"), Content = body, Height = 30, Padding = new(10, 0, 10, 0) };
         AutomationProperties.SetAutomationId(b, id);
         b.Click += (_, _) => act();

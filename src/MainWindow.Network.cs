@@ -41,7 +41,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             big.Inlines.Add(new Run(c.Big) { FontSize = 30, FontWeight = FontWeights.SemiBold, FontFamily = (FontFamily)FindResource("Display") });
             big.Inlines.Add(new Run("  " + c.Unit) { FontSize = 13, Foreground = Faint });
             body.Children.Add(big);
-            if (c.Sub.Length > 0) body.Children.Add(new TextBlock { Text = c.Sub, FontSize = 12.5, Foreground = c.SubBad ? Brushes2.Red : Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
+            if (c.Sub.Length > 0) body.Children.Add(new TextBlock { Text = c.Sub, FontSize = 12.5, Foreground = c.SubBad ? Palette.Red : Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
             if (c.Note.Length > 0)
             {
                 body.Children.Add(new Border { Height = 1, Background = (Brush)FindResource("Hair"), Margin = new Thickness(0, 14, 0, 10) });
@@ -308,7 +308,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     StackPanel? netLeft, netRight, netBatch, netTable;
     Border? netSearch;
     TextBlock? netSelText;
-    static readonly Brush NetRowSel = Brushes2.Make(0x26, 0x26, 0x32);
+    static readonly Brush NetRowSel = Palette.Make(0x26, 0x26, 0x32);
     FontFamily Ico => (FontFamily)FindResource("Glyphs");
 
     // The columns the table can show: key, title, star width, shown by default. The name and the
@@ -429,10 +429,10 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 
     static Brush NetStatusBrush(string code) => code switch
     {
-        "active" => Brushes2.Green,
-        "nodata" or "new" => Brushes2.Amber,
-        "offline" or "expired" => Brushes2.Red,
-        _ => Brushes2.Gray,
+        "active" => Palette.Green,
+        "nodata" or "new" => Palette.Amber,
+        "offline" or "expired" => Palette.Red,
+        _ => Palette.Gray,
     };
 
     // A tick box in a table or a list: it reads its state from on and flips it with toggle.

@@ -35,8 +35,8 @@ public partial class MainWindow
     TextBlock? ndCreepLabel;               // its percent
     double ndPct;                          // how far the new phone is, 0-100
     TextBlock? ndPvTime, ndPvDate, ndPvClock; // the preview's status-bar time, date and clock
-    static readonly Brush NdErrBg = Brushes2.Make(0xF0, 0x6C, 0x6C, 0x1A);
-    static readonly Brush NdErrStroke = Brushes2.Make(0xF0, 0x6C, 0x6C, 0x59);
+    static readonly Brush NdErrBg = Palette.Make(0xF0, 0x6C, 0x6C, 0x1A);
+    static readonly Brush NdErrStroke = Palette.Make(0xF0, 0x6C, 0x6C, 0x59);
 
     /// The page's own wording for a text, else the app's translation.
     string NdT(string k) =>

@@ -207,7 +207,7 @@ public partial class MainWindow
                 bar.Children.Add(new Border { CornerRadius = new CornerRadius(2),
                                               Background = (Brush)FindResource("Control") });
                 bar.Children.Add(new Border { CornerRadius = new CornerRadius(2),
-                    Background = o.Off ? Brushes2.Amber : TextBrush,
+                    Background = o.Off ? Palette.Amber : TextBrush,
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Width = 0, Tag = pct }); // percentage, applied once the bar has a width
                 // Sized from the track's width whenever the track resizes.

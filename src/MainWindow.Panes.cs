@@ -16,9 +16,9 @@ public partial class MainWindow
     JsonElement? installsLast;   // the installs list as last answered
     bool shopSized;              // the shop follows its width
     // The shop's card outline, and its badges' fill and outline.
-    static readonly Brush ShopStrong = Brushes2.Make(0x3A, 0x3A, 0x48);
-    static readonly Brush ShopChipBg = Brushes2.Make(0xFF, 0xFF, 0xFF, 0x14);
-    static readonly Brush ShopChipLine = Brushes2.Make(0xFF, 0xFF, 0xFF, 0x24);
+    static readonly Brush ShopStrong = Palette.Make(0x3A, 0x3A, 0x48);
+    static readonly Brush ShopChipBg = Palette.Make(0xFF, 0xFF, 0xFF, 0x14);
+    static readonly Brush ShopChipLine = Palette.Make(0xFF, 0xFF, 0xFF, 0x24);
     // A computer, in the Glyphs font.
     const string GlyphPc = "\uE7F4";
 

@@ -23,17 +23,17 @@ public partial class MainWindow
 		var d = CurDevice();
 		PhoneTitle.Text = d?.Title ?? (Api.Devices.Count == 0 ? L.T("No phones") : L.T("Pick a phone"));
 		PhoneSub.Text = d == null ? "" : d.Spec + " · " + d.StateWord;
-		PhoneDot.Fill = d == null ? Brushes2.Gray : StateBrush(d);
+		PhoneDot.Fill = d == null ? Palette.Gray : StateBrush(d);
 
 		bool run = d?.Running ?? false;
 		PhonePower.ToolTip = d == null ? L.T("Start / stop") : run ? L.T("Stop the phone") : L.T("Start the phone");
 		PhonePowerLabel.Text = d == null ? L.T("Power") : run ? L.T("Stop") : L.T("Start");
 		PhonePowerGlyph.Text = run ? "\uE7E8" : "\uE768";
-		PhonePowerGlyph.Foreground = run ? Brushes2.Red : Brushes2.Green;
+		PhonePowerGlyph.Foreground = run ? Palette.Red : Palette.Green;
 
 		bool live = PhoneAuto.IsChecked == true;
-		PhoneLiveLabel.Foreground = live ? Brushes2.Green : Brushes2.Faint;
-		PhoneLiveGlyph.Foreground = live ? Brushes2.Green : IconBrush;
+		PhoneLiveLabel.Foreground = live ? Palette.Green : Palette.Faint;
+		PhoneLiveGlyph.Foreground = live ? Palette.Green : IconBrush;
 
 		PhoneEmptyText.Text = d == null ? L.T("Pick a phone") : run ? L.T("Loading the screen…") : d.State == "starting" ? L.T("Starting…") : L.T("The phone is stopped.\nPress Start below.");
 		// The last picture stays visible but dimmed when the phone is off, so an old screen isn't
@@ -57,7 +57,7 @@ public partial class MainWindow
 		{
 			var dot = new Border { Width = d.Name == phoneSel ? 18 : 7, Height = 7, CornerRadius = new CornerRadius(3.5),
 				Margin = new Thickness(3, 4, 3, 4), Cursor = Cursors.Hand, ToolTip = d.Title + " · " + d.StateWord,
-				Background = d.Name == phoneSel ? TextBrush : d.Running ? Brushes2.Muted : Brushes2.Gray };
+				Background = d.Name == phoneSel ? TextBrush : d.Running ? Palette.Muted : Palette.Gray };
 			// A local copy gives each handler its own name to select.
 			string name = d.Name;
 			dot.MouseLeftButtonUp += (_, _) => PhoneSelect(name, true);

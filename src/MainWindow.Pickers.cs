@@ -171,7 +171,7 @@ public partial class MainWindow
     Button SchedButton(string t, Func<Task> act, bool danger = false)
     {
         var b = new Button { Style = (Style)FindResource("Outline"), Content = t, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(12, 5, 12, 5) };
-        if (danger) b.Foreground = Brushes2.Red;
+        if (danger) b.Foreground = Palette.Red;
         // The dialog closes before the action runs, so the action's own feedback isn't hidden
         // behind it.
         b.Click += async (_, _) => { CloseDialog(false); await act(); };

@@ -123,7 +123,7 @@ public partial class MainWindow
         {
             var row = new DockPanel { Width = 480 };
             var status = new TextBlock { Text = running ? L.T("Running") : L.T("Stopped"),
-                Foreground = running ? Brushes2.Green : Faint, FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+                Foreground = running ? Palette.Green : Faint, FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
             DockPanel.SetDock(status, Dock.Right);
             row.Children.Add(status);
             row.Children.Add(new TextBlock { Text = title, FontSize = 13, VerticalAlignment = VerticalAlignment.Center });

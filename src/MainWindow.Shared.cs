@@ -8,7 +8,7 @@ using System.Windows.Shapes;
 namespace Ixvanor;
 
 /// <summary>The state colours: green runs, amber waits, red fails, gray is off.</summary>
-static class Brushes2
+static class Palette
 {
     public static readonly SolidColorBrush Amber = Make(0xE8, 0xB9, 0x3A);
     public static readonly SolidColorBrush Faint = Make(0x8A, 0x8A, 0x99);
@@ -53,19 +53,19 @@ static class ShotCache
 public partial class MainWindow
 {
     // ── colours the panes paint with
-    static readonly Brush TextBrush = Brushes2.Make(0xEC, 0xEC, 0xF1);
-    static readonly Brush Muted = Brushes2.Muted;
-    static readonly Brush Faint = Brushes2.Faint;
-    static readonly Brush IconBrush = Brushes2.Muted;
-    static readonly Brush FailBrush = Brushes2.Red;
-    static readonly Brush LineBrush = Brushes2.Make(0x30, 0x30, 0x3D);
-    static readonly Brush LabelFg = Brushes2.Make(0x7C, 0x7C, 0x8A);
-    static readonly Brush AppHover = Brushes2.Make(0xFF, 0xFF, 0xFF, 0x10);
-    static readonly Brush NetPanelBg = Brushes2.Make(0x19, 0x19, 0x22);
-    static readonly Brush NetRowHover = Brushes2.Make(0x20, 0x20, 0x2B);
-    static readonly Brush NdLine = Brushes2.Make(0x2A, 0x2A, 0x36);
-    static readonly Brush NdStroke = Brushes2.Make(0x34, 0x34, 0x42);
-    static readonly Brush NdErrText = Brushes2.Red;
+    static readonly Brush TextBrush = Palette.Make(0xEC, 0xEC, 0xF1);
+    static readonly Brush Muted = Palette.Muted;
+    static readonly Brush Faint = Palette.Faint;
+    static readonly Brush IconBrush = Palette.Muted;
+    static readonly Brush FailBrush = Palette.Red;
+    static readonly Brush LineBrush = Palette.Make(0x30, 0x30, 0x3D);
+    static readonly Brush LabelFg = Palette.Make(0x7C, 0x7C, 0x8A);
+    static readonly Brush AppHover = Palette.Make(0xFF, 0xFF, 0xFF, 0x10);
+    static readonly Brush NetPanelBg = Palette.Make(0x19, 0x19, 0x22);
+    static readonly Brush NetRowHover = Palette.Make(0x20, 0x20, 0x2B);
+    static readonly Brush NdLine = Palette.Make(0x2A, 0x2A, 0x36);
+    static readonly Brush NdStroke = Palette.Make(0x34, 0x34, 0x42);
+    static readonly Brush NdErrText = Palette.Red;
     static readonly Thickness RowPad = new(18, 10, 18, 10);
 
     /// <summary>Rows a page of tasks holds.</summary>
@@ -121,7 +121,7 @@ public partial class MainWindow
     MenuItem Item(string header, Action act, bool danger = false)
     {
         var m = new MenuItem { Header = header };
-        if (danger) m.Foreground = Brushes2.Red;
+        if (danger) m.Foreground = Palette.Red;
         m.Click += (_, _) => act();
         return m;
     }

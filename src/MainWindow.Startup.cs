@@ -574,7 +574,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     void UpdateHeader()
     {
         ModelName.Text = "Ixvanor AI";
-        ModelDot.Fill = Account.SignedIn ? Brushes2.Green : Brushes2.Amber;
+        ModelDot.Fill = Account.SignedIn ? Palette.Green : Palette.Amber;
         ModelBtn.ToolTip = Account.SignedIn ? L.T("The agent runs on Ixvanor servers with your account") : L.T("Sign in to use the agent");
         ModeText.Text = Modes.Title(cur.Mode);
         ModeIcon.Symbol = cur.Mode == "ask" ? Wpf.Ui.Controls.SymbolRegular.QuestionCircle20 : Wpf.Ui.Controls.SymbolRegular.ShieldTask20;

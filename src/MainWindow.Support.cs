@@ -49,7 +49,7 @@ public partial class MainWindow
             string st = Api.J(th, "status");
             // Unread wins over status, so a thread with unread replies is green even when it is
             // answered or closed.
-            var dot = new Ellipse { Width = 7, Height = 7, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Fill = unread ? Brushes2.Green : st == "closed" ? Brushes2.Gray : st == "answered" ? Brushes2.Muted : Brushes2.Amber };
+            var dot = new Ellipse { Width = 7, Height = 7, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Fill = unread ? Palette.Green : st == "closed" ? Palette.Gray : st == "answered" ? Palette.Muted : Palette.Amber };
             dot.ToolTip = Api.J(th, "status_label");
             // RoundtripKind keeps an offset or "Z" in the string, so ToLocalTime converts
             // correctly; today's messages show the clock time, older ones the day and month, and
@@ -141,7 +141,7 @@ public partial class MainWindow
                 SupStatus.Text = Api.J(th, "status_label");
                 SupTopicLine.Text = Api.J(th, "topic_label");
                 string st = Api.J(th, "status"); supStatus = st;
-                SupStatusDot.Fill = st == "answered" ? Brushes2.Green : st == "closed" ? Brushes2.Gray : Brushes2.Amber;
+                SupStatusDot.Fill = st == "answered" ? Palette.Green : st == "closed" ? Palette.Gray : Palette.Amber;
                 SupTopicChip.Visibility = SupTopicLine.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
                 // A closed thread cannot be answered or marked again - show a "Closed" panel instead of
                 // the composer and the button, and the message list is all that is left of it.

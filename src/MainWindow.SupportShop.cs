@@ -30,7 +30,7 @@ public partial class MainWindow
     // The four kinds of message: each one's colour, and its icon as stroked path data on a 24 box.
     static readonly Dictionary<string, Brush> SupKindColor = new()
     {
-        ["bug"] = Brushes2.Red, ["help"] = Brushes2.Muted, ["idea"] = Brushes2.Amber, ["praise"] = Brushes2.Green,
+        ["bug"] = Palette.Red, ["help"] = Palette.Muted, ["idea"] = Palette.Amber, ["praise"] = Palette.Green,
     };
     static readonly Dictionary<string, string> SupKindArt = new()
     {
@@ -45,12 +45,12 @@ public partial class MainWindow
     // The pictures are drawn at this share of their size (206 × 170); dimmed cards take it as their opacity.
     const double ShopArtScale = 0.85;
     // The buy buttons of the best packs: teal for data, gold for minutes, each with its ink.
-    static readonly Brush ShopTeal = Brushes2.Make(0x3C, 0xC8, 0xB4);
-    static readonly Brush ShopTealInk = Brushes2.Make(0x0B, 0x2A, 0x26);
-    static readonly Brush ShopGold = Brushes2.Amber;
-    static readonly Brush ShopGoldInk = Brushes2.Make(0x2A, 0x1F, 0x05);
+    static readonly Brush ShopTeal = Palette.Make(0x3C, 0xC8, 0xB4);
+    static readonly Brush ShopTealInk = Palette.Make(0x0B, 0x2A, 0x26);
+    static readonly Brush ShopGold = Palette.Amber;
+    static readonly Brush ShopGoldInk = Palette.Make(0x2A, 0x1F, 0x05);
     // The sliding marker behind the checked tab.
-    static readonly Brush SlideBg = Brushes2.Make(0x2E, 0x2E, 0x3A);
+    static readonly Brush SlideBg = Palette.Make(0x2E, 0x2E, 0x3A);
 
     // One picture per tier: signal-1..6 and coins-1..6. No picture for other codes or a missing file.
     static BitmapImage? ShopArt(string code, int lv)

@@ -144,10 +144,10 @@ public partial class MainWindow : FluentWindow
     }
     static System.Windows.Media.Brush TaskDot(string st) => st switch
     {
-        "running" => Brushes2.Green,                  // working now
-        "waiting" or "stopped" => Brushes2.Amber,
-        "failed" => Brushes2.Red,
-        _ => Brushes2.Gray
+        "running" => Palette.Green,                  // working now
+        "waiting" or "stopped" => Palette.Amber,
+        "failed" => Palette.Red,
+        _ => Palette.Gray
     };
 
     Border TaskRowView(TaskRow r, bool last = false)
@@ -363,7 +363,7 @@ public partial class MainWindow : FluentWindow
         // the glyph goes into the item's own icon slot
         var m = Item(header, act, danger);
         m.Icon = new TextBlock { Text = glyph, FontFamily = (FontFamily)FindResource("Glyphs"),
-            FontSize = 13, Foreground = danger ? Brushes2.Red : Muted,
+            FontSize = 13, Foreground = danger ? Palette.Red : Muted,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         return m;
     }

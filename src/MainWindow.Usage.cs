@@ -508,7 +508,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
     // At 0 there is no fill border, so only the track shows.
     if (pct > 0)
       // a row with a warning reads red; everything else uses the one accent
-      grid.Children.Add(new Border { Background = full ? (Brush)Brushes2.Red : IconBrush, CornerRadius = new CornerRadius(h / 2) });
+      grid.Children.Add(new Border { Background = full ? (Brush)Palette.Red : IconBrush, CornerRadius = new CornerRadius(h / 2) });
     return grid;
   }
 
@@ -565,7 +565,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
       {
         Text = warn,
         FontSize = 12,
-        Foreground = (Brush)Brushes2.Red,
+        Foreground = (Brush)Palette.Red,
         Margin = new Thickness(0, 4, 0, 0),
       });
 

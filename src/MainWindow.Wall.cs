@@ -19,7 +19,7 @@ public partial class MainWindow
     DispatcherTimer? wallHotTimer;
     bool wallHotBusy;             // the hot tile's screenshot is on its way
 
-    static readonly Brush AppTile = Brushes2.Make(0x2A, 0x2A, 0x36);
+    static readonly Brush AppTile = Palette.Make(0x2A, 0x2A, 0x36);
 
     // ── the apps popup (AppsPop): the state its methods share
     WallAppsPage? wallApps;                 // the open page

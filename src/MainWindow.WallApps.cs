@@ -115,7 +115,7 @@ public partial class MainWindow : FluentWindow
                     VerticalAlignment = VerticalAlignment.Center,
                     Children = {
                         new TextBlock { Text = app.name, FontSize = 13.5, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = app.name },
-                        new TextBlock { Text = status, FontSize = 12, Foreground = (partial && ins.bad > 0) ? Brushes2.Red : Faint,
+                        new TextBlock { Text = status, FontSize = 12, Foreground = (partial && ins.bad > 0) ? Palette.Red : Faint,
                             TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) }
                     }
                 });
@@ -317,7 +317,7 @@ public partial class MainWindow : FluentWindow
     {
         dropT.Text = t;
         dropM.Text = m;
-        dropT.Foreground = bad ? Brushes2.Red : TextBrush;
+        dropT.Foreground = bad ? Palette.Red : TextBrush;
         dash.Stroke = new SolidColorBrush(bad ? Color.FromRgb(240, 108, 108) : Color.FromRgb(68, 68, 83));
     }
 

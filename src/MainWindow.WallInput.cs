@@ -356,7 +356,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                         1 => L.T("Goes to 1 selected device"),
                         _ => L.T("Goes to {0} selected devices", count)
                     },
-                    Foreground = count == 0 ? Brushes2.Amber : Faint,
+                    Foreground = count == 0 ? Palette.Amber : Faint,
                     FontSize = 11.5,
                     Margin = new Thickness(0, 10, 0, 0)
                 }

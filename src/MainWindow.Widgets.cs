@@ -186,8 +186,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     }
 
     // A search box's outline, and its outline while it has the keyboard.
-    static readonly System.Windows.Media.Brush SearchStroke = Brushes2.Make(0x2A, 0x2A, 0x36);
-    static readonly System.Windows.Media.Brush SearchStrokeOn = Brushes2.Make(0x4A, 0x4A, 0x5A);
+    static readonly System.Windows.Media.Brush SearchStroke = Palette.Make(0x2A, 0x2A, 0x36);
+    static readonly System.Windows.Media.Brush SearchStrokeOn = Palette.Make(0x4A, 0x4A, 0x5A);
 
     Border SearchField(string hint, string text, Action<string> changed, double width = 300)
     {

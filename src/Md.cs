@@ -18,9 +18,9 @@ static class Md
     static readonly MarkdownPipeline Pipe = new MarkdownPipelineBuilder().UseAutoLinks().Build();
     public static readonly FontFamily Mono = new("Cascadia Mono, Consolas");
     /// <summary>The selection, and the links.</summary>
-    public static readonly Brush Select = Brushes2.Make(0x5B, 0x8C, 0xFF);
-    static readonly Brush CodeBg = Brushes2.Make(0xFF, 0xFF, 0xFF, 0x0F);
-    static readonly Brush QuoteLine = Brushes2.Make(0x3A, 0x3A, 0x48);
+    public static readonly Brush Select = Palette.Make(0x5B, 0x8C, 0xFF);
+    static readonly Brush CodeBg = Palette.Make(0xFF, 0xFF, 0xFF, 0x0F);
+    static readonly Brush QuoteLine = Palette.Make(0x3A, 0x3A, 0x48);
     public static event Action<string>? LinkClicked;
 
     /// <summary>The text as a document; one still streaming takes no clicks on its links.</summary>
