@@ -92,10 +92,9 @@ public static class IxvanorModel
                     : L.T("The Ixvanor model answered {0}.", (int)r.StatusCode));
             }
             using var doc = JsonDocument.Parse(txt);
-            var root = doc.RootElement;
             // A reply without choices, or without a message in the first choice, gives an empty
             // answer, which becomes the "gave no answer" error below.
-            var ans = root.TryGetProperty("choices", out var ch) && ch.ValueKind == JsonValueKind.Array && ch.GetArrayLength() > 0
+            var ans = doc.RootElement.TryGetProperty("choices", out var ch) && ch.ValueKind == JsonValueKind.Array && ch.GetArrayLength() > 0
                       && ch[0].TryGetProperty("message", out var msg)
                 ? Api.J(msg, "content") : "";
             // The model may think before it answers; keep what it says, drop the thinking.

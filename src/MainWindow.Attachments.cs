@@ -118,7 +118,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         var scale = Math.Min(1.0, max / (double)Math.Max(src.PixelWidth, src.PixelHeight));
         var use = scale < 1
             ? new TransformedBitmap(src, new ScaleTransform(scale, scale))
-            : (BitmapSource)src;
+            : src;
         // The picture is encoded once here, and the same bytes serve as the upload, the size shown
         // on the chip and the thumbnail, so all three describe the same data.
         var jpeg = new JpegBitmapEncoder { QualityLevel = 88 };

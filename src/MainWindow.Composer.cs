@@ -74,8 +74,7 @@ public partial class MainWindow : FluentWindow
         if (Api.Devices.Count > 0) menu.Items.Add(new Separator());
         foreach (var d in Api.Devices)
         {
-            var row = DeviceRow(d);
-            var mi = new MenuItem { Header = row, IsCheckable = true, IsChecked = cur.Device == d.Name, Tag = d.Name };
+            var mi = new MenuItem { Header = DeviceRow(d), IsCheckable = true, IsChecked = cur.Device == d.Name, Tag = d.Name };
             mi.Click += (_, _) =>
             {
                 cur.Device = (string)mi.Tag;

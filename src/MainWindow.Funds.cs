@@ -38,7 +38,7 @@ public partial class MainWindow
     {
         // Without a positive total the ring shows as empty rather than dividing by zero. Overshoot
         // or a negative "left" is clamped into 0..1.
-        var frac = total > 0 ? Math.Clamp((double)left / (double)total, 0, 1) : 0;
+        var frac = total > 0 ? Math.Clamp((double)left / total, 0, 1) : 0;
         var g = new NGrid
         {
             Width = 156,

@@ -56,7 +56,7 @@ namespace Ixvanor
         private static void SetDot(WpfGrid tl, Brush b)
         {
             if (tl.Tag is TLInfo t)
-                ((Shape)t.Dot).Fill = b;
+                t.Dot.Fill = b;
         }
         private static bool IsTL(object o) { return o is WpfGrid g && g.Tag is TLInfo; }
 
@@ -223,12 +223,11 @@ namespace Ixvanor
         // they belong to the account and finish on the server - so they stay in Tasks.
         private async void SignOut_Click(object sender, RoutedEventArgs e)
         {
-            bool ok = await Dialog(L.T("Sign out?"), new WpfTextBlock
+            if (!await Dialog(L.T("Sign out?"), new WpfTextBlock
             {
                 Text = L.T("This PC will be removed from Signed-in apps in your dashboard and your chats will be deleted from this PC. Tasks keep going on the server - you will find them in Tasks."),
                 TextWrapping = TextWrapping.Wrap, MaxWidth = 460
-            }, L.T("Sign out"), "Cancel");
-            if (!ok) return;
+            }, L.T("Sign out"), "Cancel")) return;
             // Local chats are wiped before the server sign-out is awaited, so they are gone even
             // if Logout fails.
             WipeLocal();

@@ -207,9 +207,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             }, true));
             menu.IsOpen = true;
         };
-        var batch = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Children = { actBtn } };
         // Kept in a field so NetSelPaint can hide or show it as the selection changes.
-        netBatch = batch;
+        netBatch = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Children = { actBtn } };
         left.Children.Add(netBatch);
 
         // Columns and Add sit on the right, so the column leaving doesn't shift

@@ -236,8 +236,7 @@ namespace Ixvanor
             // Default by stock.
             mode.SelectedIndex = onSale.Count > 0 ? 0 : 1;
 
-            bool ok = await Dialog(L.T("Add proxy"), form, L.T("Add"), "Cancel");
-            if (!ok) return;
+            if (!await Dialog(L.T("Add proxy"), form, L.T("Add"), "Cancel")) return;
             try
             {
                 Api.Resp rp;

@@ -335,11 +335,11 @@ public partial class MainWindow
 			Padding = new System.Windows.Thickness(12, 0, 12, 0), Margin = new System.Windows.Thickness(0, 0, 10, 10) };
 		b.Child = body;
 		b.Cursor = System.Windows.Input.Cursors.Hand;
-		b.Background = dashed ? (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent : (System.Windows.Media.Brush)FindResource("Pane");
+		b.Background = dashed ? System.Windows.Media.Brushes.Transparent : (System.Windows.Media.Brush)FindResource("Pane");
 		b.BorderBrush = (System.Windows.Media.Brush)FindResource("PaneStroke"); b.BorderThickness = new System.Windows.Thickness(1);
-		if (dashed) b.Opacity = ShopArtScale;
+		if (dashed) b.Opacity = 0.85;
 		b.MouseEnter += (_, _) => b.Background = (System.Windows.Media.Brush)FindResource("Control");
-		b.MouseLeave += (_, _) => b.Background = dashed ? (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent : (System.Windows.Media.Brush)FindResource("Pane");
+		b.MouseLeave += (_, _) => b.Background = dashed ? System.Windows.Media.Brushes.Transparent : (System.Windows.Media.Brush)FindResource("Pane");
 		b.MouseLeftButtonUp += (_, _) => click();
 		return b;
 	}

@@ -14,14 +14,13 @@ public partial class MainWindow
 {
     private async Task SchedDelete(SchedCard s)
     {
-        string go = L.T("Delete the schedule?");
         var msg = new TextBlock
         {
             Text = L.T("«{0}» will not run any more. Past runs stay in Tasks.", s.Name.Length > 0 ? s.Name : ShortTitle(s.Task)),
             TextWrapping = TextWrapping.Wrap, Foreground = Muted, Width = 400,
         };
         // Nothing is sent unless the user confirms the dialog.
-        if (!await Dialog(go, msg, L.T("Delete"))) return;
+        if (!await Dialog(L.T("Delete the schedule?"), msg, L.T("Delete"))) return;
         await SchedAct("delete", s, L.T("Deleting…"), L.T("Deleted"));
     }
 

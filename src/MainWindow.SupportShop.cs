@@ -42,7 +42,7 @@ public partial class MainWindow
 
     // ── shop
     static readonly Dictionary<string, BitmapImage> shopArt = new(); // the tier pictures that loaded
-    // The pictures are drawn at this share of their size (206 × 170); dimmed cards take it as their opacity.
+    // The pictures are drawn at this share of their size (206 × 170).
     const double ShopArtScale = 0.85;
     // The buy buttons of the best packs: teal for data, gold for minutes, each with its ink.
     static readonly Brush ShopTeal = Palette.Make(0x3C, 0xC8, 0xB4);

@@ -248,12 +248,11 @@ public partial class MainWindow : FluentWindow
 
     async System.Threading.Tasks.Task TaskDelete(TaskRow r)
     {
-        var ok = await Dialog(L.T("Delete {0}?", r.Name),
+        if (await Dialog(L.T("Delete {0}?", r.Name),
             new TextBlock { Text = L.T("The task, its steps and screenshots are removed for good.")
                 + (r.Live ? " " + L.T("It is stopped first.") : ""), TextWrapping = TextWrapping.Wrap,
                 Foreground = Muted, Width = 380 },
-            L.T("Delete"), "Cancel");
-        if (ok)
+            L.T("Delete"), "Cancel"))
             await TaskAct("delete", r, L.T("Deleting…"));
     }
 

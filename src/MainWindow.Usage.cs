@@ -275,9 +275,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
       int end = body.IndexOf(";\n", at, StringComparison.Ordinal);
       // Parses from just past the marker up to the first ";\n". If no terminator follows, it
       // parses the rest of the body, and a parse error falls to the catch below.
-      var root = JsonDocument.Parse(body.Substring(at, end < 0 ? body.Length - at : end - at)).RootElement;
-
-      PaintUsage(root);
+      PaintUsage(JsonDocument.Parse(body.Substring(at, end < 0 ? body.Length - at : end - at)).RootElement);
     }
     catch
     {
@@ -299,7 +297,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
       Text = text,
       FontSize = 13.5,
       Foreground = Muted,
-      Margin = new Thickness(PopPad, PopPad, PopPad, link ? 4 : 16),
+      Margin = new Thickness(PopPad, PopPad, PopPad, link ? 4 : PopPad),
       TextWrapping = TextWrapping.Wrap,
     });
     // With link set, the text gets a smaller bottom margin because the hairline and the Usage row
@@ -508,7 +506,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
     // At 0 there is no fill border, so only the track shows.
     if (pct > 0)
       // a row with a warning reads red; everything else uses the one accent
-      grid.Children.Add(new Border { Background = full ? (Brush)Palette.Red : IconBrush, CornerRadius = new CornerRadius(h / 2) });
+      grid.Children.Add(new Border { Background = full ? Palette.Red : IconBrush, CornerRadius = new CornerRadius(h / 2) });
     return grid;
   }
 
@@ -565,7 +563,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnec
       {
         Text = warn,
         FontSize = 12,
-        Foreground = (Brush)Palette.Red,
+        Foreground = Palette.Red,
         Margin = new Thickness(0, 4, 0, 0),
       });
 

@@ -189,7 +189,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     static readonly System.Windows.Media.Brush SearchStroke = Palette.Make(0x2A, 0x2A, 0x36);
     static readonly System.Windows.Media.Brush SearchStrokeOn = Palette.Make(0x4A, 0x4A, 0x5A);
 
-    Border SearchField(string hint, string text, Action<string> changed, double width = 300)
+    Border SearchField(string hint, string text, Action<string> changed, double width = SearchW)
     {
         // A null style drops the default text box look, so the input draws bare inside the custom
         // border.

@@ -178,8 +178,7 @@ public partial class MainWindow {
             case "run.message":
                 break;
             case "run.progress":
-                var phase = ev.Data.P("phase");
-                if (phase == "start") { l.Phase = L.T("The agent is starting"); RefreshPhase(l); }
+                if (ev.Data.P("phase") == "start") { l.Phase = L.T("The agent is starting"); RefreshPhase(l); }
                 break;
             case "step.started":
                 l.Phase = ev.Data.P("message").Length > 0 ? ev.Data.P("message") : L.T("The agent is thinking");

@@ -44,7 +44,7 @@ public class SymbolIcon : TextBlock
         set => SetValue(SymbolProperty, value);
     }
 
-    void ShowGlyph() => Text = ((char)(int)Symbol).ToString();
+    void ShowGlyph() => Text = ((char)Symbol).ToString();
 }
 
 /// <summary>A busy indicator; here WPF's own indeterminate progress bar.</summary>
