@@ -28,7 +28,7 @@ public partial class MainWindow
     //   check | preview | name | type | size | on phones | source | added | more
     GridLength[] LibCols => new[]
     {
-        new GridLength(BarH), new GridLength(74), new GridLength(2.4, GridUnitType.Star),
+        new GridLength(38), new GridLength(74), new GridLength(2.4, GridUnitType.Star),
         libNarrow ? new GridLength(0) : new GridLength(.8, GridUnitType.Star),
         new GridLength(.75, GridUnitType.Star), new GridLength(1.1, GridUnitType.Star),
         libNarrow ? new GridLength(0) : new GridLength(1.1, GridUnitType.Star),

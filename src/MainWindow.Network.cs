@@ -360,7 +360,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             .ToList();
         var on = NetColsOn();
         netDefs = NetColDefs.Where(d => on.Contains(d.Item1)).ToList();
-        netWidths = new[] { new GridLength(BarH), new GridLength(2.2, GridUnitType.Star) }
+        netWidths = new[] { new GridLength(38), new GridLength(2.2, GridUnitType.Star) }
             .Concat(netDefs.Select(d => new GridLength(d.Item3, GridUnitType.Star))).Append(new GridLength(48)).ToArray();
         UIElement text(string t) => Cell(t.Length > 0 ? t : "—", t.Length > 0 ? TextBrush : Faint, 13);
 

@@ -318,7 +318,7 @@ public partial class MainWindow
         {
             ShopRoot.Children.Add(new Border { Height = 1, Background = (Brush)FindResource("PaneStroke"), Margin = new(0, 2, 0, 22) });
             ShopRoot.Children.Add(ShopHead("\uE787", v.SubsTitle));
-            var plans = ShopGrid(v.Subs.Count, 3, SearchW, 20);
+            var plans = ShopGrid(v.Subs.Count, 3, 300, 20);
             foreach (var p in v.Subs)
                 plans.Children.Add(ShopPlanCard(p));
             ShopRoot.Children.Add(plans);

@@ -142,10 +142,10 @@ public partial class MainWindow
 		// the panel is narrowed again.
 		CenterPane.Visibility = rightWide ? Visibility.Hidden : Visibility.Visible;
 		RightSplit.Visibility = rightWide ? Visibility.Collapsed : Visibility.Visible;
-		RightCol.MinWidth = rightWide ? 0 : SearchW;
-		// The saved width is held between the search width and 700 so a bad setting can't hide or
+		RightCol.MinWidth = rightWide ? 0 : 300;
+		// The saved width is held between 300 and 700 so a bad setting can't hide or
 		// swamp the panel.
-		RightCol.Width = new GridLength(rightWide ? 0 : Math.Clamp(S.RightWidth, SearchW, 700));
+		RightCol.Width = new GridLength(rightWide ? 0 : Math.Clamp(S.RightWidth, 300, 700));
 		RightExpandIcon.Text = rightWide ? "\uE73F" : "\uE740";
 	}
 

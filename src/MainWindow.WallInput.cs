@@ -324,7 +324,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     /// <summary>Opens a flyout left of the rail, with a hint how many devices the action goes to.</summary>
     private Popup RailFly(FrameworkElement anchor, string title, string note, UIElement body, bool hint = true)
     {
-        var stack = new StackPanel { MinWidth = SearchW };
+        var stack = new StackPanel { MinWidth = 300 };
         if (title.Length > 0)
         {
             var head = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };

@@ -45,7 +45,7 @@ public partial class MainWindow : FluentWindow
             string? a = FirstLine(m.Stats);
             // An empty first line of Stats is treated as no answer and shown in the faint colour.
             row.Children.Add(new TextBlock { Text = a.Length > 0 ? "  →  " + a : "  →  " + L.T("no answer"), FontSize = 13,
-                Foreground = a.Length > 0 ? TextBrush : Faint, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = SearchW, VerticalAlignment = VerticalAlignment.Center });
+                Foreground = a.Length > 0 ? TextBrush : Faint, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 300, VerticalAlignment = VerticalAlignment.Center });
             return new Border { Padding = new Thickness(0, 4, 10, 4), Child = row };
         }
         row.Children.Add(new TextBlock { Text = StepText(m), FontSize = 13, Foreground = m.Error ? FailBrush : Muted,
