@@ -110,7 +110,7 @@ public partial class MainWindow
         Grid row = new();
         row.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new() { Width = new GridLength(124) });
-        UniformGrid presets2 = new() { Rows = 1, Margin = new Thickness(-4, 0, 4, 0) };
+        UniformGrid presets = new() { Rows = 1, Margin = new Thickness(-4, 0, 4, 0) };
         foreach (var d in v.Presets)
         {
             var b = NdBtn(10, new TextBlock { Text = "$" + d, FontSize = 14, FontWeight = FontWeights.Medium, HorizontalAlignment = HorizontalAlignment.Center }, fnAmount == d, new Thickness(0), "FnAmt_" + d);
@@ -120,9 +120,9 @@ public partial class MainWindow
             // A preset fills the box with invariant digits so the value parses the same in every
             // locale.
             b.Click += (_, _) => { fnAmount = val; fnErr = ""; fnAmountBox.Text = val.ToString(CultureInfo.InvariantCulture); FnRender(false); };
-            presets2.Children.Add(b);
+            presets.Children.Add(b);
         }
-        row.Children.Add(presets2);
+        row.Children.Add(presets);
         Grid amtWrap = new();
         amtWrap.Children.Add(fnAmountBox);
         amtWrap.Children.Add(new TextBlock { Text = "$", FontSize = 15, Foreground = Muted, Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left, IsHitTestVisible = false });

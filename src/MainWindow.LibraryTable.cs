@@ -210,7 +210,7 @@ public partial class MainWindow
         if (libFloat is not null) libFloat.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         if (libFloatN is not null) libFloatN.Text = L.T("{0} selected", libSel.Count);
     }
-    void RenderLibrary2()
+    void RenderLoadedLibrary()
     {
         if (lib is null) return;
         LibList.Children.Clear();
