@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
@@ -25,7 +24,7 @@ using WebView2 = Microsoft.Web.WebView2.Wpf.WebView2;
 
 namespace Ixvanor;
 
-public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnector, IStyleConnector
+public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 {
   private void SettingsLinks()
   {
