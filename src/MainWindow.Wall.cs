@@ -22,7 +22,7 @@ public partial class MainWindow
     static readonly Brush AppTile = Palette.Make(0x2A, 0x2A, 0x36);
 
     // ── the apps popup (AppsPop): the state its methods share
-    WallAppsPage? wallApps;                 // the open page
+    WallAppsPage? wallApps;       // the open page
     WallAppsView? v;              // the page as last loaded
     List<string> to = new();      // the phones the page is for
     bool inDialog;                // a file dialog is open over the popup
